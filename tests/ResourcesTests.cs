@@ -1,3 +1,4 @@
+using System.Drawing;
 using SmartResources;
 using Xunit;
 
@@ -6,10 +7,11 @@ namespace SmartSuite.Tests
     public class ResourcesTests
     {
         [Fact]
-        public void ManagerIsCreated()
+        public void StringsAndImagesAreLookedUpByKey()
         {
             ASmartResources.InitialiseResources();
-            Assert.NotNull(ASmartResources.rmSmartResources);
+            Assert.Equal("Compra limitada a 5 títulos", string.Format(ASmartResources.rmSmartResources.GetString("Compra_limitada_a_0_bilhetes"), 5));
+            Assert.IsAssignableFrom<Image>(ASmartResources.rmSmartResources.GetObject("ticket192"));
         }
     }
 }
