@@ -624,7 +624,7 @@ WHERE(dbo.Terminais.IDZonaAcesso = " + nIDZonaAcesso + ") AND(dbo.TerminaisMarca
 FROM            dbo.TerminaisMarcacoesAcesso INNER JOIN
                          dbo.FuncionariosTerminais ON dbo.TerminaisMarcacoesAcesso.IDTerminal = dbo.FuncionariosTerminais.IDTerminal AND dbo.TerminaisMarcacoesAcesso.IDFuncionario = dbo.FuncionariosTerminais.IDFuncionario INNER JOIN
                          dbo.Funcionarios ON dbo.FuncionariosTerminais.IDFuncionario = dbo.Funcionarios.IDFuncionario
-WHERE (dbo.FuncionariosTerminais.IDTerminal = " + nIDTerminal + ") AND dbo.Funcionarios.IDFuncionarios NOT IN (SELECT IDFuncionario FROM FuncionariosTerminaisAdministradores WHERE IDTerminal=" + nIDTerminal + ") ORDER BY dbo.TerminaisMarcacoesAcesso.Data, dbo.TerminaisMarcacoesAcesso.Hora", myConn).ExecuteScalar();
+WHERE (dbo.FuncionariosTerminais.IDTerminal = " + nIDTerminal + ") AND dbo.Funcionarios.IDFuncionario NOT IN (SELECT IDFuncionario FROM FuncionariosTerminaisAdministradores WHERE IDTerminal=" + nIDTerminal + ") ORDER BY dbo.TerminaisMarcacoesAcesso.Data, dbo.TerminaisMarcacoesAcesso.Hora", myConn).ExecuteScalar();
         }
 
         public static object GetFuncionarioCartao(SqlConnection myConn, string strIDFuncionario)

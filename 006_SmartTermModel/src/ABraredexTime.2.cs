@@ -56,7 +56,7 @@ namespace SmartTermModel
                 }
                 catch(Exception _ex)
                 {
-                    _ex.ToString();
+                    return _ex.ToString();
                 }
                 finally
                 {
@@ -123,7 +123,7 @@ namespace SmartTermModel
                 }
                 catch (Exception _ex)
                 {
-                    _ex.ToString();
+                    return _ex.ToString();
                 }
                 finally
                 {
@@ -645,7 +645,7 @@ namespace SmartTermModel
 
                 switch (nMarcacoes)
                 {
-                    case 0:
+                    default:
                         myCommand.Parameters.AddWithValue("@Tipo", "");
                         break;
                     case 1:

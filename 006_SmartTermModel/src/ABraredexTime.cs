@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace SmartTermModel
 {
-    public class ABraredexTime
+    public partial class ABraredexTime
     {
         public static string GetShortName(string strName, int nTamanhoMaximo, bool bReplaceChars)
         {
@@ -437,7 +437,7 @@ namespace SmartTermModel
             }
             catch (Exception error)
             {
-                error.ToString();
+                return error.ToString();
             }
             finally
             {
@@ -459,7 +459,7 @@ namespace SmartTermModel
             }
             catch (Exception error)
             {
-                error.ToString();
+                return error.ToString();
             }
             finally
             {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using Newtonsoft.Json;
-using DALMETAL;
 using System.Runtime.Serialization.Json;
 
 namespace SmartTermModel
@@ -335,8 +334,7 @@ ORDER BY dbo.Entidades.Nome";
 
         /// <summary>
         /// Stores the issued card on the visitor. If DefinicoesGerais says visits start
-        /// automatically, this also marks entry and sets the visit to state 3. It returns false on
-        /// every path that completes.
+        /// automatically, this also marks entry and sets the visit to state 3.
         /// </summary>
         public static bool OnProcessarDispensadorVisitas(string strConn, int nIDVisita, int nIDVisitante, long lCartao)
         {
@@ -377,7 +375,7 @@ ORDER BY dbo.Entidades.Nome";
             {
                 myConn.Close();
             }
-            return false;
+            return true;
         }
 
        

@@ -8,9 +8,20 @@ namespace SmartTermModel
     public class ASmartTermModelObjects
     {
         public static string strUtilizador = "";
-        public enum Terminal { NoTerminal, S_Tour, S_Patrol, S_Guard, S_GuardII, S_IN, S_INII, S_Pro, S_ProII, S_IP, S_IPII, S_BioII, S_BioIII, S_BioIV, S_Finger, S_BioLite, S_BioLiteNet, S_BioLiteN2, S_BioLiteNB, S_BioLiteNW, S_BioEntryPlus, S_BioEntryW2, S_BioStation, S_Xpass, S_BioDuo, S_BioSlim, S_BioSlimII, S_BioPlus, S_BioPlusII, S_BioNext, S_BioNextII, S_BioNextIIN, S_BioFace, S_BioFaceII, S_BioFaceIIPlus, S_BioFaceN, S_BioFaceNB, S_BioFaceNW, S_BioFacePro, S_BioFaceBT, S_BioFaceZK, S_BioPrime, S_BioZK, S_SpeedFaceBT, S_HIKVisionBT, S_IO, S_IOII, S_IOIII, S_WGTCP, S_InBio, S_RFIDAntenna, S_LPR, S_LPRII, S_LPRIII, S_R201, S_MobileII, S_NuxIO, S_T1000, S_Clock, S_BioAndroid, S_BioShock, S_MA310, S_MA510, S_U310C, S_BioScan, S_BioScan_Mini, S_BioScan_ZK, S_BioScan_DP, S_BioScan_N, S_QRCode, S_Counter, S_Pos, S_Mobile };
+        public enum Terminal { NoTerminal, S_Tour, S_Patrol, S_Guard, S_GuardII, S_IN, S_INII, S_Pro, S_ProII, S_IP, S_IPII, S_BioII, S_BioIII, S_BioIV, S_Finger, S_BioLite, S_BioLiteNet, S_BioLiteN2, S_BioLiteNB, S_BioLiteNW, S_BioEntryPlus, S_BioEntryW2, S_BioStation, S_Xpass, S_BioDuo, S_BioSlim, S_BioSlimII, S_BioPlus, S_BioPlusII, S_BioNext, S_BioNextII, S_BioNextIIN, S_BioFace, S_BioFaceII, S_BioFaceIIPlus, S_BioFaceN, S_BioFaceNB, S_BioFaceNW, S_BioFacePro, S_BioFaceBT, S_BioFaceZK, S_BioPrime, S_BioZK, S_SpeedFaceBT, S_HIKVisionBT, S_IO, S_IOII, S_IOIII, S_WGTCP, S_InBio, S_RFIDAntenna, S_LPR, S_LPRII, S_LPRIII, S_R201, S_MobileII, S_NuxIO, S_T1000, S_Clock, S_BioAndroid, S_BioShock, S_MA310, S_MA510, S_U310C, S_BioScan, S_BioScan_Mini, S_BioScan_ZK, S_BioScan_DP, S_BioScan_N, S_QRCode, S_Counter, S_Pos, S_Mobile, S_Bridge, S_Bridge_Wifi, S_Bridge_GL, S_Bridge_Wifi_GL, HIKVISION_DS, URANO_700_ETHERNET, URANO_Q3_ETHERNET, EURANO_LINK, EURANO_LINK_PLUS, EURANO_LINK_L };
 
         public enum VerificationMode { Any, Card, Finger, Face, Pin };
+
+        /// <summary>
+        /// A terminal's punch mode (Terminais.TipoMarcacao). Values are implicit and S-BioLite maps
+        /// Sequencial and ServicoTarefa to the value after them, so the order must stay.
+        /// </summary>
+        public enum TipoMarcacao { Entrada, Acesso, MultiD, Sequencial, ServicoTarefa, MV };
+
+        /// <summary>
+        /// Event type ids stored in TerminaisEventos.IDTipoEvento.
+        /// </summary>
+        public enum TipoEvento { FuncionarioDesconhecido = 1 };
 
         /// <summary>
         /// Returns true only for the S_BioFace family and only for verify modes that involve a
@@ -119,6 +130,16 @@ namespace SmartTermModel
                 { "S-QRCode", Terminal.S_QRCode },
                 { "S-Counter", Terminal.S_Counter },
                 { "S-Pos", Terminal.S_Pos },
+                { "S-Bridge", Terminal.S_Bridge },
+                { "S-Bridge Wifi", Terminal.S_Bridge_Wifi },
+                { "S-Bridge GL", Terminal.S_Bridge_GL },
+                { "S-Bridge Wifi GL", Terminal.S_Bridge_Wifi_GL },
+                { "HIKVISION DS", Terminal.HIKVISION_DS },
+                { "URANO 700 ETHERNET", Terminal.URANO_700_ETHERNET },
+                { "URANO Q3 ETHERNET", Terminal.URANO_Q3_ETHERNET },
+                { "EURANO LINK", Terminal.EURANO_LINK },
+                { "EURANO LINK PLUS", Terminal.EURANO_LINK_PLUS },
+                { "EURANO LINK L", Terminal.EURANO_LINK_L },
                 { "S-Mobile", Terminal.S_Mobile }
             };
         }

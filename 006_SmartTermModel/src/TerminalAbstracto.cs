@@ -6,9 +6,9 @@ namespace SmartTermModel
     public enum TipoEvento
     {
         Invalido,
-        Acessos,
-        Planos,
-        Bilhetica
+        Funcionario,
+        Plano,
+        BilheticaAvulso
     }
 
     /// <summary>
