@@ -1,5 +1,5 @@
 using System.Drawing;
-using SmartResources;
+using SmartProcessor;
 using Xunit;
 
 namespace SmartSuite.Tests
@@ -9,9 +9,9 @@ namespace SmartSuite.Tests
         [Fact]
         public void StringsAndImagesAreLookedUpByKey()
         {
-            ASmartResources.InitialiseResources();
-            Assert.Equal("Compra limitada a 5 títulos", string.Format(ASmartResources.rmSmartResources.GetString("Compra_limitada_a_0_bilhetes"), 5));
-            Assert.IsAssignableFrom<Image>(ASmartResources.rmSmartResources.GetObject("ticket192"));
+            ASmartProcessorObjects.InitialiseResources();
+            Assert.Equal("Compra limitada a 5 títulos", string.Format(ASmartProcessorObjects.GetString("Compra_limitada_a_0_bilhetes"), 5));
+            Assert.IsAssignableFrom<Image>(ASmartProcessorObjects.GetImage("ticket192"));
         }
     }
 }

@@ -12,11 +12,11 @@ namespace AutoSmartUpdate
         {
             // Logs go to a Log folder beside the executable, one file per day
             // (AutoSmartUpdate_yyyyMMdd.log), appended to.
-            DirectoryInfo dirInfo = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory + @"\Log\");
+            DirectoryInfo dirInfo = new DirectoryInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log"));
 
             if (!dirInfo.Exists)
             {
-                Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + @"\Log\");
+                Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log"));
                 // DirectoryInfo caches its state, so Refresh is needed for Exists to see the new
                 // folder.
                 dirInfo.Refresh();
@@ -27,7 +27,7 @@ namespace AutoSmartUpdate
                 // Write failures are swallowed so logging never throws into callers.
                 try
                 {
-                    StreamWriter sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + @"\Log\" + "AutoSmartUpdate_" + DateTime.Now.ToString("yyyyMMdd") + ".log", true);
+                    StreamWriter sw = new StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", "AutoSmartUpdate_" + DateTime.Now.ToString("yyyyMMdd") + ".log"), true);
 
                     sw.WriteLine(DateTime.Now.ToString() + ": " + strTexto);
                     sw.Flush();

@@ -139,15 +139,15 @@ namespace AutoSmartUpdate
                     AUpdate.ProgressBar -= new AUpdate.ProcessarProgressBarEventHandler(AUpdate_ProgressBar);
                     try
                     {
-                        // Database changes come from SmartTicket.xml in the update path. If the
+                        // Database changes come from smartticket.xml in the update path. If the
                         // file is absent, only the program update is applied.
-                        String strXmlFileTicket = Path.Combine(strUpdatePath, "SmartTicket.xml");
+                        String strXmlFileTicket = Path.Combine(strUpdatePath, "smartticket.xml");
 
                         AObjects.WriteErrorLog(strXmlFileTicket);
 
                         if (File.Exists(strXmlFileTicket))
                         {
-                            ASmartProcessorObjects.UpdateDatabase(strXmlFileTicket, conString, true, null);
+                            ASmartProcessorObjects.UpdateDatabase(strUpdatePath, conString, true, null);
 
                             AObjects.WriteErrorLog("BD atualizada!");
                         }

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
+using CommandType = SmartTermModel.CommandType;
 
 namespace SmartProcessor
 {

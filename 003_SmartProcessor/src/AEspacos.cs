@@ -117,7 +117,7 @@ namespace SmartProcessor
 
             //atualizar posição das Cadeiras
 
-            for (int n = nColuna + 1; n < System.Convert.ToInt32(oMaxColuna); n++)
+            for (int n = nColuna + 1; n <= System.Convert.ToInt32(oMaxColuna); n++)
             {
                 SqlCommand myCommand2 = new SqlCommand(@"UPDATE EspacosCadeiras SET Cadeira=Cadeira-1 WHERE IDEspacoSetor=@IDEspacoSetor AND Linha=@Linha AND Coluna=@Coluna AND Cadeira>0", myConn);
 

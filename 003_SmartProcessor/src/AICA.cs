@@ -101,7 +101,7 @@ WHERE        (dbo.Titulos.IDTarifaSessao = @IDTarifaSessao) AND (dbo.Titulos.IDT
                         t_Sessao.Bilhete.Add(obBil);
                     }
                 }
-                
+                t_Proprietario.Sala.Sessao.Add(t_Sessao);
             }
             //dados dos filmes
             DataTable dtFilmes = new DataTable();
@@ -138,8 +138,9 @@ WHERE        (dbo.Titulos.IDTarifaSessao = @IDTarifaSessao) AND (dbo.Titulos.IDT
                 t_Proprietario.Sala.Filme.Add(obFilme);
             }
 
-            return null;
-            
+            System.IO.MemoryStream ms = new System.IO.MemoryStream();
+            new XmlSerializer(typeof(AICA.tagProprietario)).Serialize(ms, t_Proprietario);
+            return ms.ToArray();
         }
         [System.SerializableAttribute()]
         [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.6.1590.0")]

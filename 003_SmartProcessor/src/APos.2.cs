@@ -7,7 +7,7 @@ using System.Web;
 
 namespace SmartProcessor
 {
-    public class APos
+    public partial class APos
     {
         /// <summary>
         /// Fecha os titulos e caixas linhas de POS que não estão ligados a nenhum caixa e actualiza a data de último fecho dos utilizadores (data para forçar o connect de todos os postos de venda iguais ao utilizador actual), 

@@ -1,7 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SmartProcessor.Objects;
-using SmartProcessor.SmartProcessorService;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -10,7 +8,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using static SmartProcessor.ApiClient;
 using Telerik.Web.UI;
 
 namespace SmartProcessor

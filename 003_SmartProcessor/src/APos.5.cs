@@ -10,7 +10,7 @@ using System.Text;
 
 namespace SmartProcessor
 {
-    public class APos
+    public partial class APos
     {
         public class ACliente
         {
@@ -325,7 +325,7 @@ namespace SmartProcessor
             byte[] imgWhiteArray = null;
             using (MemoryStream ms3 = new MemoryStream())
             {
-                using (var imgW = ASmartProcessorObjects.GetImage("blank"))
+                using (var imgW = (System.Drawing.Image)ASmartProcessorObjects.GetImage("blank"))
                 {
                     imgW.Save(ms3, imgW.RawFormat);
                     imgWhiteArray = ms3.ToArray();

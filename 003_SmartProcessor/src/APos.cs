@@ -16,7 +16,6 @@ using System.IO;
 using System.Net.Sockets;
 using System.Security;
 using System.Web.UI;
-using static SmartProcessor.APlugin;
 using static SmartProcessor.AProcessarDocumentos;
 using System.IO.Compression;
 using System.Security.Cryptography;

@@ -464,7 +464,7 @@ WHERE   dbo.TarifasLinhas.IDTarifaLinha IN (" + GetParametrosLista("@IDTarifaLin
 
                                     cmd.ExecuteNonQuery();
 
-                                    SetClienteLog(myConn, strIDCliente, strUtilizador, string.Format(ASmartProcessorObjects.GetString("Lançado_o_pagamento_ao_plano_0"), (rowsTarifa[0]["Tarifa"].ToString() + " | " + rowsTarifa[0]["TipoTitulo"].ToString() + " " + rowsTarifa[0]["Valor"].ToString() + "€")) + " " + dtCicloIni.ToString("dd/MM/yyyy") + "|" + dtCicloIni.AddMonths(nPeriodicidade).AddDays(-1).ToString("dd/MM/yyyyy"));
+                                    SetClienteLog(myConn, strIDCliente, strUtilizador, string.Format(ASmartProcessorObjects.GetString("Lançado_o_pagamento_ao_plano_0"), (rowsTarifa[0]["Tarifa"].ToString() + " | " + rowsTarifa[0]["TipoTitulo"].ToString() + " " + rowsTarifa[0]["Valor"].ToString() + "€")) + " " + dtCicloIni.ToString("dd/MM/yyyy") + "|" + dtCicloIni.AddMonths(nPeriodicidade).AddDays(-1).ToString("dd/MM/yyyy"));
                                 }
                             }
                         }
@@ -496,7 +496,7 @@ WHERE   dbo.TarifasLinhas.IDTarifaLinha IN (" + GetParametrosLista("@IDTarifaLin
 
                                     cmd.ExecuteNonQuery();
 
-                                    SetClienteLog(myConn, strIDCliente, strUtilizador, string.Format(ASmartProcessorObjects.GetString("Lançado_o_pagamento_ao_plano_0"), (rowsTarifa[0]["Tarifa"].ToString() + " | " + rowsTarifa[0]["TipoTitulo"].ToString() + " " + rowsTarifa[0]["Valor"].ToString() + "€")) + " " + dtCicloIni.ToString("dd/MM/yyyy") + "|" + dtCicloIni.AddDays(nCicloDias).ToString("dd/MM/yyyyy"));
+                                    SetClienteLog(myConn, strIDCliente, strUtilizador, string.Format(ASmartProcessorObjects.GetString("Lançado_o_pagamento_ao_plano_0"), (rowsTarifa[0]["Tarifa"].ToString() + " | " + rowsTarifa[0]["TipoTitulo"].ToString() + " " + rowsTarifa[0]["Valor"].ToString() + "€")) + " " + dtCicloIni.ToString("dd/MM/yyyy") + "|" + dtCicloIni.AddDays(nCicloDias).ToString("dd/MM/yyyy"));
                                 }
                             }
 
@@ -603,7 +603,7 @@ WHERE   dbo.ClientesTarifasPagamentos.IDClienteTarifaLinha IN (" + GetParametros
                         DateTime dtInicio = Convert.ToDateTime(row["DataInicio"]);
                         DateTime dtFim = Convert.ToDateTime(row["DataFim"]);
 
-                        SetClienteLog(myConn, row["IDCliente"].ToString(), strUtilizador, string.Format(ASmartProcessorObjects.GetString("Eliminado_o_pagamento_ao_plano_0"), (row["Tarifa"].ToString() + " | " + row["TipoTitulo"].ToString() + " " + row["Valor"].ToString() + "€")) + " " + dtInicio.ToString("dd/MM/yyyy") + "|" + dtFim.ToString("dd/MM/yyyyy"));
+                        SetClienteLog(myConn, row["IDCliente"].ToString(), strUtilizador, string.Format(ASmartProcessorObjects.GetString("Eliminado_o_pagamento_ao_plano_0"), (row["Tarifa"].ToString() + " | " + row["TipoTitulo"].ToString() + " " + row["Valor"].ToString() + "€")) + " " + dtInicio.ToString("dd/MM/yyyy") + "|" + dtFim.ToString("dd/MM/yyyy"));
                     }
                 }
             }
@@ -1939,7 +1939,7 @@ WHERE   IDClienteTarifaLinha IN (" + GetParametrosLista("@IDClienteTarifaLinha",
                         strIDCliente = row["IDCliente"].ToString();
                         DateTime dtInicio = Convert.ToDateTime(row["DataInicio"]);
                         DateTime dtFim = Convert.ToDateTime(row["DataFim"]);
-                        SetClienteLog(myConn,  strIDCliente, strUtilizador, string.Format(ASmartProcessorObjects.GetString("Aplicado_0_desconto_ao_pagamento_do_plano_1"), Convert.ToDecimal(obDesconto).ToString("0.00"),row["Tarifa"].ToString() + " | " + row["TipoTitulo"].ToString() + " " + row["Valor"].ToString() + "€") + " " + dtInicio.ToString("dd/MM/yyyy") + "|" + dtFim.ToString("dd/MM/yyyyy"));
+                        SetClienteLog(myConn,  strIDCliente, strUtilizador, string.Format(ASmartProcessorObjects.GetString("Aplicado_0_desconto_ao_pagamento_do_plano_1"), Convert.ToDecimal(obDesconto).ToString("0.00"),row["Tarifa"].ToString() + " | " + row["TipoTitulo"].ToString() + " " + row["Valor"].ToString() + "€") + " " + dtInicio.ToString("dd/MM/yyyy") + "|" + dtFim.ToString("dd/MM/yyyy"));
                     }
 
                     

@@ -1,5 +1,3 @@
-using SmartLog;
-using SmartProcessor.SmartServiceReference;
 using SmartResources;
 using System;
 using System.Data.SqlClient;
@@ -7,10 +5,6 @@ using System.IO.Compression;
 using System.Web;
 using System.Web.UI.WebControls;
 using System.Xml.Serialization;
-using Telerik.Windows.Zip;
-using static SmartProcessor.PAprovarDocumentosDebito;
-using SmartService.Enumerations;
-using SmartProcessor.SAFTService;
 using System.Security.Cryptography;
 using Telerik.Web.UI;
 

@@ -7,7 +7,6 @@ using System.Linq;
 using CrystalDecisions.CrystalReports.Engine;
 using CrystalDecisions.Shared;
 using System.Collections;
-using SmartTermModel.Reports;
 using System.Web.UI;
 using ASAFT_WDT;
 using System.ServiceModel;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using System.Data.SqlClient;
-using SmartCore;
 
 namespace SmartProcessor
 {

@@ -406,7 +406,7 @@ WHERE dbo.DocumentosTransporte.IDDocumentoTransporte=@IDDocumentoTransporte ORDE
         }
         public enum Operacao
         {
-            Emissao, ImpressaoEfetuada, Reimpressao, Anulação
+            Emissao, ImpressaoEfetuada, Reimpressao, Anulação, Impressao = Emissao, Venda = Emissao
         }
 
         /// <summary>
@@ -496,6 +496,7 @@ WHERE dbo.DocumentosTransporte.IDDocumentoTransporte IN (" + (lParametrosDocumen
                         // The ISNULL(Anulada,0)=0 condition leaves guides that are already void
                         // untouched, so their void user, time and notes are not overwritten.
                         // Sync=0 flags the row to be sent again.
+                        myCommandAux.Parameters.Clear();
                         myCommandAux.CommandText = "UPDATE DocumentosTransporte SET Anulada=1,DataHoraAnulacao=GETDATE(),UtilizadorAnulacao=@UtilizadorAnulacao,Observacoes=@Observacoes,Sync=0 WHERE IDDocumentoTransporte=@IDDocumentoTransporte AND ISNULL(Anulada,0)=0";
                         myCommandAux.Parameters.AddWithValue("@UtilizadorAnulacao", dicLogin["Nome"]);
                         myCommandAux.Parameters.AddWithValue("@Observacoes", strMotivo);

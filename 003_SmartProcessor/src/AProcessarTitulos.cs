@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Telerik.Web.UI;
+using CommandType = SmartTermModel.CommandType;
 
 namespace SmartProcessor
 {
@@ -717,7 +718,7 @@ IDDocumento,IDDocumentoLinha,Serie,NumeroDesconto,Desconto,DescontoFinanceiro,Nu
             cmd.Parameters.AddWithValue("@ValorIVA", ValorIva);
             cmd.Parameters.AddWithValue("@Valor", Valor);
             cmd.Parameters.AddWithValue("@TipoPagamento", t.strTipoPagamento);
-            cmd.Parameters.AddWithValue("@IDCliente", String.IsNullOrEmpty(t.strIDCliente) ? (object)DBNull.Value : e.strIDCliente);
+            cmd.Parameters.AddWithValue("@IDCliente", String.IsNullOrEmpty(t.strIDCliente) ? (object)DBNull.Value : t.strIDCliente);
             cmd.Parameters.AddWithValue("@Utilizador", e.obPontoVenda.strUtilizador);
             cmd.Parameters.AddWithValue("@PontoVenda", e.obPontoVenda.strPontoVenda);
             cmd.Parameters.AddWithValue("@IDDocumento", strIDDocumento);
@@ -1009,7 +1010,7 @@ WHERE        dbo.FacturasLinhas.IDFactura IN (" + string.Join(",", listNotasCred
             // Cancelled tickets are grouped by customer, with every customer-less ticket under one
             // Publico key. Each group becomes one credit note, and within it one line per original
             // document line.
-            Dictionary<KeyValuePair<TipoLotacao, int>, Dictionary<string, object>> dicUtilizadores = new Dictionary<KeyValuePair<TipoLotacao, int>, Dictionary<string, object>>();
+            Dictionary<KeyValuePair<TipoLotacao, string>, Dictionary<string, object>> dicUtilizadores = new Dictionary<KeyValuePair<TipoLotacao, string>, Dictionary<string, object>>();
 
             DateTime dtToday = DateTime.Now;
 
@@ -1071,7 +1072,7 @@ FROM dbo.Titulos INNER JOIN
                     foreach (DataRow rowTitulo in dtTitulo.Rows)
                     {
                         object oIDCliente = rowTitulo["IDCliente"] == DBNull.Value ? null : rowTitulo["IDCliente"];
-                        KeyValuePair<TipoLotacao, int> kvParam = oIDCliente != null ? new KeyValuePair<TipoLotacao, int>(TipoLotacao.Clientes, (int)oIDCliente) : new KeyValuePair<TipoLotacao, int>(TipoLotacao.Publico, -1);
+                        KeyValuePair<TipoLotacao, string> kvParam = oIDCliente != null ? new KeyValuePair<TipoLotacao, string>(TipoLotacao.Clientes, (string)oIDCliente) : new KeyValuePair<TipoLotacao, string>(TipoLotacao.Publico, null);
                         if (!dicUtilizadores.ContainsKey(kvParam))
                         {
                             dicUtilizadores.Add(kvParam, new Dictionary<string, object>());
@@ -1107,7 +1108,7 @@ FROM dbo.Titulos INNER JOIN
                 };
             }
 
-            foreach (KeyValuePair<TipoLotacao, int> kvTipoLotacao in dicUtilizadores.Keys)
+            foreach (KeyValuePair<TipoLotacao, string> kvTipoLotacao in dicUtilizadores.Keys)
             {
                 string strIDCliente = (string)dicUtilizadores[kvTipoLotacao]["IDCliente"];
                 int? nNumeroFicha = (int?)dicUtilizadores[kvTipoLotacao]["Numero"];

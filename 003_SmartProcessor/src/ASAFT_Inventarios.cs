@@ -1,4 +1,3 @@
-using AProcessarDocumentos;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using AProcessarDocumentos;
+using static SmartProcessor.AProcessarDocumentos;
 using Telerik.Web.UI;
 
 namespace SmartProcessor

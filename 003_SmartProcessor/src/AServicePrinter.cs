@@ -14,6 +14,7 @@ using System.Data;
 using CrystalDecisions.Shared;
 using CrystalDecisions.CrystalReports.Engine;
 using System.Management;
+using CommandType = SmartTermModel.CommandType;
 
 namespace SmartProcessor
 {

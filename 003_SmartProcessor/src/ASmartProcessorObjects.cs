@@ -2,7 +2,6 @@ using ALicenciador;
 using CrystalDecisions.CrystalReports.Engine;
 using CrystalDecisions.Shared;
 using Microsoft.Win32;
-using SmartProcessor.ServerSystem;
 using SmartProcessor.WSPrinterServer;
 using SmartResources;
 using System;

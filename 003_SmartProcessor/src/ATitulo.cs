@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using APos;
+using static SmartProcessor.APos;
 
 namespace SmartProcessor
 {

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net;
-using Telerik.Windows.Zip;
+using System.IO.Compression;
 
 namespace SmartProcessor
 {

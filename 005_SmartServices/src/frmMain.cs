@@ -626,10 +626,10 @@ namespace SmartServices
                 {
                     if (objConnection != null)
                     {
-                        string strScriptFile = Path.Combine(edtUpdatePathTicket.Text, "SmartTicket.xml");
+                        string strScriptFile = Path.Combine(edtUpdatePathTicket.Text, "smartticket.xml");
                         if (File.Exists(strScriptFile))
                         {
-                            ASmartProcessorObjects.UpdateDatabase(strScriptFile,
+                            ASmartProcessorObjects.UpdateDatabase(edtUpdatePathTicket.Text,
                                     strConnectionString, true, null);
                         }
                     }

@@ -2,7 +2,7 @@ using System;
 using System.Web;
 using System.Web.Services;
 using System.Net;
-using System.ServiceModel.Web;
+using System.Web.Services.Protocols;
 
 namespace SmartTicketPrinterServer
 {
@@ -27,7 +27,7 @@ namespace SmartTicketPrinterServer
             {
                 // Bad credentials are reported with HTTP 500, not 401, so clients must read the
                 // fault text to tell them apart from server errors.
-                throw new WebFaultException<string>("Username ou password inválida", System.Net.HttpStatusCode.InternalServerError);
+                throw new SoapException("Username ou password inválida", SoapException.ServerFaultCode);
             }
 
             return strToken;
@@ -40,7 +40,7 @@ namespace SmartTicketPrinterServer
             // stored unless it passes.
             if (!SmartProcessor.AWSSmartTicketServerPrinter.IsTokenValid(strToken))
             {
-                throw new WebFaultException<string>("Token inválido", System.Net.HttpStatusCode.InternalServerError);
+                throw new SoapException("Token inválido", SoapException.ServerFaultCode);
             }
 
             return SmartProcessor.AWSSmartTicketServerPrinter.GetCommandPrinter(strGUID);
@@ -51,7 +51,7 @@ namespace SmartTicketPrinterServer
         {
             if (!SmartProcessor.AWSSmartTicketServerPrinter.IsTokenValid(strToken))
             {
-                throw new WebFaultException<string>("Token inválido", System.Net.HttpStatusCode.InternalServerError);
+                throw new SoapException("Token inválido", SoapException.ServerFaultCode);
             }
 
             SmartProcessor.AWSSmartTicketServerPrinter.SetCommandPrinter(strGUID, strJSONData);
@@ -65,7 +65,7 @@ namespace SmartTicketPrinterServer
         {
             if (!SmartProcessor.AWSSmartTicketServerPrinter.IsTokenValid(strToken))
             {
-                throw new WebFaultException<string>("Token inválido", System.Net.HttpStatusCode.InternalServerError);
+                throw new SoapException("Token inválido", SoapException.ServerFaultCode);
             }
 
             return SmartProcessor.AWSSmartTicketServerPrinter.GetCommandTerm(strGUID);
@@ -76,7 +76,7 @@ namespace SmartTicketPrinterServer
         {
             if (!SmartProcessor.AWSSmartTicketServerPrinter.IsTokenValid(strToken))
             {
-                throw new WebFaultException<string>("Token inválido", System.Net.HttpStatusCode.InternalServerError);
+                throw new SoapException("Token inválido", SoapException.ServerFaultCode);
             }
 
             SmartProcessor.AWSSmartTicketServerPrinter.SetCommandTerm(strGUID, strJSONData);
@@ -93,7 +93,7 @@ namespace SmartTicketPrinterServer
         {
             if (!SmartProcessor.AWSSmartTicketServerPrinter.IsTokenValid(strToken))
             {
-                throw new WebFaultException<string>("Token inválido", System.Net.HttpStatusCode.InternalServerError);
+                throw new SoapException("Token inválido", SoapException.ServerFaultCode);
             }
 
             return SmartProcessor.AWSSmartTicketServerPrinter.GetCommandCustomerDisplay(strGUID);
@@ -104,7 +104,7 @@ namespace SmartTicketPrinterServer
         {
             if (!SmartProcessor.AWSSmartTicketServerPrinter.IsTokenValid(strToken))
             {
-                throw new WebFaultException<string>("Token inválido", System.Net.HttpStatusCode.InternalServerError);
+                throw new SoapException("Token inválido", SoapException.ServerFaultCode);
             }
 
             // The two lines are wrapped into one object and stored together under the device

@@ -1,6 +1,7 @@
 // Stand-in for Telerik.Web.UI.RadBarcode (Telerik UI for ASP.NET AJAX), which cannot be had.
 // Only what SmartProcessor calls: a QR code drawn by QRCoder and returned as a System.Drawing.Image.
 using System;
+using System.IO;
 using System.Drawing;
 using QRCoder;
 using QRCoder.Exceptions;
@@ -70,9 +71,9 @@ namespace Telerik.Web.UI
                 return null;
             }
 
+            // Drawn as PNG by QRCoder itself: drawing through libgdiplus misplaces modules under Mono.
             using (data)
-            using (QRCode code = new QRCode(data))
-                return code.GetGraphic(QRCodeSettings.DotSize > 0 ? QRCodeSettings.DotSize : 4);
+                return Image.FromStream(new MemoryStream(new PngByteQRCode(data).GetGraphic(QRCodeSettings.DotSize > 0 ? QRCodeSettings.DotSize : 4)));
         }
     }
 }

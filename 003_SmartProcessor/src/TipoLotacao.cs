@@ -1,0 +1,11 @@
+namespace SmartProcessor
+{
+    /// <summary>
+    /// TiposTitulo.TipoLotacao, stored as one character.
+    /// </summary>
+    public enum TipoLotacao
+    {
+        Publico = 'P',
+        Clientes = 'C'
+    }
+}

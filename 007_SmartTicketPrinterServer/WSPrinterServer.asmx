@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="src/WSPrinterServer.asmx.cs" Class="SmartTicketPrinterServer.WSPrinterServer" %>

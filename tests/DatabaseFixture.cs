@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Win32;
+using SmartProcessor;
+using SmartTermModel;
+using Xunit;
+
+namespace SmartSuite.Tests
+{
+    /// <summary>
+    /// One SQL Server stand-in for all database tests: started on a free 127.0.0.1 port with a
+    /// fresh database file, named in HKLM\SOFTWARE\SeltaLia\SQL\ as 005 would write it, and given
+    /// the 003 and 006 schemas by the programs' own UpdateDatabase from the shipped XML files.
+    /// </summary>
+    public sealed class DatabaseFixture : IDisposable
+    {
+        public const string Password = "SmartSuite#1";
+        public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+        public readonly int Port;
+        public readonly string Conn;
+        public readonly List<string> Errors006;
+        readonly string dbFile = Path.Combine(Path.GetTempPath(), "smartsuite-" + Guid.NewGuid().ToString("N") + ".db");
+        readonly Process server;
+        readonly Dictionary<string, object> saved = new Dictionary<string, object>();
+        const string Key = "SOFTWARE\\SeltaLia\\SQL\\";
+
+        public DatabaseFixture()
+        {
+            // tests/bin/<Configuration>/net48 -> stubs/SqlServer/bin/<Configuration>/net48
+            string config = Path.GetFileName(Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..")));
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start(); Port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "stubs/SqlServer/bin", config, "net48/SqlServer.exe") + "\" " + Port + " \"" + dbFile + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            server.StandardOutput.ReadLine(); // "... listening on 127.0.0.1:PORT ..."
+
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Key))
+            {
+                foreach (string n in k.GetValueNames()) saved[n] = k.GetValue(n);
+                k.SetValue("Server", "127.0.0.1," + Port);
+                k.SetValue("User", "sa");
+                // The constants GetConnectionString hands to Decrypt.
+                k.SetValue("Password", AEncript.Encrypt(Password, "<passphrase>", "<salt>", "SHA1", 2, "<init-vector>", 256));
+                k.SetValue("Database", "smartticket");
+                k.SetValue("WindowsAutentication", 0);
+            }
+
+            // Both append "\smartticket.xml" / "\smartterminal.xml" to the folder: MONO_IOMAP=all.
+            Conn = ASmartProcessorObjects.GetConnectionString();
+            ASmartProcessorObjects.UpdateDatabase(Path.Combine(Root, "003_SmartProcessor"), Conn, false);
+            ABraredexTime.UpdateDatabase(Conn, Path.Combine(Root, "006_SmartTermModel"), out Errors006);
+        }
+
+        public void Dispose()
+        {
+            server.Kill();
+            server.WaitForExit();
+            // The machine's own settings come back.
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Key))
+            {
+                foreach (string n in k.GetValueNames()) k.DeleteValue(n);
+                foreach (var v in saved) k.SetValue(v.Key, v.Value);
+            }
+            foreach (string f in new[] { dbFile, dbFile + "-wal", dbFile + "-shm" })
+                File.Delete(f);
+        }
+    }
+
+    [CollectionDefinition("Database")]
+    public class DatabaseCollection : ICollectionFixture<DatabaseFixture> { }
+}
