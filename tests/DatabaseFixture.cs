@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -52,6 +53,22 @@ namespace SmartSuite.Tests
             Conn = ASmartProcessorObjects.GetConnectionString();
             ASmartProcessorObjects.UpdateDatabase(Path.Combine(Root, "003_SmartProcessor"), Conn, false);
             ABraredexTime.UpdateDatabase(Conn, Path.Combine(Root, "006_SmartTermModel"), out Errors006);
+        }
+
+        public SqlConnection Open()
+        {
+            var c = new SqlConnection(Conn);
+            c.Open();
+            return c;
+        }
+
+        /// <summary>Runs sql with @p0, @p1 … set from values; gives the first column of the first row.</summary>
+        public static object Scalar(SqlConnection c, string sql, params object[] values)
+        {
+            var cmd = new SqlCommand(sql, c);
+            for (int i = 0; i < values.Length; i++)
+                cmd.Parameters.AddWithValue("@p" + i, values[i]);
+            return cmd.ExecuteScalar();
         }
 
         public void Dispose()

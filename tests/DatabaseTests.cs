@@ -17,20 +17,8 @@ namespace SmartSuite.Tests
         readonly DatabaseFixture db;
         public DatabaseTests(DatabaseFixture db) { this.db = db; }
 
-        SqlConnection Open()
-        {
-            var c = new SqlConnection(db.Conn);
-            c.Open();
-            return c;
-        }
-
-        static object Scalar(SqlConnection c, string sql, params object[] values)
-        {
-            var cmd = new SqlCommand(sql, c);
-            for (int i = 0; i < values.Length; i++)
-                cmd.Parameters.AddWithValue("@p" + i, values[i]);
-            return cmd.ExecuteScalar();
-        }
+        SqlConnection Open() => db.Open();
+        static object Scalar(SqlConnection c, string sql, params object[] values) => DatabaseFixture.Scalar(c, sql, values);
 
         [Fact]
         public void UpdateDatabaseMakesEveryTableAndFieldOfTheShippedSchemas()
