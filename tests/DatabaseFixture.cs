@@ -49,6 +49,10 @@ namespace SmartSuite.Tests
                 k.SetValue("WindowsAutentication", 0);
             }
 
+            // Occupancy counts go to this machine, not to the network's broadcast address.
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey("SOFTWARE\\SeltaLia\\SmartServices\\"))
+                k.SetValue("LotacaoEndereco", "127.0.0.1");
+
             // Both append "\smartticket.xml" / "\smartterminal.xml" to the folder: MONO_IOMAP=all.
             Conn = ASmartProcessorObjects.GetConnectionString();
             ASmartProcessorObjects.UpdateDatabase(Path.Combine(Root, "003_SmartProcessor"), Conn, false);

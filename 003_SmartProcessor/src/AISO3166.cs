@@ -42,9 +42,13 @@ namespace SmartProcessor
             "UG:Uganda|UM:United States Minor Outlying Islands|US:United States of America|UY:Uruguay|UZ:Uzbekistan|VA:Holy See|VC:Saint Vincent and the Grenadines|VE:Venezuela|VG:Virgin Islands (British)|VI:Virgin Islands (U.S.)|" +
             "VN:Viet Nam|VU:Vanuatu|WF:Wallis and Futuna|WS:Samoa|YE:Yemen|YT:Mayotte|ZA:South Africa|ZM:Zambia|ZW:Zimbabwe";
 
+        /// <summary>
+        /// The countries, after a blank entry (Alpha2 and Name ""): a customer or tax region with
+        /// no country finds it, and the SAF-T QR code then falls back to PT.
+        /// </summary>
         public static List<ISO3166Country> GetCollection()
         {
-            return strPaises.Split('|').Select(x => new ISO3166Country { Alpha2 = x.Substring(0, 2), Name = x.Substring(3) }).ToList();
+            return new[] { new ISO3166Country { Alpha2 = "", Name = "" } }.Concat(strPaises.Split('|').Select(x => new ISO3166Country { Alpha2 = x.Substring(0, 2), Name = x.Substring(3) })).ToList();
         }
     }
 }

@@ -222,7 +222,7 @@ namespace SmartProcessor
 
                     UdpClient udpClient = new UdpClient();
 
-                    IPEndPoint RemoteIpEndPoint = new IPEndPoint(IPAddress.Broadcast, 718);
+                    IPEndPoint RemoteIpEndPoint = new IPEndPoint(ASmartProcessorObjects.GetEnderecoLotacao(), 718);
 
                     byte[] sendBytes = Encoding.ASCII.GetBytes(nIDZonaAcesso + "|" + nLotacao + "|" + nEntradasActuais);
 
@@ -293,7 +293,7 @@ namespace SmartProcessor
 
                     UdpClient udpClient = new UdpClient();
 
-                    IPEndPoint RemoteIpEndPoint = new IPEndPoint(IPAddress.Broadcast, 718);
+                    IPEndPoint RemoteIpEndPoint = new IPEndPoint(ASmartProcessorObjects.GetEnderecoLotacao(), 718);
 
                     byte[] sendBytes = Encoding.ASCII.GetBytes(nIDZonaAcesso + "|" + nLotacao + "|" + nLotacao);
 

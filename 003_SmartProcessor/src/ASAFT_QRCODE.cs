@@ -259,9 +259,9 @@ namespace SmartProcessor
         {
             String strTexto = "";
 
-            // First throws if the code is not in the ISO 3166 collection, so an unknown or empty
-            // client country stops the QR code here, before the Name check below can fall back to
-            // PT.
+            // First throws if the code is not in the ISO 3166 collection, so an unknown client
+            // country stops the QR code here; an empty one finds the blank entry and falls back to
+            // PT below.
             var ts1 = AISO3166.GetCollection().Where(x => x.Alpha2.Equals(strPaisCliente)).First();
             var ts2 = AISO3166.GetCollection().Where(x => x.Alpha2.Equals(strTaxCountryRegion)).First();
 

@@ -1471,6 +1471,19 @@ namespace SmartProcessor
         }
 
         /// <summary>
+        /// Where the occupancy counts go (UDP port 718): the broadcast address, unless
+        /// HKLM\SOFTWARE\SeltaLia\SmartServices\LotacaoEndereco names another.
+        /// </summary>
+        public static IPAddress GetEnderecoLotacao()
+        {
+            using (RegistryKey rk = Registry.LocalMachine.OpenSubKey("SOFTWARE\\SeltaLia\\SmartServices\\"))
+            {
+                object o = rk?.GetValue("LotacaoEndereco");
+                return o == null ? IPAddress.Broadcast : IPAddress.Parse(o.ToString());
+            }
+        }
+
+        /// <summary>
         /// Defaults are used when the key is missing. "" is returned only when opening the key
         /// throws. The registry password is passed through AEncript.Decrypt, but the fallback used
         /// when the key is missing is not.

@@ -2620,7 +2620,7 @@ VALUES(@IDCliente,@Data,@Hora,@SaldoAnterior,@Valor,'-',@SaldoAnterior-@Valor,@I
                         cmdInserirZonaAcessoLotacao.ExecuteNonQuery();
 
                         UdpClient udp = new UdpClient();
-                        IPEndPoint IP = new IPEndPoint(IPAddress.Broadcast, 718);
+                        IPEndPoint IP = new IPEndPoint(ASmartProcessorObjects.GetEnderecoLotacao(), 718);
                         byte[] bMensagem = Encoding.ASCII.GetBytes(nIDZonaAcesso + "|" + nLotacao + "|" + nLotacao);
                         udp.Send(bMensagem, bMensagem.Length, IP);
                         udp.Close();
@@ -2676,7 +2676,7 @@ VALUES(@IDCliente,@Data,@Hora,@SaldoAnterior,@Valor,'-',@SaldoAnterior-@Valor,@I
                     nNumero = 0;
 
                 UdpClient udp = new UdpClient();
-                IPEndPoint IP = new IPEndPoint(IPAddress.Broadcast, 718);
+                IPEndPoint IP = new IPEndPoint(ASmartProcessorObjects.GetEnderecoLotacao(), 718);
                 byte[] bMensagem = Encoding.ASCII.GetBytes(nIDZonaAcesso + "|" + nLotacao + "|" + nNumero);
                 udp.Send(bMensagem, bMensagem.Length, IP);
                 udp.Close();

@@ -136,6 +136,9 @@ namespace SqlServerStub
         bool Simple(List<Tok> s)
         {
             var f = s[0];
+            // A query in parentheses, "(SELECT ...)", runs as the query itself.
+            if (f.IsOp("(") && s.Count > 2 && Translator.Match(s, 0) == s.Count - 1 && s[s.Count - 1].IsOp(")"))
+                return Simple(s.Skip(1).Take(s.Count - 2).ToList());
             switch (f.U)
             {
                 case "DECLARE": Declare(s); return true;
@@ -473,7 +476,7 @@ namespace SqlServerStub
                         for (int i = 0; i < row.Length; i++) { var v = rd.GetValue(i); row[i] = v is DBNull ? null : v; }
                         r.Rows.Add(row);
                     }
-                    if (rd.FieldCount > 0) r.Columns = MakeColumns(r);
+                    if (rd.FieldCount > 0) { GuessTypes(t, r); r.Columns = MakeColumns(r); }
                     while (rd.NextResult()) { }
                     r.Changes = rd.RecordsAffected < 0 ? 0 : rd.RecordsAffected;
                 }

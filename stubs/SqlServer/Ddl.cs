@@ -35,7 +35,30 @@ namespace SqlServerStub
             }
             if (t[0].Is("CREATE") && t[1].Is("TABLE")) t = Translator.DdlTypes(t);
             Query(t);
+            if (t[0].Is("CREATE") && t[1].Is("TABLE")) RoundDecimals(Unq(t[3].IsOp(".") ? t[4].T : t[2].T));
             Done();
+        }
+
+        /// <summary>
+        /// SQL Server keeps a decimal(p,s) column at scale s (a float 24.6000003814697 written to a
+        /// decimal(18,2) column is 24.60); SQLite keeps the REAL as given, so triggers round what
+        /// INSERT and UPDATE write.
+        /// </summary>
+        void RoundDecimals(string table)
+        {
+            try
+            {
+                foreach (var c in Query(Translator.Lex("SELECT name, type FROM pragma_table_info('" + table.Replace("'", "''") + "')")).Rows)
+                {
+                    var m = System.Text.RegularExpressions.Regex.Match(Values.ToText(c[1]), @"^decimal_float_\d+_(\d+)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    if (!m.Success) continue;
+                    string t = "\"" + table + "\"", col = "NEW.\"" + c[0] + "\"", r = "ROUND(" + col + "," + m.Groups[1].Value + ")";
+                    string body = " WHEN typeof(" + col + ")='real' AND " + col + "<>" + r + " BEGIN UPDATE " + t + " SET \"" + c[0] + "\"=" + r + " WHERE rowid=NEW.rowid; END";
+                    Exec("CREATE TRIGGER IF NOT EXISTS \"__round_" + table + "_" + c[0] + "_i\" AFTER INSERT ON " + t + body);
+                    Exec("CREATE TRIGGER IF NOT EXISTS \"__round_" + table + "_" + c[0] + "_u\" AFTER UPDATE OF \"" + c[0] + "\" ON " + t + body);
+                }
+            }
+            catch (SqliteException) { } // a table without rowid or in temp keeps its values as given
         }
 
         void Done() { _w.Done(DoneToken, 0x01, 0); }
@@ -60,6 +83,7 @@ namespace SqlServerStub
                         Rebuild(table, defs => { defs.Add(Translator.Join(d)); return defs; });
                     else Exec("ALTER TABLE \"" + table + "\" ADD COLUMN " + Translator.Join(d));
                 }
+                RoundDecimals(table);
                 return;
             }
             if (verb.Is("ALTER") && rest[1].Is("COLUMN"))
@@ -134,6 +158,7 @@ namespace SqlServerStub
                 Exec("ALTER TABLE \"__rebuild\" RENAME TO \"" + table + "\"");
                 foreach (var ix in indexes)
                     try { Exec(ix); } catch (SqliteException) { } // an index on a dropped column goes with it
+                RoundDecimals(table);
                 if (own) Exec("COMMIT");
             }
             catch

@@ -1,0 +1,251 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Win32;
+using SmartProcessor;
+using Xunit;
+
+namespace SmartSuite.Tests
+{
+    /// <summary>001's sync against its own POS database (a second SQL stand-in) and stubs/SyncServer.</summary>
+    public sealed class SyncJobTests : IDisposable
+    {
+        readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "smartsync-" + Guid.NewGuid().ToString("N"))).FullName;
+        readonly List<Process> procs = new List<Process>();
+
+        internal static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            return port;
+        }
+
+        int Start(string exe, string arg)
+        {
+            int port = FreePort();
+            string config = Path.GetFileName(Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..")));
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(DatabaseFixture.Root, "stubs", exe, "bin", config, "net48", exe + ".exe") + "\" " + port + " \"" + arg + "\"") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = dir };
+            psi.EnvironmentVariables["SYNCSERVER_DATA"] = dir;
+            procs.Add(Process.Start(psi));
+            procs.Last().StandardOutput.ReadLine(); // "... listening on ..."
+            return port;
+        }
+
+        static object Q(SqlConnection c, string sql, params object[] v) => DatabaseFixture.Scalar(c, sql, v);
+
+        public void Dispose()
+        {
+            foreach (Process p in procs) { p.Kill(); p.WaitForExit(); }
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void SyncSendsUnsyncedRowsAndPullsTheCentralTables()
+        {
+            // The centre: the shipped schema, a country and a voucher (a table without key).
+            string schema = File.ReadAllText(Path.Combine(DatabaseFixture.Root, "003_SmartProcessor/smartticket.xml"));
+            File.WriteAllText(Path.Combine(dir, "schema.xml"), schema);
+            var central = new DataSet("Store");
+            central.Tables.Add("Paises").Columns.AddRange(new[] { new DataColumn("IDPais", typeof(int)), new DataColumn("Codigo"), new DataColumn("Descricao") });
+            central.Tables[0].Rows.Add(1, "PT", "Portugal");
+            central.Tables.Add("TaloesDesconto").Columns.AddRange(new[] { new DataColumn("Codigo"), new DataColumn("Ativo", typeof(bool)) });
+            central.Tables[1].Rows.Add("TD-1", true);
+            central.WriteXml(Path.Combine(dir, "store.xml"), XmlWriteMode.WriteSchema);
+            string conn = "Server=127.0.0.1," + Start("SqlServer", Path.Combine(dir, "pos.db")) + ";user id=sa;Password=x;Database=smartticket;MultipleActiveResultSets=True;";
+            string url = "http://127.0.0.1:" + Start("AspNetHost", Path.Combine(DatabaseFixture.Root, "stubs/SyncServer")) + "/wssmartticketsync.asmx";
+
+            // The POS: a client not yet sent, a pending change, a country the centre no longer has.
+            ASmartProcessorObjects.UpdateLocalDatabase(schema, conn);
+            using (var c = new SqlConnection(conn))
+            {
+                c.Open();
+                const string cli = "INSERT INTO Clientes(IDCliente,Nome,Sync) VALUES(@p0,@p1,0)";
+                Q(c, cli, "SYNC-1", "Ana");
+                Q(c, "INSERT INTO Sync(Query) VALUES(@p0)", "UPDATE Clientes SET Nome='Ana'");
+                Q(c, "INSERT INTO Paises(IDPais,Codigo,Descricao) VALUES(99,'XX','Antigo')");
+
+                ASync.Sync_BCK(url, c, conn, "pos-sync-test");
+
+                Assert.Equal(true, Q(c, "SELECT Sync FROM Clientes WHERE IDCliente=@p0", "SYNC-1"));
+                Assert.Equal(0, Convert.ToInt32(Q(c, "SELECT COUNT(*) FROM Sync")));
+                Assert.Equal(1, Convert.ToInt32(Q(c, "SELECT COUNT(*) FROM Paises")));
+                Assert.Equal("PT Portugal", Q(c, "SELECT Codigo + ' ' + Descricao FROM Paises"));
+                Assert.Equal(1, Convert.ToInt32(Q(c, "SELECT COUNT(*) FROM TaloesDesconto WHERE Codigo='TD-1' AND Ativo=1")));
+
+                // The POS sync only sends.
+                Q(c, cli, "SYNC-2", "Rui");
+                ASync.Sync_POS(url, c, conn, "pos-sync-test");
+                Assert.Equal(true, Q(c, "SELECT Sync FROM Clientes WHERE IDCliente=@p0", "SYNC-2"));
+            }
+            central = new DataSet();
+            central.ReadXml(Path.Combine(dir, "store.xml"), XmlReadMode.ReadSchema);
+            Assert.Equal(new[] { "SYNC-1 Ana", "SYNC-2 Rui" }, central.Tables["Clientes"].Rows.Cast<DataRow>().Select(r => r["IDCliente"] + " " + r["Nome"]));
+            Assert.Equal("UPDATE Clientes SET Nome='Ana'", central.Tables["Sync"].Rows[0]["Query"]);
+        }
+    }
+
+    /// <summary>002's update, the SMS and the e-mailed report services' jobs.</summary>
+    [Collection("Database")]
+    public class ServicesJobsTests
+    {
+        readonly DatabaseFixture db;
+        public ServicesJobsTests(DatabaseFixture db) { this.db = db; }
+
+        static object Q(SqlConnection c, string sql, params object[] v) => DatabaseFixture.Scalar(c, sql, v);
+        static int Id(SqlConnection c, string insert, params object[] v) => Convert.ToInt32(Q(c, insert + "; SELECT CAST(SCOPE_IDENTITY() AS int)", v));
+
+        /// <summary>A minimal SMTP server: each message as its RCPT lines and its data.</summary>
+        static void Smtp(TcpListener l, List<string> mails)
+        {
+            try
+            {
+                while (true)
+                {
+                    TcpClient cl = l.AcceptTcpClient();
+                    Task.Run(() =>
+                    {
+                        using (cl)
+                        {
+                            var r = new StreamReader(cl.GetStream());
+                            var w = new StreamWriter(cl.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                            string line, mail = "";
+                            for (w.WriteLine("220 localhost"); (line = r.ReadLine()) != null && !line.StartsWith("QUIT"); w.WriteLine("250 ok"))
+                            {
+                                if (line.StartsWith("RCPT")) mail += line + "\n";
+                                if (!line.StartsWith("DATA")) continue;
+                                for (w.WriteLine("354 go on"); (line = r.ReadLine()) != ".";) mail += line + "\n";
+                                lock (mails) mails.Add(mail);
+                                mail = "";
+                            }
+                            w.WriteLine("221 bye");
+                        }
+                    });
+                }
+            }
+            catch (SocketException) { }
+        }
+
+        [Fact]
+        public void ConsignmentReportIsMailedToEachSupplierThroughTheRegistrySmtpServer()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "smartrel-" + Guid.NewGuid().ToString("N")), name = "4002_Vendas por consignante (JALLEREN)";
+            Directory.CreateDirectory(Path.Combine(dir, "backoffice/Reports"));
+            Directory.CreateDirectory(Path.Combine(dir, "backoffice/Templates"));
+            File.WriteAllText(Path.Combine(dir, "backoffice/Reports", name + ".rpt"), "{?Fornecedor}: {?Quantidade}");
+            using (var z = ZipFile.Open(Path.Combine(dir, "backoffice/Templates", name + ".docx"), ZipArchiveMode.Create))
+            using (var w = new StreamWriter(z.CreateEntry("word/document.xml").Open()))
+                w.Write("<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p><w:r><w:t>Segue o relatorio.</w:t></w:r></w:p></w:body></w:document>");
+            using (var c = db.Open())
+            {
+                int f = Id(c, "INSERT INTO Fornecedores(Nome,Email) VALUES(@p0,@p1)", "Consignante Teste", "consignante@example.test");
+                int tl = Id(c, "INSERT INTO TarifasLinhas(IDTipoTitulo,Valor) VALUES(@p0,5)", Id(c, "INSERT INTO TiposTitulo(IDFornecedor) VALUES(@p0)", f));
+                foreach (var t in new[] { "REL-1", "REL-2" }) // last month, the default period
+                    Q(c, "INSERT INTO Titulos(IDTitulo,IDTarifaLinha,TipoTitulo,Valor,Data,Eliminado) VALUES(@p0,@p1,'Livro',5,@p2,0)", t, tl, DateTime.Today.AddDays(1 - DateTime.Today.Day).AddMonths(-1).AddDays(14));
+            }
+
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            var mails = new List<string>();
+            Task.Run(() => Smtp(l, mails));
+            const string Key = @"SOFTWARE\SeltaLia\SmartServices\";
+            var set = new Dictionary<string, object> { ["EmailServidor"] = "127.0.0.1", ["EmailPorta"] = ((IPEndPoint)l.LocalEndpoint).Port, ["EmailSSL"] = false, ["EmailUtilizador"] = "", ["EmailRemetente"] = "smartticket@example.test" };
+            var saved = new Dictionary<string, object>();
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Key))
+                foreach (var v in set) { saved[v.Key] = k.GetValue(v.Key); k.SetValue(v.Key, v.Value); }
+            try
+            {
+                ARelatorios.bEnviarVendasConsignadas = true;
+                ARelatorios.strRelatoriosPathTicket = dir;
+                ARelatorios.Processar(db.Conn);
+            }
+            finally
+            {
+                l.Stop();
+                using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Key))
+                    foreach (var v in saved) { if (v.Value == null) k.DeleteValue(v.Key); else k.SetValue(v.Key, v.Value); }
+                Directory.Delete(dir, true);
+            }
+            // The template as body, the report as a PDF with the supplier's sales.
+            string m = Assert.Single(mails, x => x.Contains("RCPT TO:<consignante@example.test>"));
+            Assert.Contains("filename=\"" + name + ".pdf\"", m);
+            string text = string.Concat(Regex.Matches(m, "base64\n(?:content-disposition.*\n)?\n([A-Za-z0-9+/=\n]+)").Cast<Match>().Select(x => Encoding.UTF8.GetString(Convert.FromBase64String(x.Groups[1].Value))));
+            Assert.Contains("<p>Segue o relatorio.</p>", text);
+            Assert.Contains("(Consignante Teste: 2)", text);
+        }
+
+        [Fact]
+        public void SmsReminderGoesToEachActiveClientWithPaymentsDue()
+        {
+            using (var c = db.Open())
+            {
+                int ent = Id(c, "INSERT INTO Entidades(Nome) VALUES('Ginasio SMS')"), linha = Id(c, "INSERT INTO TarifasLinhas(Valor) VALUES(20)");
+                const string cli = "INSERT INTO Clientes(IDCliente,IDEntidade,Estado,Telemovel) VALUES(@p0,@p1,@p2,@p3)";
+                Q(c, cli, "SMS-1", ent, 1, "910000001");
+                Q(c, cli, "SMS-2", ent, 0, "910000002");
+                const string pag = "INSERT INTO ClientesTarifasPagamentos(IDCliente,IDTarifaLinha,Pendente,DataInicio,Desconto) VALUES(@p0,@p1,@p2,@p3,@p4)";
+                Q(c, pag, "SMS-1", linha, true, DateTime.Today.AddMonths(-1), 50m); // 10
+                Q(c, pag, "SMS-1", linha, true, DateTime.Today, 0m);  // 20
+                Q(c, pag, "SMS-1", linha, false, DateTime.Today, 0m);  // paid
+                Q(c, pag, "SMS-1", linha, true, DateTime.Today.AddDays(1), 0m);  // not yet due
+                Q(c, pag, "SMS-2", linha, true, DateTime.Today, 0m);  // inactive client
+
+                ASms.bSegunda = ASms.bTerca = ASms.bQuarta = ASms.bQuinta = ASms.bSexta = ASms.bSabado = ASms.bDomingo = true;
+                ASms.bCliPagamentosPendentesSMS = true;
+                ASms.nCliPagamentosPendentesSMSDia = DateTime.Today.Day;
+                ASms.strCliPagamentosPendentesSMSMensagem = "Em atraso: {0:0.00}";
+                Dictionary<string, string> sms = ASms.ProcessarSMS(c);
+                Assert.Equal(string.Format("Em atraso: {0:0.00}", 30m), sms["910000001"]);
+                Assert.False(sms.ContainsKey("910000002"));
+            }
+        }
+
+        [Fact]
+        public void UpdateDownloadsThePackageAndInstallsItKeepingLocalReports()
+        {
+            string target = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "smartupd-" + Guid.NewGuid().ToString("N"), "Reports")).Parent.FullName;
+            File.WriteAllText(Path.Combine(target, "Reports/Titulo.rpt"), "local");
+            var zip = new MemoryStream();
+            using (var z = new ZipArchive(zip, ZipArchiveMode.Create, true))
+                foreach (var e in new[] { "SmartTicket/SmartServices.exe.config", "SmartTicket/Reports/Titulo.rpt" })
+                    using (var w = new StreamWriter(z.CreateEntry(e).Open())) w.Write("v2 " + e);
+            int port = SyncJobTests.FreePort();
+            var http = new HttpListener();
+            http.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            http.Start();
+            Task.Run(() =>
+            {
+                HttpListenerContext ctx = http.GetContext();
+                ctx.Response.OutputStream.Write(zip.ToArray(), 0, (int)zip.Length);
+                ctx.Response.Close();
+            });
+            var done = new ManualResetEventSlim();
+            AUpdate.ProcessarProgressBarEventHandler h = (s, e) => { if (e.nProgressBar == -1) done.Set(); };
+            AUpdate.ProgressBar += h;
+            try
+            {
+                AUpdate.Update(target, "http://127.0.0.1:" + port + "/SmartTicket.zip");
+                Assert.True(done.Wait(30000));
+                Assert.Equal("v2 SmartTicket/SmartServices.exe.config", File.ReadAllText(Path.Combine(target, "SmartServices.exe.config")));
+                Assert.Equal("local", File.ReadAllText(Path.Combine(target, "Reports/Titulo.rpt")));
+                Assert.False(Directory.Exists(Path.Combine(AUpdate.strDownloadToPath, "SmartTicket")));
+            }
+            finally
+            {
+                AUpdate.ProgressBar -= h;
+                http.Close();
+                Directory.Delete(target, true);
+            }
+        }
+    }
+}
