@@ -32,7 +32,7 @@ namespace SmartSuite.Tests
             int tl = Id(c, "INSERT INTO TarifasLinhas(IDTarifa,IDTipoTitulo) VALUES(@p0,@p1)", tf, Id(c, "INSERT INTO TiposTitulo(Descricao) VALUES('Entrada')"));
             string doc = "FT " + serie + "/1";
             Q(c, "INSERT INTO Documentos(IDDocumento,Serie,TipoDocumentoSaft,NumeroDocumento,IDEntidade,Data,Hora,Desconto,Pais,Hash) VALUES(@p0,@p1,'FT',1,@p2,@p3,@p4,0,'PT',@p5)",
-                doc, serie, ent, DateTime.Today, new DateTime(1900, 1, 1, 10, 0, 0), "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMN");
+                doc, serie, ent, DateTime.Today, new DateTime(1900, 1, 1), "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMN");
             Q(c, "INSERT INTO DocumentosLinhas(IDDocumentoLinha,IDDocumento,Valor,Qtd,ValorImposto,IDTaxaIva,Desconto) VALUES(@p0+'-0',@p0,10,@p1,@p2,@p3,0)",
                 doc, n, 2.3m * n, Id(c, "INSERT INTO TaxasIva(TaxaIva,Saft,Regiao) VALUES(23,'NOR','PT')"));
             var e = new AEmissor { obPontoVenda = new APos.PontoVenda { nIDEntidade = ent, strUtilizador = "Ana", strPontoVenda = "Bilheteira", listZonasAcesso = new List<int>() } };

@@ -35,7 +35,7 @@ namespace SmartTermModel
             var binding = new WSHttpBinding(url.Contains("https") ? SecurityMode.Transport: SecurityMode.None)
             {
                 MaxReceivedMessageSize = Int32.MaxValue,
-                SendTimeout = TimeSpan.MaxValue,
+                SendTimeout = TimeSpan.FromMilliseconds(Int32.MaxValue),
                 ReceiveTimeout = TimeSpan.MaxValue
             };
 

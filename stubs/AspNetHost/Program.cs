@@ -103,6 +103,7 @@ namespace AspNetHost
         readonly string[] headers;
         readonly byte[] body;
         readonly int port;
+        readonly string page;
         public readonly ManualResetEvent Done = new ManualResetEvent(false);
         public readonly MemoryStream Output = new MemoryStream();
         public readonly List<string> OutHeaders = new List<string>();
@@ -115,7 +116,15 @@ namespace AspNetHost
             this.headers = headers;
             this.body = body;
             this.port = port;
+            this.page = page;
         }
+
+        // The whole path names the file (SimpleWorkerRequest alone takes what follows the first
+        // folder as path info, so pages in sub-folders could not be served).
+        public override string GetUriPath() { return HttpRuntime.AppDomainAppVirtualPath.TrimEnd('/') + "/" + page; }
+        public override string GetFilePath() { return GetUriPath(); }
+        public override string GetPathInfo() { return ""; }
+        public override string GetFilePathTranslated() { return Path.Combine(HttpRuntime.AppDomainAppPath, page.Replace('/', Path.DirectorySeparatorChar)); }
 
         string Header(string name)
         {

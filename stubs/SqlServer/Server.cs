@@ -147,7 +147,17 @@ namespace SqlServerStub
             if (proc == "#10" || proc.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
             {
                 sql = Values.ToText(pars[0].Value);
-                foreach (var p in pars.Skip(2)) vars[p.Key] = p.Value;
+                foreach (var p in pars.Skip(2))
+                {
+                    // As SQL Server: a parameter declared twice (one added twice to a command) fails with error 134.
+                    if (vars.ContainsKey(p.Key))
+                    {
+                        w.Error(134, 15, "The variable name '" + p.Key + "' has already been declared. Variable names must be unique within a query batch or stored procedure.");
+                        w.Done(0xFF, 0x03, 0); w.U8(0x79); w.I32(0); w.Done(0xFE, 2, 0, 0xE0);
+                        return;
+                    }
+                    vars[p.Key] = p.Value;
+                }
             }
             else
             {
