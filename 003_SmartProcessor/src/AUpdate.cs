@@ -25,7 +25,7 @@ namespace SmartProcessor
             {
                 wc.DownloadProgressChanged += Client_DownloadProgressChanged;
                 wc.DownloadFileCompleted += Client_DownloadFileCompleted;
-                wc.DownloadFileAsync(new Uri(strUrl), "SmartTicket.zip");
+                wc.DownloadFileAsync(new Uri(strUrl), Path.Combine(strDownloadToPath, "SmartTicket.zip"));
             }
         }
         public static void Update(string strPath, string strUrl)
@@ -59,7 +59,7 @@ namespace SmartProcessor
             ASmartProcessorObjects.WriteErrorInLog("Download finished!");
 
             ASmartProcessorObjects.WriteErrorInLog("A extrair o ficheiro");
-            ExtractToDirectory("SmartTicket.zip", strDownloadToPath);
+            ExtractToDirectory(Path.Combine(strDownloadToPath, "SmartTicket.zip"), strDownloadToPath);
             ASmartProcessorObjects.WriteErrorInLog("Extração concluida com sucesso.");
 
             DirectoryCopy(Path.Combine(strDownloadToPath, "SmartTicket"), strTargetToPath, true);
