@@ -10,6 +10,10 @@ using SmartProcessor;
 using SmartTermModel;
 using Xunit;
 
+// One test class at a time: the settings in HKLM are machine-wide, and the stand-in servers the
+// classes start share app folders.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SmartSuite.Tests
 {
     /// <summary>
