@@ -17,7 +17,7 @@ namespace SmartSuite.Tests
         public AccessControlTests(DatabaseFixture db) { this.db = db; }
 
         static int N(SqlConnection c, string sql, params object[] v) => Convert.ToInt32(DatabaseFixture.Scalar(c, sql, v));
-        static int Id(SqlConnection c, string sql, params object[] v) => N(c, sql + "; SELECT CAST(SCOPE_IDENTITY() AS int)", v);
+        static int Id(SqlConnection c, string sql, params object[] v) => DatabaseFixture.Insert(c, sql, v);
         static readonly DateTime H0 = new DateTime(1900, 1, 1), Today = DateTime.Today;
 
         ATerminal Terminal(SqlConnection c, string serial, int marcacoes = 0)

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using Microsoft.Win32;
 using SmartProcessor;
 using SmartTermModel;
@@ -29,18 +26,14 @@ namespace SmartSuite.Tests
         public readonly string Conn;
         public readonly List<string> Errors006;
         readonly string dbFile = Path.Combine(Path.GetTempPath(), "smartsuite-" + Guid.NewGuid().ToString("N") + ".db");
-        readonly Process server;
+        readonly StandIn server;
         readonly Dictionary<string, object> saved = new Dictionary<string, object>();
         const string Key = "SOFTWARE\\SeltaLia\\SQL\\";
 
         public DatabaseFixture()
         {
-            // tests/bin/<Configuration>/net48 -> stubs/SqlServer/bin/<Configuration>/net48
-            string config = Path.GetFileName(Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..")));
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start(); Port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-            server = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "stubs/SqlServer/bin", config, "net48/SqlServer.exe") + "\" " + Port + " \"" + dbFile + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
-            server.StandardOutput.ReadLine(); // "... listening on 127.0.0.1:PORT ..."
+            server = new StandIn("SqlServer", "\"" + dbFile + "\"");
+            Port = server.Port;
 
             using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Key))
             {
@@ -79,10 +72,12 @@ namespace SmartSuite.Tests
             return cmd.ExecuteScalar();
         }
 
+        /// <summary>Runs an INSERT with @p0, @p1 … set from values; gives the new identity.</summary>
+        public static int Insert(SqlConnection c, string sql, params object[] values) => Convert.ToInt32(Scalar(c, sql + ";SELECT CAST(SCOPE_IDENTITY() AS int)", values));
+
         public void Dispose()
         {
-            server.Kill();
-            server.WaitForExit();
+            server.Dispose();
             // The machine's own settings come back.
             using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Key))
             {

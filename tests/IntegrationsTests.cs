@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -17,13 +16,13 @@ namespace SmartSuite.Tests
     public sealed class IntegrationsTests : IDisposable
     {
         readonly DatabaseFixture db;
-        readonly List<Process> procs = new List<Process>();
+        readonly List<StandIn> procs = new List<StandIn>();
         readonly string data = Path.GetTempFileName();
         public IntegrationsTests(DatabaseFixture db) { this.db = db; }
 
         public void Dispose()
         {
-            foreach (Process p in procs) { p.Kill(); p.WaitForExit(); }
+            foreach (StandIn p in procs) p.Dispose();
             File.Delete(data);
         }
 
@@ -31,13 +30,8 @@ namespace SmartSuite.Tests
         int Start(string exe, string variable, string facts, string app = "")
         {
             File.WriteAllText(data, facts);
-            int port = SyncJobTests.FreePort();
-            string config = Path.GetFileName(Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..")));
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(DatabaseFixture.Root, "stubs", exe, "bin", config, "net48", exe + ".exe") + "\" " + port + " " + app) { UseShellExecute = false, RedirectStandardOutput = true };
-            psi.EnvironmentVariables[variable] = data;
-            procs.Add(Process.Start(psi));
-            procs.Last().StandardOutput.ReadLine(); // "... listening on ..."
-            return port;
+            procs.Add(new StandIn(exe, app, new Dictionary<string, string> { [variable] = data }));
+            return procs.Last().Port;
         }
 
         static int N(SqlConnection c, string sql, params object[] v) => Convert.ToInt32(DatabaseFixture.Scalar(c, sql, v));
@@ -100,7 +94,7 @@ namespace SmartSuite.Tests
         public void A360CityOpensForATagItsServerAccepts()
         {
             var l = new HttpListener();
-            string url = "http://127.0.0.1:" + SyncJobTests.FreePort() + "/360/";
+            string url = "http://127.0.0.1:" + StandIn.FreePort() + "/360/";
             l.Prefixes.Add(url);
             l.Start();
             Task.Run(() =>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -19,29 +18,24 @@ namespace SmartSuite.Tests
     {
         readonly DatabaseFixture db;
         readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "posdevices-" + Guid.NewGuid().ToString("N"))).FullName;
-        readonly List<Process> procs = new List<Process>();
+        readonly List<StandIn> procs = new List<StandIn>();
         public PosDevicesTests(DatabaseFixture db) { this.db = db; ASmartProcessorObjects.InitialiseResources(); }
 
         /// <summary>stubs/&lt;exe&gt; on a free 127.0.0.1 port with its data in dir.</summary>
         int Start(string exe, params string[] args)
         {
-            int port = SyncJobTests.FreePort();
-            string config = Path.GetFileName(Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..")));
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(DatabaseFixture.Root, "stubs", exe, "bin", config, "net48", exe + ".exe") + "\" " + port + " " + string.Join(" ", args.Select(a => "\"" + a + "\""))) { UseShellExecute = false, RedirectStandardOutput = true };
-            psi.EnvironmentVariables["CASHDRO_DATA"] = psi.EnvironmentVariables["PRINTMARK_DATA"] = dir;
-            procs.Add(Process.Start(psi));
-            procs.Last().StandardOutput.ReadLine(); // "... listening on ..."
-            return port;
+            procs.Add(new StandIn(exe, string.Join(" ", args.Select(a => "\"" + a + "\"")), new Dictionary<string, string> { ["CASHDRO_DATA"] = dir, ["PRINTMARK_DATA"] = dir }));
+            return procs.Last().Port;
         }
 
         public void Dispose()
         {
-            foreach (Process p in procs) { p.Kill(); p.WaitForExit(); }
+            foreach (StandIn p in procs) p.Dispose();
             Directory.Delete(dir, true);
         }
 
         static object Q(SqlConnection c, string sql, params object[] v) => DatabaseFixture.Scalar(c, sql, v);
-        static int Id(SqlConnection c, string sql, params object[] v) => Convert.ToInt32(Q(c, sql + ";SELECT CAST(SCOPE_IDENTITY() AS int)", v));
+        static int Id(SqlConnection c, string sql, params object[] v) => DatabaseFixture.Insert(c, sql, v);
 
         [Fact]
         public void AnularDocumentoOfTodayRefundsOnlyItsCashThroughTheCashDro()

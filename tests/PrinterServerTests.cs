@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Web.Services;
 using System.Web.Services.Protocols;
 using SmartProcessor;
@@ -16,26 +13,11 @@ namespace SmartSuite.Tests
     public sealed class PrinterServerHost : IDisposable
     {
         public readonly string Url;
-        readonly Process host;
+        readonly StandIn host = new StandIn("AspNetHost", "\"" + Path.Combine(DatabaseFixture.Root, "007_SmartTicketPrinterServer") + "\"", workingDirectory: Path.GetTempPath());
 
-        public PrinterServerHost()
-        {
-            // tests/bin/<Configuration>/net48 (the original folder: xunit runs a shadow copy)
-            string bin = AppDomain.CurrentDomain.BaseDirectory, root = Path.GetFullPath(Path.Combine(bin, "../../../.."));
-            string config = Path.GetFileName(Path.GetFullPath(Path.Combine(bin, "..")));
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-            host = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(root, "stubs/AspNetHost/bin", config, "net48/AspNetHost.exe") + "\" " + port + " \"" + Path.Combine(root, "007_SmartTicketPrinterServer") + "\"")
-                { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Path.GetTempPath() });
-            host.StandardOutput.ReadLine(); // "Listening on ..."
-            Url = "http://127.0.0.1:" + port + "/WSPrinterServer.asmx";
-        }
+        public PrinterServerHost() { Url = "http://127.0.0.1:" + host.Port + "/WSPrinterServer.asmx"; }
 
-        public void Dispose()
-        {
-            host.Kill();
-            host.WaitForExit();
-        }
+        public void Dispose() => host.Dispose();
     }
 
     public class PrinterServerTests : IClassFixture<PrinterServerHost>

@@ -9,7 +9,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
-using Microsoft.Win32;
 using SmartProcessor;
 using Xunit;
 using static SmartProcessor.AProcessarDocumentos;
@@ -22,7 +21,7 @@ namespace SmartSuite.Tests
         readonly DatabaseFixture db;
         public SalesTests(DatabaseFixture db) { this.db = db; ASmartProcessorObjects.InitialiseResources(); }
         static object Q(SqlConnection c, string sql, params object[] v) => DatabaseFixture.Scalar(c, sql, v);
-        static int I(SqlConnection c, string sql, params object[] v) => Convert.ToInt32(Q(c, sql + ";SELECT CAST(SCOPE_IDENTITY() AS int)", v));
+        static int I(SqlConnection c, string sql, params object[] v) => DatabaseFixture.Insert(c, sql, v);
 
         /// <summary>"Loja s" sells "Museu s", rate "Geral": Adulto 12.30 (23% VAT), and Sénior outside the user's profile; till "Caixa s", series s.</summary>
         class Loja { public int Perfil, Tarifa, Linha, Tp; public string User; public APos.PontoVenda Pv; }
@@ -51,15 +50,6 @@ namespace SmartSuite.Tests
         /// <summary>A cash sale at the till (which prints no copies).</summary>
         static string Vender(SqlConnection c, Loja l, int qtd) => APos.EmitirVenda(c, false, Cesto(l, qtd), l.Pv, new Dictionary<string, string>(),
             new Dictionary<int, float> { { l.Tp, qtd * 12.30f } }, false, "", PrinterFormat.FormatoA4, "", "", "", 0, qtd * 12.30, PrinterFormat.FormatoA4, false);
-
-        /// <summary>A value of HKLM\SOFTWARE\SeltaLia\SmartServices\, put back when disposed.</summary>
-        sealed class Setting : IDisposable
-        {
-            readonly string name; readonly object old;
-            static RegistryKey Key() => Registry.LocalMachine.CreateSubKey(@"SOFTWARE\SeltaLia\SmartServices\");
-            public Setting(string n, object v) { name = n; using (var k = Key()) { old = k.GetValue(n); k.SetValue(n, v); } }
-            public void Dispose() { using (var k = Key()) if (old == null) k.DeleteValue(name, false); else k.SetValue(name, old); }
-        }
 
         [Fact]
         public void OnlineSaleListsTheCatalogueRefusesWrongBasketsAndMailsTheInvoice()

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -12,7 +11,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.Win32;
 using SmartProcessor;
 using Xunit;
 
@@ -22,31 +20,19 @@ namespace SmartSuite.Tests
     public sealed class SyncJobTests : IDisposable
     {
         readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "smartsync-" + Guid.NewGuid().ToString("N"))).FullName;
-        readonly List<Process> procs = new List<Process>();
-
-        internal static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-            return port;
-        }
+        readonly List<StandIn> procs = new List<StandIn>();
 
         int Start(string exe, string arg)
         {
-            int port = FreePort();
-            string config = Path.GetFileName(Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..")));
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(DatabaseFixture.Root, "stubs", exe, "bin", config, "net48", exe + ".exe") + "\" " + port + " \"" + arg + "\"") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = dir };
-            psi.EnvironmentVariables["SYNCSERVER_DATA"] = dir;
-            procs.Add(Process.Start(psi));
-            procs.Last().StandardOutput.ReadLine(); // "... listening on ..."
-            return port;
+            procs.Add(new StandIn(exe, "\"" + arg + "\"", new Dictionary<string, string> { ["SYNCSERVER_DATA"] = dir }, dir));
+            return procs.Last().Port;
         }
 
         static object Q(SqlConnection c, string sql, params object[] v) => DatabaseFixture.Scalar(c, sql, v);
 
         public void Dispose()
         {
-            foreach (Process p in procs) { p.Kill(); p.WaitForExit(); }
+            foreach (StandIn p in procs) p.Dispose();
             Directory.Delete(dir, true);
         }
 
@@ -103,7 +89,7 @@ namespace SmartSuite.Tests
         public ServicesJobsTests(DatabaseFixture db) { this.db = db; }
 
         static object Q(SqlConnection c, string sql, params object[] v) => DatabaseFixture.Scalar(c, sql, v);
-        static int Id(SqlConnection c, string insert, params object[] v) => Convert.ToInt32(Q(c, insert + "; SELECT CAST(SCOPE_IDENTITY() AS int)", v));
+        static int Id(SqlConnection c, string insert, params object[] v) => DatabaseFixture.Insert(c, insert, v);
 
         /// <summary>A minimal SMTP server: each message as its RCPT lines and its data.</summary>
         static void Smtp(TcpListener l, List<string> mails)
@@ -158,11 +144,8 @@ namespace SmartSuite.Tests
             l.Start();
             var mails = new List<string>();
             Task.Run(() => Smtp(l, mails));
-            const string Key = @"SOFTWARE\SeltaLia\SmartServices\";
-            var set = new Dictionary<string, object> { ["EmailServidor"] = "127.0.0.1", ["EmailPorta"] = ((IPEndPoint)l.LocalEndpoint).Port, ["EmailSSL"] = false, ["EmailUtilizador"] = "", ["EmailRemetente"] = "smartticket@example.test" };
-            var saved = new Dictionary<string, object>();
-            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Key))
-                foreach (var v in set) { saved[v.Key] = k.GetValue(v.Key); k.SetValue(v.Key, v.Value); }
+            var settings = new[] { new Setting("EmailServidor", "127.0.0.1"), new Setting("EmailPorta", ((IPEndPoint)l.LocalEndpoint).Port), new Setting("EmailSSL", false),
+                new Setting("EmailUtilizador", ""), new Setting("EmailRemetente", "smartticket@example.test") };
             try
             {
                 ARelatorios.bEnviarVendasConsignadas = true;
@@ -172,8 +155,7 @@ namespace SmartSuite.Tests
             finally
             {
                 l.Stop();
-                using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Key))
-                    foreach (var v in saved) { if (v.Value == null) k.DeleteValue(v.Key); else k.SetValue(v.Key, v.Value); }
+                foreach (Setting s in settings) s.Dispose();
                 Directory.Delete(dir, true);
             }
             // The template as body, the report as a PDF with the supplier's sales.
@@ -219,7 +201,7 @@ namespace SmartSuite.Tests
             using (var z = new ZipArchive(zip, ZipArchiveMode.Create, true))
                 foreach (var e in new[] { "SmartTicket/SmartServices.exe.config", "SmartTicket/Reports/Titulo.rpt" })
                     using (var w = new StreamWriter(z.CreateEntry(e).Open())) w.Write("v2 " + e);
-            int port = SyncJobTests.FreePort();
+            int port = StandIn.FreePort();
             var http = new HttpListener();
             http.Prefixes.Add("http://127.0.0.1:" + port + "/");
             http.Start();

@@ -21,7 +21,7 @@ namespace SmartSuite.Tests
         public TicketsTests(DatabaseFixture db) { this.db = db; ASmartProcessorObjects.InitialiseResources(); }
 
         static object Q(SqlConnection c, string sql, params object[] v) => DatabaseFixture.Scalar(c, sql, v);
-        static int Id(SqlConnection c, string sql, params object[] v) => Convert.ToInt32(Q(c, sql + ";SELECT CAST(SCOPE_IDENTITY() AS int)", v));
+        static int Id(SqlConnection c, string sql, params object[] v) => DatabaseFixture.Insert(c, sql, v);
 
         // n tickets (10.00 + 23%) of event "Concerto <serie>" sold on invoice "FT <serie>/1".
         static string[] Vender(SqlConnection c, string serie, int n, out int ent)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
-using Microsoft.Win32;
 using SmartProcessor;
 using Xunit;
 using static SmartProcessor.AProcessarDocumentos;
@@ -16,11 +15,10 @@ namespace SmartSuite.Tests
     {
         readonly DatabaseFixture db;
         readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "smartat-" + Guid.NewGuid().ToString("N"))).FullName;
-        readonly Process at;
-        readonly Dictionary<string, object> saved = new Dictionary<string, object>();
-        static RegistryKey Key() => Registry.LocalMachine.CreateSubKey(@"SOFTWARE\SeltaLia\SmartServices\");
+        readonly StandIn at;
+        readonly Setting[] settings;
         static object Q(SqlConnection c, string sql, params object[] v) => DatabaseFixture.Scalar(c, sql, v);
-        static int I(SqlConnection c, string sql, params object[] v) => Convert.ToInt32(Q(c, sql + ";SELECT CAST(SCOPE_IDENTITY() AS int)", v));
+        static int I(SqlConnection c, string sql, params object[] v) => DatabaseFixture.Insert(c, sql, v);
 
         public TransportTests(DatabaseFixture db)
         {
@@ -30,21 +28,14 @@ namespace SmartSuite.Tests
             Process.Start(new ProcessStartInfo("sh", "-c 'openssl req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out ChaveCifraPublicaAT.cer -subj /CN=AT -days 1 && openssl pkcs12 -export -in ChaveCifraPublicaAT.cer " +
                 "-inkey k.pem -out ChavePrivadaAT.pfx -passout pass: -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1' 2>/dev/null") { UseShellExecute = false, WorkingDirectory = dir }).WaitForExit();
             File.WriteAllText(Path.Combine(dir, "utilizadores.txt"), "509999999/1 segredo\n");
-            int port = SyncJobTests.FreePort();
-            string config = Path.GetFileName(Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..")));
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(DatabaseFixture.Root, "stubs/AspNetHost/bin", config, "net48/AspNetHost.exe") + "\" " + port + " \"" + Path.Combine(DatabaseFixture.Root, "stubs/ATDocumentos") + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
-            psi.EnvironmentVariables["ATDOCUMENTOS_DATA"] = dir;
-            (at = Process.Start(psi)).StandardOutput.ReadLine(); // "Listening on ..."
-            using (RegistryKey k = Key())
-                foreach (var v in new Dictionary<string, object> { { "ATEnderecoGuias", "http://127.0.0.1:" + port + "/documentosTransporte.asmx" }, { "ATUtilizador", "509999999/1" }, { "ATPassword", "segredo" } })
-                { saved[v.Key] = k.GetValue(v.Key); k.SetValue(v.Key, v.Value); }
+            at = new StandIn("AspNetHost", "\"" + Path.Combine(DatabaseFixture.Root, "stubs/ATDocumentos") + "\"", new Dictionary<string, string> { ["ATDOCUMENTOS_DATA"] = dir });
+            settings = new[] { new Setting("ATEnderecoGuias", "http://127.0.0.1:" + at.Port + "/documentosTransporte.asmx"), new Setting("ATUtilizador", "509999999/1"), new Setting("ATPassword", "segredo") };
         }
 
         public void Dispose()
         {
-            using (RegistryKey k = Key())
-                foreach (var v in saved) if (v.Value == null) k.DeleteValue(v.Key, false); else k.SetValue(v.Key, v.Value);
-            at.Kill(); at.WaitForExit();
+            foreach (Setting s in settings) s.Dispose();
+            at.Dispose();
             Directory.Delete(dir, true);
         }
 
