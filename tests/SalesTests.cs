@@ -92,6 +92,7 @@ namespace SmartSuite.Tests
                 Assert.True(mail.Wait(10000));
                 Assert.Contains("ana@localhost", mail.Result);
                 Assert.Contains("FT VOL/1", mail.Result);
+                Assert.Contains("Subject: Fatura ", mail.Result);
             }
             finally { smtp.Stop(); AppDomain.CurrentDomain.SetData(".appPath", null); Directory.Delete(Path.GetDirectoryName(app), true); }
 
