@@ -43,13 +43,17 @@ namespace SmartSuite.Tests
                 int tipo = Id(c, "INSERT INTO TiposTitulo(Descricao,NumeroEntradas,ValidadeDias) VALUES('ACT',1,3)");
                 int tarifa = Id(c, "INSERT INTO Tarifas(Ativa,Tipo,ValidadeDataInicio,ValidadeDataFim,ValidadeHoraInicio,ValidadeHoraFim) VALUES(1,'S',@p0,@p1,@p2,@p2)", Today.AddDays(-30), Today.AddDays(30), H0);
                 int linha = Id(c, "INSERT INTO TarifasLinhas(IDTarifa,IDTipoTitulo) VALUES(@p0,@p1)", tarifa, tipo);
-                foreach (var (id, sold) in new[] { ("ACT-1", Today), ("ACT-2", Today.AddDays(-10)) })
+                N(c, "UPDATE Terminais SET IDZonaAcesso=@p0 WHERE Endereco='127.0.0.9'", Id(c, "INSERT INTO ZonasAcesso(Descricao,ControlarLotacao,Lotacao) VALUES('Sala',1,2)"));
+                foreach (var (id, sold) in new[] { ("ACT-1", Today), ("ACT-2", Today.AddDays(-10)), ("ACT-3", Today), ("ACT-4", Today) })
                     N(c, "INSERT INTO Titulos(IDTitulo,IDEntidade,Saldo,Eliminado,Data,Hora,IDTarifaLinha,Code) VALUES(@p0,1,1,0,@p1,@p2,@p3,@p0)", id, sold, H0.AddHours(9), linha);
 
                 AResultado r = AWSSmartTicketServer.Processar(db.Conn, "127.0.0.9", "", "act-1", 0, 0);
                 Assert.True(r.bAbrirPorta, r.strMensagem);
                 Assert.Equal("Bilhete Válido Entrada Disp1", r.strMensagem);
                 Assert.Equal(1, N(c, "SELECT COUNT(*) FROM MarcacoesAcesso WHERE IDTitulo='ACT-1' AND Tipo='EN'"));
+                // The zone holds two: the second entry fills it and the third is refused.
+                Assert.True(AWSSmartTicketServer.Processar(db.Conn, "127.0.0.9", "", "act-3", 0, 0).bAbrirPorta);
+                Assert.Equal("Atingiu a lotação máxima de entradas na zona de acesso", AWSSmartTicketServer.Processar(db.Conn, "127.0.0.9", "", "act-4", 0, 0).strMensagem);
                 foreach (var (code, msg) in new[] { ("ACT-1", "Bilhete Inválido 1 Entradas"), ("ACT-404", "Bilhete Inválido Não existe"), ("ACT-2", "Bilhete Inválido Fora de validade") })
                 {
                     r = AWSSmartTicketServer.Processar(db.Conn, "127.0.0.9", "", code, 0, 0);

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
-using System.Transactions;
 using SmartTermModel;
 using Xunit;
 
@@ -74,17 +73,17 @@ namespace SmartSuite.Tests
         [Fact]
         public void LprAdmitsAPlateWithAHotelReservationAndRefusesAnUnknownOne()
         {
-            int port = Start("HostPms", "HOSTPMS_DATA", $"Ligacao HOTEL-INT K-INT\nReserva R77 10 {DateTime.Today:yyyy-MM-dd} {DateTime.Today.AddDays(2):yyyy-MM-dd} 1 77-HP-01\n");
+            int port = Start("HostPms", "HOSTPMS_DATA", $"Ligacao HOTEL-INT K-INT\nReserva R77 10 {DateTime.Today:yyyy-MM-dd} {DateTime.Today.AddDays(2):yyyy-MM-dd} 1 77-HP-01\nReserva R78 10 {DateTime.Today:yyyy-MM-dd} {DateTime.Today.AddDays(2):yyyy-MM-dd} 1 77-HP-02\n");
             using (var c = db.Open())
             {
                 ATerminal t = Terminal(c, "INT-LPR", "Host", $"url=http://127.0.0.1:{port}/ApiService.svc;connectionName=HOTEL-INT;apiKey=K-INT");
                 t.EnderecoAlternativo = t.IDTerminal.ToString();
-                // Mono's WSHttpBinding leaves the WCF call's transaction as the thread's ambient one: cleared after each call.
-                Func<string, AResultadoAcesso> lpr = plate => { try { return ABraredexTime.ProcessarLPR(db.Conn, plate, t); } finally { Transaction.Current = null; } };
+                Func<string, AResultadoAcesso> lpr = plate => ABraredexTime.ProcessarLPR(db.Conn, plate, t);
                 AResultadoAcesso r = lpr("77HP01");
                 Assert.Equal("Host: Acesso permitido ao Veiculo :77HP01", r.listMensagens.Last());
                 Assert.Equal(Comandos.AcessoPermitido, r.listTerminais.Single().cmd);
                 Assert.Equal(1, N(c, "SELECT COUNT(*) FROM TerminaisMarcacoesVeiculos WHERE IDTerminal=@p0 AND Cartao='77HP01' AND Tipo='EN'", t.IDTerminal));
+                Assert.Equal("Host: Acesso permitido ao Veiculo :77HP02", lpr("77HP02").listMensagens.Last());
                 r = lpr("77HP99");
                 Assert.Equal((0, "Veiculo com matricula 77HP99 não registado na base de dados"), (r.listTerminais.Count, r.listMensagens.Last()));
             }

@@ -123,6 +123,19 @@ namespace SmartSuite.Tests
             Assert.Equal(new[] { "SA Porta 7706 C770602", "EN Porta 7706 C770602" }, hist.Select(x => x.Tipo + " " + x.Terminal + " " + x.Cartao));
             Assert.Equal(DateTime.Today.AddHours(9).AddMinutes(2), hist[0].DataHora);
         }
+
+        [Fact]
+        public void CitizenCardClientsGetTheNextIdsOfTheSeries()
+        {
+            Q("INSERT INTO PontosVenda(Descricao,Serie) VALUES('Caixa CC','CC')");
+            string serie = (string)Q("SELECT TOP 1 Serie FROM PontosVenda");
+            byte[] foto;
+            using (var b = new System.Drawing.Bitmap(4, 4)) using (var m = new System.IO.MemoryStream()) { b.Save(m, System.Drawing.Imaging.ImageFormat.Png); foto = m.ToArray(); }
+            using (var c = db.Open())
+                foreach (string cartao in new[] { "CC-771", "CC-772" })
+                    AWSSmartTicketServer.SetCliente(c, new SmartTermModel.Citizen { FirstName = "Rui", LastName = cartao, BirthDate = "01 02 1980", Genre = "M", TaxNumber = "", CardNumber = cartao, Picture = foto, Address = new SmartTermModel.CitizenAddress() }, "0", 0);
+            Assert.Equal(2, Convert.ToInt32(Q("SELECT COUNT(DISTINCT IDCliente) FROM Clientes WHERE CartaoCidadao IN ('CC-771','CC-772') AND Serie=@p0", serie)));
+        }
     }
 
     public class PosClienteGateTests : IClassFixture<PrinterServerHost>

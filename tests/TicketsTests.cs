@@ -83,7 +83,7 @@ namespace SmartSuite.Tests
                 Assert.Equal("{?Doc}", Encoding.UTF8.GetString(cmd.bTemplateFatura));
                 var d = Assert.Single(cmd.listDocumentos);
                 using (var bmp = new Bitmap(new MemoryStream(d.byteBarCode)))
-                    Assert.Equal("A:500000000*B:999999990*C:PT*D:FT*E:N*F:" + DateTime.Today.ToString("yyyyMMdd") + "*G:FT TKD/1*H:0*I1:PT*I7:10.00*I8:2.30*N:2.30*O:12.30*Q:blvF*R:2726",
+                    Assert.Equal("A:500000000*B:999999990*C:PT*D:FT*E:N*F:" + DateTime.Today.ToString("yyyyMMdd") + "*G:FT TKD/1*H:0*I1:PT*I7:10.00*I8:2.30*N:2.30*O:12.30*Q:akuE*R:2726",
                         new ZXing.BarcodeReader().Decode(bmp).Text);
             }
             Directory.Delete(Path.GetDirectoryName(pos), true);
@@ -135,13 +135,15 @@ namespace SmartSuite.Tests
         }
 
         [Fact]
-        public void AicaExportarListsTheSessionsAndTheirFilm()
+        public void AicaExportarListsTheSessionsTheirFilmAndTickets()
         {
             using (var c = db.Open())
             {
                 int filme = Id(c, "INSERT INTO Tarifas(Descricao) VALUES('Filme TKC')");
                 Q(c, "INSERT INTO TarifasPaises(IDTarifa,Origem) VALUES(@p0,'Portugal')", filme);
                 DateTime s = DateTime.Today.AddHours(21.5);
+                Vender(c, "TKC", 2, out _);
+                Q(c, "UPDATE Titulos SET IDTarifa=@p0,IDTarifaSessao=77,DataSessao=@p1,HoraSessao=@p2 WHERE Serie='TKC'", filme, s.Date, new DateTime(1900, 1, 1).Add(s.TimeOfDay));
 
                 byte[] xml = AICA.Exportar(c, 0, 500, 3, "ica", "pw", new List<string> { filme + "_77_120_" + s.Ticks, filme + "_78_80_" + s.AddDays(1).Ticks });
 
@@ -149,6 +151,7 @@ namespace SmartSuite.Tests
                 Assert.Equal(new[] { filme + " 120 21:30", filme + " 80 21:30" }, sala.Elements("Sessao").Select(x => x.Attribute("FilmeID").Value + " " + x.Attribute("Lotacao").Value + " " + x.Attribute("Hora").Value));
                 XElement f = Assert.Single(sala.Elements("Filme"));
                 Assert.Equal("Filme TKC Portugal", f.Attribute("Titulo").Value + " " + f.Element("Origem").Attribute("Pais").Value);
+                Assert.Equal(new[] { "1 12.30", "2 12.30" }, sala.Elements("Sessao").First().Elements("Bilhete").Select(b => b.Attribute("BilheteID").Value + " " + b.Attribute("Preco").Value));
             }
         }
     }

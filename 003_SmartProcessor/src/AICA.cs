@@ -54,7 +54,7 @@ namespace SmartProcessor
                 //carregar os Titulos da Sessão
                 DataTable dtSessoes = new DataTable();
                 SqlDataAdapter adpSessoes = new SqlDataAdapter(
-                    @"SELECT        dbo.Titulos.Code, dbo.Titulos.Fila, dbo.Titulos.Cadeira, dbo.Titulos.Valor, dbo.TiposTitulo.Desconto, dbo.TiposTitulo.Descricao, dbo.TiposTitulo.IDTipoTitulo, dbo.TaxasIva.TaxaIva
+                    @"SELECT        dbo.Titulos.Sequencia, dbo.Titulos.Code, dbo.Titulos.Fila, dbo.Titulos.Cadeira, dbo.Titulos.Valor, dbo.TiposTitulo.Desconto, dbo.TiposTitulo.Descricao, dbo.TiposTitulo.IDTipoTitulo, dbo.TaxasIva.TaxaIva
 FROM            dbo.Titulos INNER JOIN
                          dbo.TarifasLinhas ON dbo.Titulos.IDTarifaLinha = dbo.TarifasLinhas.IDTarifaLinha INNER JOIN
                          dbo.TiposTitulo ON dbo.TarifasLinhas.IDTipoTitulo = dbo.TiposTitulo.IDTipoTitulo INNER JOIN
@@ -79,7 +79,7 @@ WHERE        (dbo.Titulos.IDTarifaSessao = @IDTarifaSessao) AND (dbo.Titulos.IDT
                     {    
                         var obBil = new tagBilhete()
                         {
-                            BilheteID = long.Parse(dr["Code"].ToString()),
+                            BilheteID = long.Parse(dr["Sequencia"].ToString()),
                             DescontoID = dr["Desconto"] == DBNull.Value || Convert.ToDecimal(dr["Desconto"]) == 0 ? 0 : long.Parse(dr["IDTipoTitulo"].ToString()),
                             IVA = Convert.ToDecimal(dr["TaxaIva"]),
                             Preco = Convert.ToDecimal(dr["Valor"]),

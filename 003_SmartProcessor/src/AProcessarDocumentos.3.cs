@@ -307,7 +307,7 @@ namespace SmartProcessor
                 // Takes the characters at positions 1, 11, 21 and 31 of the stored hash; a hash
                 // shorter than 32 characters throws ArgumentOutOfRangeException here, and an empty
                 // one (Hash is DBNull) throws as well.
-                obJson.strSaft=strHash.Substring(1,1)+strHash.Substring(11,1)+strHash.Substring(21,1)+strHash.Substring(31,1)+"-Processado por Programa Certificado n.º 2726/AT";
+                obJson.strSaft=strHash.Substring(0,1)+strHash.Substring(10,1)+strHash.Substring(20,1)+strHash.Substring(30,1)+"-Processado por Programa Certificado n.º 2726/AT";
 
                 decimal dDescFinaceiroPerc=dtDocumento.Rows[0]["DescontoFinanceiro"]==DBNull.Value ? 0 : Convert.ToDecimal(dtDocumento.Rows[0]["DescontoFinanceiro"]);
 

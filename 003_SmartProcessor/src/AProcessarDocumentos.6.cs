@@ -126,7 +126,7 @@ namespace SmartProcessor
 				// Takes the characters at positions 1, 11, 21 and 31 of the stored hash. A null or
 				// short Hash (under 32 characters) makes Substring throw, so every document
 				// reaching this point must carry a full hash.
-				obImprimirCLFactura.strSaft = strHash.Substring(1, 1) + strHash.Substring(11, 1) + strHash.Substring(21, 1) + strHash.Substring(31, 1) + "-Processado por Programa Certificado n.º 2726/AT";
+				obImprimirCLFactura.strSaft = strHash.Substring(0, 1) + strHash.Substring(10, 1) + strHash.Substring(20, 1) + strHash.Substring(30, 1) + "-Processado por Programa Certificado n.º 2726/AT";
 
 				decimal dDescontoFinanceiro = dtDocumentos.Rows[0]["DescontoFinanceiro"] == DBNull.Value ? 0 : Convert.ToDecimal(dtDocumentos.Rows[0]["DescontoFinanceiro"]);
 

@@ -154,7 +154,7 @@ WHERE dbo.DocumentosTransporte.IDDocumentoTransporte=@IDDocumentoTransporte ORDE
                 // The stored hash must have at least 32 characters. Characters at positions 1, 11,
                 // 21 and 31 are printed ahead of the certification text, so an empty or short hash
                 // throws ArgumentOutOfRangeException.
-                AImprimir.strSaft = strHash.Substring(1, 1) + strHash.Substring(11, 1) + strHash.Substring(21, 1) + strHash.Substring(31, 1) + "-" + "Processado por Programa Certificado n.º 2726/AT";
+                AImprimir.strSaft = strHash.Substring(0, 1) + strHash.Substring(10, 1) + strHash.Substring(20, 1) + strHash.Substring(30, 1) + "-" + "Processado por Programa Certificado n.º 2726/AT";
 
                 decimal dDesconto = dtDocumento.Rows[0]["DescontoFinanceiro"] == DBNull.Value ? 0 : Convert.ToDecimal(dtDocumento.Rows[0]["DescontoFinanceiro"]);
 

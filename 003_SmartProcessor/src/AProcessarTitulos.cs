@@ -505,7 +505,7 @@ FROM            dbo.DocumentosLinhas INNER JOIN
                     // Only characters 1, 11, 21 and 31 of the document hash are shown, followed by
                     // the fixed certification text. A non-empty hash shorter than 32 characters
                     // makes Substring throw, and the ticket then counts as a failure.
-                    cr.SetParameterValue("HashRef", string.IsNullOrEmpty(rowTitulo.strHashRef) ? "" : rowTitulo.strHashRef.Substring(1, 1) + rowTitulo.strHashRef.Substring(11, 1) + rowTitulo.strHashRef.Substring(21, 1) + rowTitulo.strHashRef.Substring(31, 1) + "-Processado por Programa Certificado n.º 2726/AT");
+                    cr.SetParameterValue("HashRef", string.IsNullOrEmpty(rowTitulo.strHashRef) ? "" : rowTitulo.strHashRef.Substring(0, 1) + rowTitulo.strHashRef.Substring(10, 1) + rowTitulo.strHashRef.Substring(20, 1) + rowTitulo.strHashRef.Substring(30, 1) + "-Processado por Programa Certificado n.º 2726/AT");
                     cr.SetParameterValue("TipoDocumentoRef", string.IsNullOrEmpty(rowTitulo.strTipoDocumentoRef) ? "" : rowTitulo.strTipoDocumentoRef);
                     cr.SetParameterValue("FaturaRef", string.IsNullOrEmpty(rowTitulo.strFaturaRef) ? "" : rowTitulo.strFaturaRef);
                     cr.SetParameterValue("IvaRef", string.IsNullOrEmpty(rowTitulo.strIvaRef) ? "" : rowTitulo.strIvaRef);

@@ -317,7 +317,7 @@ namespace SmartProcessor
         {
             try
             {
-                StreamWriter swLog = new StreamWriter("C:\\Windows\\Temp\\SmartTicket.log", true);
+                StreamWriter swLog = new StreamWriter(Path.Combine(Path.GetTempPath(), "SmartTicket.log"), true);
                 swLog.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " : " + strText);
                 swLog.Flush();
                 swLog.Close();

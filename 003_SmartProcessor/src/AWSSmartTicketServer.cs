@@ -253,8 +253,8 @@ namespace SmartProcessor
                     SELECT @Sequencia = ISNULL(Max(Sequencia), 0) + 1 FROM Clientes WHERE ISNULL(Serie, @Serie)= @Serie;
                     SET @IDCliente = CAST(@Serie AS NVARCHAR) + '-' + CAST(@Sequencia AS NVARCHAR);                    
                     SELECT @Numero = MAX(ISNULL(Numero,0))+1 FROM Clientes WHERE IDEntidade=1 AND ISNULL(Serie, @Serie)= @Serie
-INSERT INTO Clientes(IDCliente,Numero,Estado,Nome,Morada,Morada2,CodigoPostal,Localidade,IDClienteCategoria,Fotografia,DataNascimento,Sexo,NIF,CartaoCidadao,Serie) 
-VALUES(@IDCliente,@Numero,1,@Nome,@Morada,@Morada2,@CodigoPostal,@Localidade,@IDClienteCategoria,@Fotografia,@DataNascimento,@Sexo,@NIF,@CartaoCidadao,@Serie)"
+INSERT INTO Clientes(IDCliente,Numero,Estado,Nome,Morada,Morada2,CodigoPostal,Localidade,IDClienteCategoria,Fotografia,DataNascimento,Sexo,NIF,CartaoCidadao,Serie,Sequencia) 
+VALUES(@IDCliente,@Numero,1,@Nome,@Morada,@Morada2,@CodigoPostal,@Localidade,@IDClienteCategoria,@Fotografia,@DataNascimento,@Sexo,@NIF,@CartaoCidadao,@Serie,@Sequencia)"
                     , myConn);
 
                 cmdInserir.Parameters.AddWithValue("@Serie", objSerie);
@@ -2656,7 +2656,7 @@ VALUES(@IDCliente,@Data,@Hora,@SaldoAnterior,@Valor,'-',@SaldoAnterior-@Valor,@I
                 cmdInserirZonaAcessoLotacao.Parameters.AddWithValue("@Data", DateTime.Now.Date);
                 cmdInserirZonaAcessoLotacao.Parameters.AddWithValue("@Hora", new DateTime(1900, 1, 1).Add(DateTime.Now.TimeOfDay));
                 cmdInserirZonaAcessoLotacao.Parameters.AddWithValue("@Lotacao", objLotacao);
-                cmdInserirZonaAcessoLotacao.Parameters.AddWithValue("@Entradas", 0);
+                cmdInserirZonaAcessoLotacao.Parameters.AddWithValue("@Entradas", 1);
                 objIDZonaLotacao = cmdInserirZonaAcessoLotacao.ExecuteScalar();
             }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using System.Transactions;
 using SmartTermModel.HostWS;
 
 namespace SmartTermModel
@@ -41,6 +42,12 @@ namespace SmartTermModel
 
             var endpointAddress = new EndpointAddress(url);
             var cardexClient = new ApiServiceClient(binding, endpointAddress);
+            // Under Mono the WSHttpBinding client opens a transaction scope that it never ends, so
+            // it is opened here and the thread's ambient transaction put back: a later
+            // SqlConnection.Open on this thread would otherwise enlist in it and fail.
+            Transaction tAmbiente = Transaction.Current;
+            cardexClient.Open();
+            Transaction.Current = tAmbiente;
 
             ApiTestConnectionResult apiTestConnectionResult = cardexClient.TestConnection(connectionName, "api-user", apiKey);
 
