@@ -83,6 +83,11 @@ namespace SmartSuite.Tests
                 int t = Terminal(c, "ACT-SEND").IDTerminal.Value, on = Employee(c, "710001"), off = Employee(c, "710002", false);
                 foreach (int f in new[] { on, off }) ABraredexTime.UpdateFuncionariosTerminais(db.Conn, t, f, true);
                 Assert.Equal(new[] { "710001" }, ABraredexTime.GetFuncionariosMinuciasEnviarTudo(c, t).Select(u => u.strIDUtilizador));
+                Assert.Equal(on, Convert.ToInt32(ABraredexTime.GetFuncionario(c, "710001")));
+                N(c, "INSERT INTO FuncionariosMinucias(IDFuncionario,FotoFace) VALUES(@p0,@p1)", on, new byte[] { 1 });
+                N(c, "INSERT INTO FuncionariosMinuciasTerminais(IDFuncionario,IDTerminal,FotoFaceII) VALUES(@p0,@p1,@p2)", on, t, new byte[] { 1 });
+                Assert.Equal((true, false), ABraredexTime.GetFuncionariosMinuciasAcessos(c, " WHERE Funcionarios.IDFuncionario=" + on).Select(m => (m.FotoFace, m.Minucia8k)).Single());
+                Assert.True(ABraredexTime.GetFuncionariosMinuciasTerminaisAcessos(c, t).Single().FotoFaceII);
                 ABraredexTime.UpdateFuncionariosTerminais(db.Conn, t, on, false);
                 Assert.Equal(new[] { off }, ABraredexTime.GetFuncionariosTerminais(c, t));
             }

@@ -87,6 +87,9 @@ namespace SmartSuite.Tests
                 Assert.Equal(1, N(c, "SELECT COUNT(*) FROM TerminaisMarcacoesVeiculos WHERE IDTerminal=@p0 AND Cartao='77HP01' AND Tipo='EN'", t.IDTerminal));
                 r = lpr("77HP99");
                 Assert.Equal((0, "Veiculo com matricula 77HP99 não registado na base de dados"), (r.listTerminais.Count, r.listMensagens.Last()));
+                N(c, "INSERT INTO LPRVeiculos(Descricao,Matricula,Ativo) VALUES('Carrinha','77-HQ-02',1)");
+                t.CaracteresValidos = 5;
+                Assert.Contains("Entrada permitida ao Veiculo 77HQ02 no terminal TINT-LPR!", lpr("77HX02").listMensagens);
             }
         }
 

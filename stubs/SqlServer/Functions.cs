@@ -1,6 +1,7 @@
 // Stand-in for Microsoft SQL Server: the T-SQL built-ins (GETDATE, CAST/CONVERT, DATEADD/DATEDIFF,
-// YEAR/MONTH/DAY, LEFT/RIGHT/LEN/CHARINDEX, ROUND, + and - on strings and datetimes) as SQLite
-// functions, plus the catalog views (INFORMATION_SCHEMA.COLUMNS/TABLES, sys.indexes, sys.key_constraints).
+// YEAR/MONTH/DAY, LEFT/RIGHT/LEN/CHARINDEX, DATALENGTH, ROUND, + and - on strings and datetimes, LIKE
+// with T-SQL patterns) as SQLite functions, plus the catalog views (INFORMATION_SCHEMA.COLUMNS/TABLES,
+// sys.indexes, sys.key_constraints).
 using System;
 using System.Globalization;
 using System.Text.RegularExpressions;
@@ -40,6 +41,9 @@ namespace SqlServerStub
             c.CreateFunction<string, object>("col_datatype", DataType, true);
             c.CreateFunction<string, object>("col_maxlen", MaxLen, true);
             c.CreateFunction<string, object>("pk_name", PkName, true);
+            c.CreateFunction<object, object>("datalength", v => Null(v) ? null : (object)(long)(v is byte[] b ? b.Length : 2 * Values.ToText(v).Length), true);
+            c.CreateFunction<object, object, object>("like", (p, v) => Like(p, v, null), true);
+            c.CreateFunction<object, object, object, object>("like", Like, true);
             using (var cmd = c.CreateCommand())
             {
                 cmd.CommandText = @"
@@ -59,6 +63,31 @@ CREATE TEMP VIEW IF NOT EXISTS sys_key_constraints AS
   SELECT pk_name(sql) AS name, 'PK' AS type, name AS parent_object_id FROM main.sqlite_master WHERE type = 'table' AND pk_name(sql) IS NOT NULL;";
                 cmd.ExecuteNonQuery();
             }
+        }
+
+        static readonly System.Collections.Concurrent.ConcurrentDictionary<string, Regex> Patterns = new System.Collections.Concurrent.ConcurrentDictionary<string, Regex>();
+
+        /// <summary>v LIKE p [ESCAPE e] as T-SQL reads p (%, _, [abc], [a-z], [^a]), case-insensitive.</summary>
+        static object Like(object p, object v, object e)
+        {
+            if (Null(p) || Null(v)) return null;
+            string pat = Values.ToText(p), esc = Null(e) ? "" : Values.ToText(e);
+            Regex rx = Patterns.GetOrAdd(esc + "\0" + pat, k =>
+            {
+                var sb = new System.Text.StringBuilder("^");
+                for (int i = 0; i < pat.Length; i++)
+                {
+                    char ch = pat[i];
+                    int close = ch == '[' ? pat.IndexOf(']', i + 2) : -1;
+                    if (esc != "" && ch == esc[0] && i + 1 < pat.Length) sb.Append(Regex.Escape(pat[++i].ToString()));
+                    else if (ch == '%') sb.Append(".*");
+                    else if (ch == '_') sb.Append('.');
+                    else if (close > 0) { string set = pat.Substring(i + 1, close - i - 1); sb.Append(set[0] == '^' ? "[^" : "[").Append(Regex.Escape(set.TrimStart('^'))).Append(']'); i = close; }
+                    else sb.Append(Regex.Escape(ch.ToString()));
+                }
+                return new Regex(sb.Append('$').ToString(), RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant);
+            });
+            return rx.IsMatch(Values.ToText(v)) ? 1L : 0L;
         }
 
         static string Left(string s, int n) { return s.Substring(0, Math.Min(s.Length, Math.Max(0, n))); }

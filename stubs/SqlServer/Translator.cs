@@ -199,6 +199,13 @@ namespace SqlServerStub
                         repl.Add(Op(")"));
                         break;
                 }
+                if (repl != null && (u == "CAST" || u.EndsWith("CONVERT")))
+                {
+                    // T-SQL compares a number with a string as numbers; SQLite does so when one side is CAST(... AS INTEGER/REAL)
+                    string to = new string(repl[u == "CAST" ? repl.Count - 2 : 2].T.Trim('\'', ' ').TakeWhile(char.IsLetter).ToArray()).ToLowerInvariant();
+                    string aff = to.EndsWith("int") ? "INTEGER" : new[] { "decimal", "numeric", "money", "float", "real" }.Contains(to) ? "REAL" : null;
+                    if (aff != null) { repl.InsertRange(0, new[] { W("CAST"), Op("(") }); repl.AddRange(new[] { W("AS"), W(aff), Op(")") }); }
+                }
                 if (repl != null) { t.RemoveRange(i, close - i + 1); t.InsertRange(i, repl); }
             }
             if (t.Count > 1 && t[0].Is("DELETE") && !t[1].Is("FROM") && !t[1].Is("TOP")) t.Insert(1, W("FROM"));
