@@ -135,6 +135,19 @@ namespace SmartSuite.Tests
         }
 
         [Fact]
+        public void TaskTimesAreTheWorkedAndPausedSpansOfItsStates()
+        {
+            using (var c = db.Open())
+            {
+                int tarefa = Id(c, "INSERT INTO TarefasMarcacoes(Estado) VALUES(3)");
+                foreach (var (estado, horas) in new[] { (1, 8.0), (2, 10.0), (1, 10.5), (3, 12.0) })
+                    N(c, "INSERT INTO TarefasMarcacoesEstados(IDTarefaMarcacao,Data,Hora,Estado) VALUES(@p0,@p1,@p2,@p3)", tarefa, Today, H0.AddHours(horas), estado);
+                ABraredexTime.CalcularTemposTarefa(c, tarefa);
+                Assert.Equal(new object[] { H0.AddHours(3.5), H0.AddHours(0.5) }, new[] { "TempoTerminado", "TempoParado" }.Select(f => DatabaseFixture.Scalar(c, "SELECT " + f + " FROM TarefasMarcacoes WHERE IDTarefaMarcacao=@p0", tarefa)));
+            }
+        }
+
+        [Fact]
         public void VisitorAndVehicleCardsEnterAndLeave()
         {
             using (var c = db.Open())
