@@ -87,6 +87,11 @@ namespace SmartSuite.Tests
                 int t = Terminal(c, "ACT-SEND").IDTerminal.Value, on = Employee(c, "710001"), off = Employee(c, "710002", false);
                 foreach (int f in new[] { on, off }) ABraredexTime.UpdateFuncionariosTerminais(db.Conn, t, f, true);
                 Assert.Equal(new[] { "710001" }, ABraredexTime.GetFuncionariosMinuciasEnviarTudo(c, t).Select(u => u.strIDUtilizador));
+                Assert.Equal(on, Convert.ToInt32(ABraredexTime.GetFuncionario(c, "710001")));
+                N(c, "INSERT INTO FuncionariosMinucias(IDFuncionario,FotoFace) VALUES(@p0,@p1)", on, new byte[] { 1 });
+                N(c, "INSERT INTO FuncionariosMinuciasTerminais(IDFuncionario,IDTerminal,FotoFaceII) VALUES(@p0,@p1,@p2)", on, t, new byte[] { 1 });
+                Assert.Equal((true, false), ABraredexTime.GetFuncionariosMinuciasAcessos(c, " WHERE Funcionarios.IDFuncionario=" + on).Select(m => (m.FotoFace, m.Minucia8k)).Single());
+                Assert.True(ABraredexTime.GetFuncionariosMinuciasTerminaisAcessos(c, t).Single().FotoFaceII);
                 ABraredexTime.UpdateFuncionariosTerminais(db.Conn, t, on, false);
                 Assert.Equal(new[] { off }, ABraredexTime.GetFuncionariosTerminais(c, t));
             }
@@ -130,6 +135,19 @@ namespace SmartSuite.Tests
                 Read("739999", 10, Comandos.AcessoCartaoNaoRegistado, "Cartão 739999 não registado");
                 Assert.Equal(1, N(c, "SELECT COUNT(*) FROM TerminaisMarcacoesAcesso WHERE IDTerminal=@p0 AND Tipo='EN'", t.IDTerminal));
                 Assert.Equal(3, N(c, "SELECT COUNT(*) FROM TerminaisEventos WHERE IDTerminal=@p0 AND IDTipoEvento IN (1,3,22)", t.IDTerminal));
+            }
+        }
+
+        [Fact]
+        public void TaskTimesAreTheWorkedAndPausedSpansOfItsStates()
+        {
+            using (var c = db.Open())
+            {
+                int tarefa = Id(c, "INSERT INTO TarefasMarcacoes(Estado) VALUES(3)");
+                foreach (var (estado, horas) in new[] { (1, 8.0), (2, 10.0), (1, 10.5), (3, 12.0) })
+                    N(c, "INSERT INTO TarefasMarcacoesEstados(IDTarefaMarcacao,Data,Hora,Estado) VALUES(@p0,@p1,@p2,@p3)", tarefa, Today, H0.AddHours(horas), estado);
+                ABraredexTime.CalcularTemposTarefa(c, tarefa);
+                Assert.Equal(new object[] { H0.AddHours(3.5), H0.AddHours(0.5) }, new[] { "TempoTerminado", "TempoParado" }.Select(f => DatabaseFixture.Scalar(c, "SELECT " + f + " FROM TarefasMarcacoes WHERE IDTarefaMarcacao=@p0", tarefa)));
             }
         }
 
