@@ -16,16 +16,16 @@ using Xunit;
 
 namespace SmartSuite.Tests
 {
-    /// <summary>001's sync against its own POS database (a second SQL stand-in) and stubs/SyncServer.</summary>
+    /// <summary>001's sync against its own POS database and stubs/SyncServer on a central one (each a SQL stand-in).</summary>
     public sealed class SyncJobTests : IDisposable
     {
         readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "smartsync-" + Guid.NewGuid().ToString("N"))).FullName;
         readonly List<StandIn> procs = new List<StandIn>();
 
-        int Start(string exe, string arg)
+        string Database(string file)
         {
-            procs.Add(new StandIn(exe, "\"" + arg + "\"", new Dictionary<string, string> { ["SYNCSERVER_DATA"] = dir }, dir));
-            return procs.Last().Port;
+            procs.Add(new StandIn("SqlServer", "\"" + Path.Combine(dir, file) + "\""));
+            return "Server=127.0.0.1," + procs.Last().Port + ";user id=sa;Password=x;Database=smartticket;MultipleActiveResultSets=True;";
         }
 
         static object Q(SqlConnection c, string sql, params object[] v) => DatabaseFixture.Scalar(c, sql, v);
@@ -39,26 +39,34 @@ namespace SmartSuite.Tests
         [Fact]
         public void SyncSendsUnsyncedRowsAndPullsTheCentralTables()
         {
-            // The centre: the shipped schema, a country and a voucher (a table without key).
-            string schema = File.ReadAllText(Path.Combine(DatabaseFixture.Root, "003_SmartProcessor/smartticket.xml"));
-            File.WriteAllText(Path.Combine(dir, "schema.xml"), schema);
-            var central = new DataSet("Store");
-            central.Tables.Add("Paises").Columns.AddRange(new[] { new DataColumn("IDPais", typeof(int)), new DataColumn("Codigo"), new DataColumn("Descricao") });
-            central.Tables[0].Rows.Add(1, "PT", "Portugal");
-            central.Tables.Add("TaloesDesconto").Columns.AddRange(new[] { new DataColumn("Codigo"), new DataColumn("Ativo", typeof(bool)) });
-            central.Tables[1].Rows.Add("TD-1", true);
-            central.WriteXml(Path.Combine(dir, "store.xml"), XmlWriteMode.WriteSchema);
-            string conn = "Server=127.0.0.1," + Start("SqlServer", Path.Combine(dir, "pos.db")) + ";user id=sa;Password=x;Database=smartticket;MultipleActiveResultSets=True;";
-            string url = "http://127.0.0.1:" + Start("AspNetHost", Path.Combine(DatabaseFixture.Root, "stubs/SyncServer")) + "/wssmartticketsync.asmx";
+            // The centre, a SmartTicket database: a country, a voucher (a table without key), this POS
+            // (series A) in zone 5, and two shared tickets of today for zone 5: one of series B, one of A.
+            string central = Database("central.db"), conn = Database("pos.db");
+            ASmartProcessorObjects.UpdateDatabase(Path.Combine(DatabaseFixture.Root, "003_SmartProcessor"), central, false);
+            procs.Add(new StandIn("AspNetHost", "\"" + Path.Combine(DatabaseFixture.Root, "stubs/SyncServer") + "\"", new Dictionary<string, string> { ["SYNCSERVER_SQL"] = central }, dir));
+            string url = "http://127.0.0.1:" + procs.Last().Port + "/wssmartticketsync.asmx";
+            using (var c = new SqlConnection(central))
+            {
+                c.Open();
+                Q(c, "INSERT INTO Paises(IDPais,Codigo,Descricao) VALUES(1,'PT','Portugal')");
+                Q(c, "INSERT INTO TaloesDesconto(Codigo,Ativo) VALUES('TD-1',1)");
+                Q(c, "INSERT INTO PontosVenda(IDPontoVenda,HostName,Serie) VALUES(1,'pos-sync-test','A')");
+                Q(c, "INSERT INTO ZonasAcessoPontosVenda(IDPontoVenda,IDZonaAcesso) VALUES(1,5)");
+                Q(c, "INSERT INTO PerfisAcesso(IDPerfilAcesso) VALUES(3)");
+                Q(c, "INSERT INTO PerfisAcessoZonasAcesso(IDPerfilAcesso,IDZonaAcesso) VALUES(3,5)");
+                Q(c, "INSERT INTO Tarifas(IDTarifa,IDPerfilAcesso,Tipo) VALUES(7,3,'S')");
+                foreach (string serie in new[] { "B", "A" })
+                    Q(c, "INSERT INTO Titulos(IDTitulo,Serie,Data,IDTarifa,Sync) VALUES(@p0,@p1,@p2,7,1)", serie + "-1", serie, DateTime.Today);
+            }
 
-            // The POS: a client not yet sent, a pending change, a country the centre no longer has.
-            ASmartProcessorObjects.UpdateLocalDatabase(schema, conn);
+            // The POS: a client not yet sent, a pending change to it, a country the centre no longer has.
+            ASmartProcessorObjects.UpdateLocalDatabase(File.ReadAllText(Path.Combine(DatabaseFixture.Root, "003_SmartProcessor/smartticket.xml")), conn);
             using (var c = new SqlConnection(conn))
             {
                 c.Open();
                 const string cli = "INSERT INTO Clientes(IDCliente,Nome,Sync) VALUES(@p0,@p1,0)";
                 Q(c, cli, "SYNC-1", "Ana");
-                Q(c, "INSERT INTO Sync(Query) VALUES(@p0)", "UPDATE Clientes SET Nome='Ana'");
+                Q(c, "INSERT INTO Sync(Query) VALUES(@p0)", "UPDATE Clientes SET Nome='Ana Lima' WHERE IDCliente='SYNC-1'");
                 Q(c, "INSERT INTO Paises(IDPais,Codigo,Descricao) VALUES(99,'XX','Antigo')");
 
                 ASync.Sync_BCK(url, c, conn, "pos-sync-test");
@@ -68,16 +76,19 @@ namespace SmartSuite.Tests
                 Assert.Equal(1, Convert.ToInt32(Q(c, "SELECT COUNT(*) FROM Paises")));
                 Assert.Equal("PT Portugal", Q(c, "SELECT Codigo + ' ' + Descricao FROM Paises"));
                 Assert.Equal(1, Convert.ToInt32(Q(c, "SELECT COUNT(*) FROM TaloesDesconto WHERE Codigo='TD-1' AND Ativo=1")));
+                // The shared ticket of the other series arrives, not this POS's own.
+                Assert.Equal("B-1", Q(c, "SELECT IDTitulo FROM Titulos"));
+                Assert.Equal(1, Convert.ToInt32(Q(c, "SELECT COUNT(*) FROM Titulos")));
 
                 // The POS sync only sends.
                 Q(c, cli, "SYNC-2", "Rui");
                 ASync.Sync_POS(url, c, conn, "pos-sync-test");
                 Assert.Equal(true, Q(c, "SELECT Sync FROM Clientes WHERE IDCliente=@p0", "SYNC-2"));
             }
-            central = new DataSet();
-            central.ReadXml(Path.Combine(dir, "store.xml"), XmlReadMode.ReadSchema);
-            Assert.Equal(new[] { "SYNC-1 Ana", "SYNC-2 Rui" }, central.Tables["Clientes"].Rows.Cast<DataRow>().Select(r => r["IDCliente"] + " " + r["Nome"]));
-            Assert.Equal("UPDATE Clientes SET Nome='Ana'", central.Tables["Sync"].Rows[0]["Query"]);
+            // The clients arrived, and the pushed change took effect after the first.
+            var clientes = new DataTable();
+            new SqlDataAdapter("SELECT IDCliente + ' ' + Nome FROM Clientes ORDER BY IDCliente", central).Fill(clientes);
+            Assert.Equal(new[] { "SYNC-1 Ana Lima", "SYNC-2 Rui" }, clientes.Rows.Cast<DataRow>().Select(r => r[0]));
         }
     }
 

@@ -1,13 +1,16 @@
 // Stand-in for the central sync server (wssmartticketsync.asmx) that 003's ASync talks to
 // through SmartProcessor.WSSync.WSSmartTicketSync; that server is not in this repo. Only the
-// operations the client calls. Its data lives in the folder named by SYNCSERVER_DATA (default
-// <temp>/SyncServer): schema.xml, the Tabelas/Tabela/Campo schema it hands out, and store.xml,
-// its tables as a DataSet with schema. Served by stubs/AspNetHost.
+// operations the client calls. The central server is a SmartTicket database: its data is in the
+// SQL Server database of the connection string SYNCSERVER_SQL (e.g. stubs/SqlServer, made by 003's
+// UpdateDatabase), and the schema it hands out is 003's smartticket.xml (copied into bin/).
+// Served by stubs/AspNetHost.
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Web;
 using System.Web.Services;
 using System.Web.Services.Protocols;
 using System.Xml.Serialization;
@@ -26,26 +29,17 @@ namespace SyncServer
     {
         static readonly object sync = new object();
         static readonly HashSet<string> tokens = new HashSet<string>();
-        static DataSet store;
 
-        static string DataDir => Environment.GetEnvironmentVariable("SYNCSERVER_DATA") ?? Path.Combine(Path.GetTempPath(), "SyncServer");
-        static string StoreFile => Path.Combine(DataDir, "store.xml");
-
-        static DataSet Store()
+        static SqlConnection Open()
         {
-            if (store == null)
-            {
-                store = new DataSet("Store");
-                if (File.Exists(StoreFile))
-                    store.ReadXml(StoreFile, XmlReadMode.ReadSchema);
-            }
-            return store;
+            SqlConnection myConn = new SqlConnection(Environment.GetEnvironmentVariable("SYNCSERVER_SQL"));
+            myConn.Open();
+            return myConn;
         }
 
-        static void Save()
+        static string QuoteName(string strNome)
         {
-            Directory.CreateDirectory(DataDir);
-            store.WriteXml(StoreFile, XmlWriteMode.WriteSchema);
+            return "[" + strNome.Replace("]", "]]") + "]";
         }
 
         static void Check(string strToken)
@@ -72,55 +66,59 @@ namespace SyncServer
         public string GetXmlSchema(string strToken)
         {
             Check(strToken);
-            return File.ReadAllText(Path.Combine(DataDir, "schema.xml"));
+            return File.ReadAllText(Path.Combine(HttpRuntime.BinDirectory, "smartticket.xml"));
         }
 
-        /// <summary>The whole table; a table it does not hold comes back empty. SQL filters (CUSTOM) are not run.</summary>
+        /// <summary>The table; for CUSTOM, with the filter given (" WHERE …") appended as given.</summary>
         [WebMethod]
         public DataTable GetTabelaTotal(string strToken, string strTabela, string strTipo, string strFiltro)
         {
             Check(strToken);
-            if (!string.IsNullOrEmpty(strTipo) || !string.IsNullOrEmpty(strFiltro))
+            if (!string.IsNullOrEmpty(strTipo) && strTipo != "CUSTOM")
                 throw new SoapException("Filtro não suportado: " + strTipo, SoapException.ServerFaultCode);
-            lock (sync)
-                return Store().Tables.Contains(strTabela) ? Store().Tables[strTabela].Copy() : new DataTable(strTabela);
+            DataTable dtTabela = new DataTable(strTabela);
+            using (SqlConnection myConn = Open())
+                new SqlDataAdapter("SELECT * FROM " + QuoteName(strTabela) + (strTipo == "CUSTOM" ? strFiltro : ""), myConn).Fill(dtTabela);
+            return dtTabela;
         }
 
-        /// <summary>Adds or replaces each row by its key; gives back the keys it stored.</summary>
+        /// <summary>Updates each row by its key, or inserts it; gives back the keys it stored.</summary>
         [WebMethod]
         public string[] POST_REGISTOS(DataTable dtTabela, string strIDChave)
         {
-            return Merge(dtTabela, dtTabela.TableName, strIDChave);
+            List<string> lIds = new List<string>();
+            List<string> lCampos = dtTabela.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToList();
+            string strQuery = "UPDATE " + QuoteName(dtTabela.TableName) + " SET " + string.Join(",", lCampos.Select((c, i) => QuoteName(c) + "=@p" + i))
+                + " WHERE " + QuoteName(strIDChave) + "=@ID IF @@ROWCOUNT = 0 INSERT INTO " + QuoteName(dtTabela.TableName)
+                + "(" + string.Join(",", lCampos.Select(QuoteName)) + ") VALUES(" + string.Join(",", lCampos.Select((c, i) => "@p" + i)) + ")";
+            using (SqlConnection myConn = Open())
+                foreach (DataRow row in dtTabela.Rows)
+                {
+                    SqlCommand cmd = new SqlCommand(strQuery, myConn);
+                    for (int i = 0; i < lCampos.Count; i++)
+                        cmd.Parameters.AddWithValue("@p" + i, row[i]);
+                    cmd.Parameters.AddWithValue("@ID", row[strIDChave]);
+                    cmd.ExecuteNonQuery();
+                    lIds.Add(row[strIDChave].ToString());
+                }
+            return lIds.ToArray();
         }
 
-        /// <summary>Appends the client's pending changes (IDSync, Query) to its Sync table, as received; gives back their IDSync.</summary>
+        /// <summary>Runs the client's pending changes (IDSync, Query) in order up to the first that fails; gives back the IDSync of those that ran.</summary>
         [WebMethod]
         public string[] POST_REGISTOS_SYNC(DataTable dtSync)
         {
-            return Merge(dtSync, "Sync", null);
-        }
-
-        static string[] Merge(DataTable dtTabela, string strTabela, string strIDChave)
-        {
             List<string> lIds = new List<string>();
-            lock (sync)
-            {
-                DataTable dtStore = Store().Tables.Contains(strTabela) ? Store().Tables[strTabela] : Store().Tables.Add(strTabela);
-                foreach (DataColumn c in dtTabela.Columns)
-                    if (!dtStore.Columns.Contains(c.ColumnName))
-                        dtStore.Columns.Add(c.ColumnName, c.DataType);
-                foreach (DataRow row in dtTabela.Rows)
+            using (SqlConnection myConn = Open())
+                try
                 {
-                    string strID = row[strIDChave ?? "IDSync"].ToString();
-                    DataRow drStore = strIDChave == null ? null : dtStore.Rows.Cast<DataRow>().FirstOrDefault(x => x[strIDChave].ToString() == strID);
-                    if (drStore == null)
-                        dtStore.Rows.Add(drStore = dtStore.NewRow());
-                    foreach (DataColumn c in dtTabela.Columns)
-                        drStore[c.ColumnName] = row[c];
-                    lIds.Add(strID);
+                    foreach (DataRow row in dtSync.Rows)
+                    {
+                        new SqlCommand(row["Query"].ToString(), myConn).ExecuteNonQuery();
+                        lIds.Add(row["IDSync"].ToString());
+                    }
                 }
-                Save();
-            }
+                catch (SqlException) { }
             return lIds.ToArray();
         }
     }
