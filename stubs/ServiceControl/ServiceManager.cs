@@ -2,9 +2,11 @@
 // DeleteService / QueryServiceStatus), which cannot be had off Windows.
 // An installed service is a record <temp>/ServiceControl/<name>.service (executable, display name).
 // Start runs `mono-service --no-daemon -l:<name>.lock -m:<name> <exe>` in the background (output to
-// <name>.log); Stop sends `kill -TERM` to the pid in the lock file; a service runs while that pid is a
-// live mono-service process.
+// <name>.log) and fails, as Windows does, when the exe is missing or the process ends at once; Stop
+// sends `kill -TERM` to the pid in the lock file; a service runs while that pid is a live mono-service
+// process.
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -21,6 +23,7 @@ namespace ServiceControl
     public static class ServiceManager
     {
         private const int nWaitMilliseconds = 15000;
+        private const int nSettleMilliseconds = 2000;
 
         private static string Folder
         {
@@ -76,6 +79,10 @@ namespace ServiceControl
                 throw new InvalidOperationException("Service " + strName + " is already running.");
             }
             string strExe = File.ReadAllLines(RecordFile(strName))[0];
+            if (!File.Exists(strExe))
+            {
+                throw new InvalidOperationException("Cannot start service " + strName + " on computer '.'.", new Win32Exception(2));
+            }
             // mono-service writes its pid over the start of an existing lock file without truncating it.
             File.Delete(LockFile(strName));
 
@@ -88,11 +95,16 @@ namespace ServiceControl
             };
             Process objProcess = Process.Start(psi);
 
-            // Like a start request, this returns once the service runs (its pid is in the lock file) or has ended.
+            // Like a start request, this returns once the service runs: its pid is in the lock file and it is
+            // still running a moment later (mono-service writes the lock file before it loads the program).
             Stopwatch sw = Stopwatch.StartNew();
             while (sw.ElapsedMilliseconds < nWaitMilliseconds && !objProcess.HasExited && RunningPid(strName) != objProcess.Id)
             {
                 Thread.Sleep(100);
+            }
+            if (objProcess.WaitForExit(nSettleMilliseconds))
+            {
+                throw new InvalidOperationException("Cannot start service " + strName + " on computer '.'.", new Win32Exception(1067));
             }
         }
 
