@@ -91,6 +91,29 @@ namespace SmartSuite.Tests
         static object Q(SqlConnection c, string sql, params object[] v) => DatabaseFixture.Scalar(c, sql, v);
         static int Id(SqlConnection c, string insert, params object[] v) => DatabaseFixture.Insert(c, insert, v);
 
+        /// <summary>
+        /// Runs a service from SmartServices.exe's folder through 005's AServiceInfo, as its tab does, until done() holds
+        /// (at most 30 s); then stops and removes it.
+        /// </summary>
+        static void RunService(string name, Func<bool> done)
+        {
+            var s = new SmartServices.AServiceInfo();
+            s.InstallService(Path.Combine(DatabaseFixture.Root, "005_SmartServices/bin", StandIn.Config, "net48", name + ".exe"), name, name);
+            try
+            {
+                s.StartService(name);
+                Assert.Equal("Iniciado", s.FindService(name));
+                for (int i = 0; i < 150 && !done(); i++) Thread.Sleep(200);
+                s.StopService(name);
+                Assert.Equal("Parado", s.FindService(name));
+            }
+            finally
+            {
+                if (s.FindService(name) == "Iniciado") s.StopService(name);
+                s.UnInstallService(name);
+            }
+        }
+
         /// <summary>A minimal SMTP server: each message as its RCPT lines and its data.</summary>
         static void Smtp(TcpListener l, List<string> mails)
         {
@@ -123,7 +146,7 @@ namespace SmartSuite.Tests
         }
 
         [Fact]
-        public void ConsignmentReportIsMailedToEachSupplierThroughTheRegistrySmtpServer()
+        public void ReportServiceMailsTheConsignmentReportToEachSupplierThroughTheRegistrySmtpServer()
         {
             string dir = Path.Combine(Path.GetTempPath(), "smartrel-" + Guid.NewGuid().ToString("N")), name = "4002_Vendas por consignante (JALLEREN)";
             Directory.CreateDirectory(Path.Combine(dir, "backoffice/Reports"));
@@ -144,13 +167,13 @@ namespace SmartSuite.Tests
             l.Start();
             var mails = new List<string>();
             Task.Run(() => Smtp(l, mails));
+            // 005's Reports tab: this month's day, the default period (last month), the reports' folder.
             var settings = new[] { new Setting("EmailServidor", "127.0.0.1"), new Setting("EmailPorta", ((IPEndPoint)l.LocalEndpoint).Port), new Setting("EmailSSL", false),
-                new Setting("EmailUtilizador", ""), new Setting("EmailRemetente", "smartticket@example.test") };
+                new Setting("EmailUtilizador", ""), new Setting("EmailRemetente", "smartticket@example.test"), new Setting("EnviarVendasConsignadas", true),
+                new Setting("PeriodoVendasConsignadas", 0), new Setting("DiaVendasConsignadas", DateTime.Today.Day), new Setting("RelatoriosPathTicket", dir) };
             try
             {
-                ARelatorios.bEnviarVendasConsignadas = true;
-                ARelatorios.strRelatoriosPathTicket = dir;
-                ARelatorios.Processar(db.Conn);
+                RunService("AutoSmartReport", () => { lock (mails) return mails.Any(x => x.Contains("consignante@example.test")); });
             }
             finally
             {
@@ -167,7 +190,7 @@ namespace SmartSuite.Tests
         }
 
         [Fact]
-        public void SmsReminderGoesToEachActiveClientWithPaymentsDue()
+        public void SmsServiceSendsTheReminderToEachActiveClientWithPaymentsDueAtTheConfiguredHour()
         {
             using (var c = db.Open())
             {
@@ -181,15 +204,24 @@ namespace SmartSuite.Tests
                 Q(c, pag, "SMS-1", linha, false, DateTime.Today, 0m);  // paid
                 Q(c, pag, "SMS-1", linha, true, DateTime.Today.AddDays(1), 0m);  // not yet due
                 Q(c, pag, "SMS-2", linha, true, DateTime.Today, 0m);  // inactive client
-
-                ASms.bSegunda = ASms.bTerca = ASms.bQuarta = ASms.bQuinta = ASms.bSexta = ASms.bSabado = ASms.bDomingo = true;
-                ASms.bCliPagamentosPendentesSMS = true;
-                ASms.nCliPagamentosPendentesSMSDia = DateTime.Today.Day;
-                ASms.strCliPagamentosPendentesSMSMensagem = "Em atraso: {0:0.00}";
-                Dictionary<string, string> sms = ASms.ProcessarSMS(c);
-                Assert.Equal(string.Format("Em atraso: {0:0.00}", 30m), sms["910000001"]);
-                Assert.False(sms.ContainsKey("910000002"));
             }
+
+            // 005's SMS tab: today's weekday, the reminder on today's day of the month, an hour a few seconds from now.
+            string port = "sms-" + Guid.NewGuid().ToString("N"), sent = Path.Combine(Path.GetTempPath(), "GsmComm", port + ".txt");
+            var settings = new[] { new Setting(new[] { "Domingo", "Segunda", "Terça", "Quarta", "Quinta", "Sexta", "Sábado" }[(int)DateTime.Today.DayOfWeek] + "SMS", true),
+                new Setting("CliPagamentosPendentesSMS", true), new Setting("CliPagamentosPendentesSMSDia", DateTime.Today.Day), new Setting("CliPagamentosPendentesSMSMensagem", "Em atraso: {0:0.00}"),
+                new Setting("Hora1SMS", DateTime.Now.AddSeconds(6)), new Setting("PortaGSM", port) };
+            try
+            {
+                RunService("AutoSmartSms", () => File.Exists(sent));
+            }
+            finally
+            {
+                foreach (Setting s in settings) s.Dispose();
+            }
+            string[] sms = File.ReadAllLines(sent).Select(x => x.Substring(x.IndexOf('\t') + 1)).ToArray();
+            File.Delete(sent);
+            Assert.Equal(new[] { "910000001\t1/1\t" + string.Format("Em atraso: {0:0.00}", 30m) }, sms);
         }
 
         [Fact]

@@ -13,12 +13,13 @@ namespace SmartSuite.Tests
     {
         public readonly int Port = FreePort();
         readonly Process process;
+        /// <summary>The build configuration, as in tests/bin/&lt;Configuration&gt;/net48.</summary>
+        public static readonly string Config = Path.GetFileName(Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..")));
 
         public StandIn(string exe, string args, IDictionary<string, string> environment = null, string workingDirectory = null)
         {
             // tests/bin/<Configuration>/net48 -> stubs/<exe>/bin/<Configuration>/net48 (the original folder: xunit runs a shadow copy)
-            string config = Path.GetFileName(Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..")));
-            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(DatabaseFixture.Root, "stubs", exe, "bin", config, "net48", exe + ".exe") + "\" " + Port + " " + args) { UseShellExecute = false, RedirectStandardOutput = true };
+            var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(DatabaseFixture.Root, "stubs", exe, "bin", Config, "net48", exe + ".exe") + "\" " + Port + " " + args) { UseShellExecute = false, RedirectStandardOutput = true };
             if (workingDirectory != null) psi.WorkingDirectory = workingDirectory;
             if (environment != null)
                 foreach (var v in environment) psi.EnvironmentVariables[v.Key] = v.Value;
