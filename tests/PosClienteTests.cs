@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using System.Web.Services;
-using System.Web.Services.Protocols;
 using SmartProcessor;
 using Xunit;
 using static SmartProcessor.APos;
@@ -140,14 +138,6 @@ namespace SmartSuite.Tests
 
     public class PosClienteGateTests : IClassFixture<PrinterServerHost>
     {
-        [WebServiceBinding(Name = "WSPrinterServerSoap", Namespace = "http://tempuri.org/")]
-        class Terminal : SmartProcessor.WSPrinterServer.WSPrinterServer
-        {
-            public Terminal(string url) : base(url) { }
-            [SoapDocumentMethod("http://tempuri.org/GetCommandTerm")]
-            public string GetCommandTerm(string strToken, string strGUID) => (string)Invoke("GetCommandTerm", new object[] { strToken, strGUID })[0];
-        }
-
         readonly string url;
         public PosClienteGateTests(PrinterServerHost host) { url = host.Url; }
 
@@ -157,7 +147,7 @@ namespace SmartSuite.Tests
             string guid = Guid.NewGuid().ToString();
             Assert.Equal("Sem GUID!", P.SetAberturaManual(new Dictionary<string, object> { ["GUID"] = "", ["URLPrinterServer"] = url }, "SA12", "", false));
             Assert.Equal("OK", P.SetAberturaManual(new Dictionary<string, object> { ["GUID"] = guid, ["URLPrinterServer"] = url }, "SA12", "", false));
-            var t = new Terminal(url);
+            var t = new PrinterServerTests.Device(url);
             string token = t.GetToken("SmartTicketWS", new string(("SmartTicketWS" + DateTime.UtcNow.ToString("yyyyMMdd")).Reverse().ToArray()));
             var c = Newtonsoft.Json.JsonConvert.DeserializeObject<SmartTermModel.ACommandTerm>(t.GetCommandTerm(token, guid));
             Assert.Equal(new object[] { 12, "", false, true }, new object[] { c.nIDTerminal, c.strCodigo, c.bEntradaForcada, c.bSaidaForcada });

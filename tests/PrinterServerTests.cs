@@ -22,15 +22,17 @@ namespace SmartSuite.Tests
 
     public class PrinterServerTests : IClassFixture<PrinterServerHost>
     {
-        /// <summary>The suite's client plus the two reads that only the devices call.</summary>
+        /// <summary>The suite's client plus the reads that only the devices call.</summary>
         [WebServiceBinding(Name = "WSPrinterServerSoap", Namespace = "http://tempuri.org/")]
-        class Device : SmartProcessor.WSPrinterServer.WSPrinterServer
+        internal class Device : SmartProcessor.WSPrinterServer.WSPrinterServer
         {
             public Device(string url) : base(url) { }
             [SoapDocumentMethod("http://tempuri.org/GetCommandPrinter")]
             public string GetCommandPrinter(string strToken, string strGUID) => (string)Invoke("GetCommandPrinter", new object[] { strToken, strGUID })[0];
             [SoapDocumentMethod("http://tempuri.org/GetCommandCustomerDisplay")]
             public ACustomerDisplay GetCommandCustomerDisplay(string strToken, string strGUID) => (ACustomerDisplay)Invoke("GetCommandCustomerDisplay", new object[] { strToken, strGUID })[0];
+            [SoapDocumentMethod("http://tempuri.org/GetCommandTerm")]
+            public string GetCommandTerm(string strToken, string strGUID) => (string)Invoke("GetCommandTerm", new object[] { strToken, strGUID })[0];
         }
 
         readonly string url, token, guid = Guid.NewGuid().ToString();
