@@ -19,10 +19,10 @@ namespace SmartSuite.Tests
         object Q(string sql, params object[] v) { using (var c = db.Open()) return DatabaseFixture.Scalar(c, sql, v); }
         const string Id = "; SELECT CAST(SCOPE_IDENTITY() AS int)";
 
-        // A client of its own and a plan 'Q' of its own ("Ginásio <id> | Mensal"); gives the plan line.
+        // A client of its own (numbered by the id's last part) and a plan 'Q' of its own ("Ginásio <id> | Mensal"); gives the plan line.
         int Plano(string id, string nome, DateTime nascimento, decimal valor = 40m, int idadeMinima = 0)
         {
-            Q("INSERT INTO Clientes(IDCliente,Numero,Nome,DataNascimento,Estado) VALUES(@p0,@p0,@p1,@p2,1)", id, nome, nascimento);
+            Q("INSERT INTO Clientes(IDCliente,Numero,Nome,DataNascimento,Estado) VALUES(@p0,@p3,@p1,@p2,1)", id, nome, nascimento, int.Parse(id.Split('-').Last()));
             object t = Q("INSERT INTO Tarifas(Descricao,Tipo) VALUES(@p0,'Q')" + Id, "Ginásio " + id);
             object tt = Q("INSERT INTO TiposTitulo(Descricao,Periodicidade,Idademinima) VALUES('Mensal',1,@p0)" + Id, idadeMinima);
             return (int)Q("INSERT INTO TarifasLinhas(IDTarifa,IDTipoTitulo,Valor) VALUES(@p0,@p1,@p2)" + Id, t, tt, valor);
@@ -90,49 +90,53 @@ namespace SmartSuite.Tests
         [Fact]
         public void AggregateLinksTwoClientsAndPaysFromEitherSide()
         {
-            Plano("770501", "Eva", new DateTime(1980, 1, 1));
-            Plano("770502", "Filipe", new DateTime(2010, 1, 1));
-            Assert.Equal("", P.AdicionarAgregado(db.Conn, "Rita", Cli("770501"), "770502", true, false, "Filho"));
-            var a = P.GetAgregadosAssociados(db.Conn, Cli("770502"), false).Single();
-            Assert.Equal(new object[] { 770501, 770502, "Filho", true, false }, new object[] { a.IDClienteA, a.IDClienteB, a.Relacao, a.PermitirPagamento, a.PermitirDesconto });
-            Assert.Equal("770501 | Eva", P.GetAgregadosAssociados(db.Conn, Cli("770502"), true).Single().ClienteA);
-            Assert.EndsWith("Adicionado o agregado 770502 | Filipe Filho", P.GetClienteLog(db.Conn, "770501").Single());
+            Plano("A-770501", "Eva", new DateTime(1980, 1, 1));
+            Plano("A-770502", "Filipe", new DateTime(2010, 1, 1));
+            Assert.Equal("", P.AdicionarAgregado(db.Conn, "Rita", Cli("A-770501"), "A-770502", true, false, "Filho"));
+            var a = P.GetAgregadosAssociados(db.Conn, Cli("A-770502"), false).Single();
+            Assert.Equal(new object[] { "A-770501", "A-770502", "Filho", true, false }, new object[] { a.IDClienteA, a.IDClienteB, a.Relacao, a.PermitirPagamento, a.PermitirDesconto });
+            var pagador = P.GetAgregadosAssociados(db.Conn, Cli("A-770502"), true).Single();
+            Assert.Equal("A-770501 770501 | Eva", pagador.IDClienteA + " " + pagador.ClienteA);
+            Assert.Equal("A-770502", P.GetAgregadosAssociados(db.Conn, Cli("A-770501"), true).Single().IDClienteA);
+            Assert.EndsWith("Adicionado o agregado 770502 | Filipe Filho", P.GetClienteLog(db.Conn, "A-770501").Single());
 
-            Assert.Equal("", P.AlterarAgregado(db.Conn, "Rita", "770501", "770502", false, true));
-            Assert.Empty(P.GetAgregadosAssociados(db.Conn, Cli("770501"), true));
-            Assert.Equal("", P.RemoverAgregado(db.Conn, "Rita", "770501", "770502"));
-            Assert.Empty(P.GetAgregadosAssociados(db.Conn, Cli("770501"), false));
+            Assert.Equal("", P.AlterarAgregado(db.Conn, "Rita", "A-770501", "A-770502", false, true));
+            Assert.Empty(P.GetAgregadosAssociados(db.Conn, Cli("A-770501"), true));
+            Assert.Equal("", P.RemoverAgregado(db.Conn, "Rita", "A-770501", "A-770502"));
+            Assert.Empty(P.GetAgregadosAssociados(db.Conn, Cli("A-770501"), false));
         }
 
         [Fact]
         public void AttendanceShowsWhoIsInsideTodayAndEachClientsHistory()
         {
-            int linha = Plano("770601", "Gil", new DateTime(1980, 1, 1));
-            Plano("770602", "Helena", new DateTime(1980, 1, 1));
+            int linha = Plano("A-770601", "Gil", new DateTime(1980, 1, 1));
+            Plano("A-770602", "Helena", new DateTime(1980, 1, 1));
             object t = Q("INSERT INTO Terminais(Nome,IDZonaAcesso) VALUES('Porta 7706',7706)" + Id);
             Q("INSERT INTO ZonasAcessoPontosVenda(IDPontoVenda,IDZonaAcesso) VALUES(7706,7706)");
-            foreach (var m in new[] { "770601 EN 0", "770602 EN 1", "770602 SA 2" }.Select(x => x.Split(' ')))
+            foreach (var m in new[] { "A-770601 EN 0", "A-770602 EN 1", "A-770602 SA 2" }.Select(x => x.Split(' ')))
                 Q("INSERT INTO MarcacoesAcesso(IDCliente,Codigo,Data,Hora,IDTerminal,IDTarifaLinha,Tipo) VALUES(@p0,'C'+@p0,@p1,@p2,@p3,@p4,@p5)", m[0], DateTime.Today, new DateTime(1900, 1, 1, 9, int.Parse(m[2]), 0), t, linha, m[1]);
 
             Assert.Equal(new[] { "770601 | Gil" }, P.GetLotacaoAtual(db.Conn, 7706).Select(a => a.Cliente));
-            Assert.Equal(new[] { "770602 SA", "770601 EN" }, P.GetPresencas(db.Conn, 7706).Select(a => a.IDCliente + " " + a.Evento));
-            Assert.Equal(3, P.GetUltimosAcessos(db.Conn, 7706).Count);
-            var hist = P.GetUltimosAcessosCliente(db.Conn, Cli("770602"));
-            Assert.Equal(new[] { "SA Porta 7706 C770602", "EN Porta 7706 C770602" }, hist.Select(x => x.Tipo + " " + x.Terminal + " " + x.Cartao));
+            Assert.Equal(new[] { "A-770602 SA", "A-770601 EN" }, P.GetPresencas(db.Conn, 7706).Select(a => a.IDCliente + " " + a.Evento));
+            Assert.Equal(new[] { "A-770602", "A-770602", "A-770601" }, P.GetUltimosAcessos(db.Conn, 7706).Select(a => a.IDCliente));
+            var hist = P.GetUltimosAcessosCliente(db.Conn, Cli("A-770602"));
+            Assert.Equal(new[] { "SA Porta 7706 CA-770602", "EN Porta 7706 CA-770602" }, hist.Select(x => x.Tipo + " " + x.Terminal + " " + x.Cartao));
             Assert.Equal(DateTime.Today.AddHours(9).AddMinutes(2), hist[0].DataHora);
         }
 
         [Fact]
-        public void CitizenCardClientsGetTheNextIdsOfTheSeries()
+        public void CitizenCardClientsGetTheNextIdsAndNumbersOfTheSeries()
         {
             Q("INSERT INTO PontosVenda(Descricao,Serie) VALUES('Caixa CC','CC')");
             string serie = (string)Q("SELECT TOP 1 Serie FROM PontosVenda");
+            Q("INSERT INTO Clientes(IDCliente,Numero,IDEntidade,Serie,Estado) VALUES('CC-770',770,1,@p0,1)", serie);
             byte[] foto;
             using (var b = new System.Drawing.Bitmap(4, 4)) using (var m = new System.IO.MemoryStream()) { b.Save(m, System.Drawing.Imaging.ImageFormat.Png); foto = m.ToArray(); }
             using (var c = db.Open())
                 foreach (string cartao in new[] { "CC-771", "CC-772" })
                     AWSSmartTicketServer.SetCliente(c, new SmartTermModel.Citizen { FirstName = "Rui", LastName = cartao, BirthDate = "01 02 1980", Genre = "M", TaxNumber = "", CardNumber = cartao, Picture = foto, Address = new SmartTermModel.CitizenAddress() }, "0", 0);
             Assert.Equal(2, Convert.ToInt32(Q("SELECT COUNT(DISTINCT IDCliente) FROM Clientes WHERE CartaoCidadao IN ('CC-771','CC-772') AND Serie=@p0", serie)));
+            Assert.Equal(2, Convert.ToInt32(Q("SELECT COUNT(DISTINCT Numero) FROM Clientes WHERE CartaoCidadao IN ('CC-771','CC-772')")));
         }
     }
 

@@ -52,7 +52,7 @@ namespace SmartProcessor
         public class Acesso
         {
             public bool Validado;
-            public int IDCliente;
+            public string IDCliente;
             public DateTime DataHora;
             public string Codigo;
             public string Cliente;
@@ -63,8 +63,8 @@ namespace SmartProcessor
 
         public class Agregado
         {
-            public int IDClienteA;
-            public int IDClienteB;
+            public string IDClienteA;
+            public string IDClienteB;
             public string ClienteA;
             public string ClienteB;
             public string Relacao;
@@ -975,7 +975,7 @@ FROM            dbo.ClientesAgregados INNER JOIN
                             {
                                 Agregado newObjetoLinha = new Agregado();
 
-                                newObjetoLinha.IDClienteA = Convert.ToInt32(row["IDClienteB"]);
+                                newObjetoLinha.IDClienteA = row["IDClienteB"].ToString();
                                 newObjetoLinha.ClienteA = row["NumeroB"].ToString() + " | " + row["NomeB"].ToString();
                                 newObjeto.Add(newObjetoLinha);
                             }
@@ -983,7 +983,7 @@ FROM            dbo.ClientesAgregados INNER JOIN
                             {
                                 Agregado newObjetoLinha = new Agregado();
 
-                                newObjetoLinha.IDClienteA = Convert.ToInt32(row["IDClienteA"]);
+                                newObjetoLinha.IDClienteA = row["IDClienteA"].ToString();
                                 newObjetoLinha.ClienteA = row["NumeroA"].ToString() + " | " + row["NomeA"].ToString();
                                 newObjeto.Add(newObjetoLinha);
                             }
@@ -993,8 +993,8 @@ FROM            dbo.ClientesAgregados INNER JOIN
                     {
                         Agregado newObjetoLinha = new Agregado();
 
-                        newObjetoLinha.IDClienteA = Convert.ToInt32(row["IDClienteA"]);
-                        newObjetoLinha.IDClienteB = Convert.ToInt32(row["IDClienteB"]);
+                        newObjetoLinha.IDClienteA = row["IDClienteA"].ToString();
+                        newObjetoLinha.IDClienteB = row["IDClienteB"].ToString();
                         newObjetoLinha.Relacao = row["Relacao"].ToString();
                         // Unlike the branch above, a null PermitirDesconto or PermitirPagamento is
                         // not defaulted here. Convert.ToBoolean(DBNull) throws, so the method
@@ -1364,7 +1364,7 @@ ORDER BY dbo.MarcacoesIrregulares.Data DESC, dbo.MarcacoesIrregulares.Hora DESC"
                     // an empty client label.
                     newObjetoLinha.Cliente = row["IDCliente"] == DBNull.Value ? "":row["Numero"].ToString() + " | " + row["Nome"].ToString();
                     newObjetoLinha.Codigo = row["Codigo"].ToString();
-                    newObjetoLinha.IDCliente = row["IDCliente"] == DBNull.Value ? -1 : Convert.ToInt32(row["IDCliente"]);
+                    newObjetoLinha.IDCliente = row["IDCliente"] == DBNull.Value ? "-1" : row["IDCliente"].ToString();
                     newObjetoLinha.Evento = row["Evento"] == DBNull.Value ? "" : row["Evento"].ToString();
                     newObjetoLinha.Tarifa = row["Tarifa"] == DBNull.Value ? "" : row["Tarifa"].ToString();
                     newObjetoLinha.Validado = row["Validado"] != DBNull.Value && Convert.ToBoolean(row["Validado"]);
@@ -1712,18 +1712,18 @@ ORDER BY dbo.MarcacoesAcesso.Hora DESC", myConn);
 
                     newObjetoLinha.Cliente = row["IDCliente"] == DBNull.Value ? "" : row["Numero"].ToString() + " | " + row["Nome"].ToString();
                     newObjetoLinha.Codigo = row["Codigo"].ToString();
-                    newObjetoLinha.IDCliente = row["IDCliente"] == DBNull.Value ? -1 : Convert.ToInt32(row["IDCliente"]);
+                    newObjetoLinha.IDCliente = row["IDCliente"] == DBNull.Value ? "-1" : row["IDCliente"].ToString();
                     newObjetoLinha.Evento = row["Evento"] == DBNull.Value ? "" : row["Evento"].ToString();
                     newObjetoLinha.Tarifa = row["Tarifa"] == DBNull.Value ? "" : row["Tarifa"].ToString();
                     newObjetoLinha.Validado = row["Validado"] != DBNull.Value && Convert.ToBoolean(row["Validado"]);
                     newObjetoLinha.DataHora = Convert.ToDateTime(row["DataHora"]);
                     newObjetoLinha.Terminal = row["Terminal"] == DBNull.Value ? "" : row["Terminal"].ToString();
 
-                    if (newObjetoLinha.IDCliente != -1 && newObjeto.Count(x => x.IDCliente.Equals(newObjetoLinha.IDCliente)) == 0)
+                    if (newObjetoLinha.IDCliente != "-1" && newObjeto.Count(x => x.IDCliente.Equals(newObjetoLinha.IDCliente)) == 0)
                     {
                         newObjeto.Add(newObjetoLinha);
                     }
-                    if (newObjetoLinha.IDCliente == -1 && newObjetoLinha.Codigo != "" && newObjeto.Count(x => x.Codigo.Equals(newObjetoLinha.Codigo)) == 0)
+                    if (newObjetoLinha.IDCliente == "-1" && newObjetoLinha.Codigo != "" && newObjeto.Count(x => x.Codigo.Equals(newObjetoLinha.Codigo)) == 0)
                     {
                         newObjeto.Add(newObjetoLinha);
                     }
@@ -1736,19 +1736,19 @@ ORDER BY dbo.MarcacoesAcesso.Hora DESC", myConn);
 
                     newObjetoLinha.Cliente = row["IDCliente"] == DBNull.Value ? "" : row["Numero"].ToString() + " | " + row["Nome"].ToString();
                     newObjetoLinha.Codigo = row["Codigo"].ToString();
-                    newObjetoLinha.IDCliente = row["IDCliente"] == DBNull.Value ? -1 : Convert.ToInt32(row["IDCliente"]);
+                    newObjetoLinha.IDCliente = row["IDCliente"] == DBNull.Value ? "-1" : row["IDCliente"].ToString();
                     newObjetoLinha.Evento = row["Evento"] == DBNull.Value ? "" : row["Evento"].ToString();
                     newObjetoLinha.Tarifa = row["Tarifa"] == DBNull.Value ? "" : row["Tarifa"].ToString();
                     newObjetoLinha.Validado = row["Validado"] != DBNull.Value && Convert.ToBoolean(row["Validado"]);
                     newObjetoLinha.DataHora = Convert.ToDateTime(row["DataHora"]);
                     newObjetoLinha.Terminal = row["Terminal"] == DBNull.Value ? "" : row["Terminal"].ToString();
 
-                    if (newObjetoLinha.IDCliente != -1 && newObjetoSaida.Count(x => x.IDCliente.Equals(newObjetoLinha.IDCliente)) == 0 && 
+                    if (newObjetoLinha.IDCliente != "-1" && newObjetoSaida.Count(x => x.IDCliente.Equals(newObjetoLinha.IDCliente)) == 0 && 
                         newObjeto.Count(x => x.DataHora > newObjetoLinha.DataHora && x.IDCliente.Equals(newObjetoLinha.IDCliente)) == 0)
                     {
                         newObjetoSaida.Add(newObjetoLinha);
                     }
-                    if (newObjetoLinha.IDCliente == -1 && newObjetoLinha.Codigo != "" && newObjetoSaida.Count(x => x.Codigo.Equals(newObjetoLinha.Codigo)) == 0 
+                    if (newObjetoLinha.IDCliente == "-1" && newObjetoLinha.Codigo != "" && newObjetoSaida.Count(x => x.Codigo.Equals(newObjetoLinha.Codigo)) == 0 
                         && newObjeto.Count(x => x.DataHora > newObjetoLinha.DataHora && x.IDCliente.Equals(newObjetoLinha.IDCliente)) == 0)
                     {
                         newObjetoSaida.Add(newObjetoLinha);
@@ -1819,18 +1819,18 @@ ORDER BY dbo.MarcacoesAcesso.Hora DESC", myConn);
 
                     newObjetoLinha.Cliente = row["IDCliente"] == DBNull.Value ? "" : row["Numero"].ToString() + " | " + row["Nome"].ToString();
                     newObjetoLinha.Codigo = row["Codigo"].ToString();
-                    newObjetoLinha.IDCliente = row["IDCliente"] == DBNull.Value ? -1 : Convert.ToInt32(row["IDCliente"]);
+                    newObjetoLinha.IDCliente = row["IDCliente"] == DBNull.Value ? "-1" : row["IDCliente"].ToString();
                     newObjetoLinha.Evento = row["Evento"] == DBNull.Value ? "" : row["Evento"].ToString();
                     newObjetoLinha.Tarifa = row["Tarifa"] == DBNull.Value ? "" : row["Tarifa"].ToString();
                     newObjetoLinha.Validado = row["Validado"] != DBNull.Value && Convert.ToBoolean(row["Validado"]);
                     newObjetoLinha.DataHora = Convert.ToDateTime(row["DataHora"]);
                     newObjetoLinha.Terminal = row["Terminal"] == DBNull.Value ? "" : row["Terminal"].ToString();
 
-                    if (newObjetoLinha.IDCliente != -1 && newObjeto.Count(x => x.IDCliente.Equals(newObjetoLinha.IDCliente)) == 0)
+                    if (newObjetoLinha.IDCliente != "-1" && newObjeto.Count(x => x.IDCliente.Equals(newObjetoLinha.IDCliente)) == 0)
                     {
                         newObjeto.Add(newObjetoLinha);
                     }
-                    if (newObjetoLinha.IDCliente == -1 && newObjetoLinha.Codigo != "" && newObjeto.Count(x => x.Codigo.Equals(newObjetoLinha.Codigo)) == 0)
+                    if (newObjetoLinha.IDCliente == "-1" && newObjetoLinha.Codigo != "" && newObjeto.Count(x => x.Codigo.Equals(newObjetoLinha.Codigo)) == 0)
                     {
                         newObjeto.Add(newObjetoLinha);
                     }

@@ -305,7 +305,7 @@ namespace SmartProcessor
 
                 string strHash=dtDocumento.Rows[0]["Hash"]==DBNull.Value ? "" : dtDocumento.Rows[0]["Hash"].ToString();
                 // Takes the characters at positions 1, 11, 21 and 31 of the stored hash; a hash
-                // shorter than 32 characters throws ArgumentOutOfRangeException here, and an empty
+                // shorter than 31 characters throws ArgumentOutOfRangeException here, and an empty
                 // one (Hash is DBNull) throws as well.
                 obJson.strSaft=strHash.Substring(0,1)+strHash.Substring(10,1)+strHash.Substring(20,1)+strHash.Substring(30,1)+"-Processado por Programa Certificado n.º 2726/AT";
 

@@ -124,7 +124,7 @@ namespace SmartProcessor
 				string strHash = dtDocumentos.Rows[0]["Hash"] == DBNull.Value ? "" : dtDocumentos.Rows[0]["Hash"].ToString();
 
 				// Takes the characters at positions 1, 11, 21 and 31 of the stored hash. A null or
-				// short Hash (under 32 characters) makes Substring throw, so every document
+				// short Hash (under 31 characters) makes Substring throw, so every document
 				// reaching this point must carry a full hash.
 				obImprimirCLFactura.strSaft = strHash.Substring(0, 1) + strHash.Substring(10, 1) + strHash.Substring(20, 1) + strHash.Substring(30, 1) + "-Processado por Programa Certificado n.º 2726/AT";
 

@@ -151,7 +151,7 @@ WHERE dbo.DocumentosTransporte.IDDocumentoTransporte=@IDDocumentoTransporte ORDE
 
                 
                 string strHash = dtDocumento.Rows[0]["Hash"] == DBNull.Value ? "" : dtDocumento.Rows[0]["Hash"].ToString();
-                // The stored hash must have at least 32 characters. Characters at positions 1, 11,
+                // The stored hash must have at least 31 characters. Characters at positions 1, 11,
                 // 21 and 31 are printed ahead of the certification text, so an empty or short hash
                 // throws ArgumentOutOfRangeException.
                 AImprimir.strSaft = strHash.Substring(0, 1) + strHash.Substring(10, 1) + strHash.Substring(20, 1) + strHash.Substring(30, 1) + "-" + "Processado por Programa Certificado n.º 2726/AT";

@@ -503,7 +503,7 @@ FROM            dbo.DocumentosLinhas INNER JOIN
                         cr.SetParameterValue("HoraSessao", string.IsNullOrEmpty(rowTitulo.strHoraSessao) ? "" : rowTitulo.strHoraSessao);
 
                     // Only characters 1, 11, 21 and 31 of the document hash are shown, followed by
-                    // the fixed certification text. A non-empty hash shorter than 32 characters
+                    // the fixed certification text. A non-empty hash shorter than 31 characters
                     // makes Substring throw, and the ticket then counts as a failure.
                     cr.SetParameterValue("HashRef", string.IsNullOrEmpty(rowTitulo.strHashRef) ? "" : rowTitulo.strHashRef.Substring(0, 1) + rowTitulo.strHashRef.Substring(10, 1) + rowTitulo.strHashRef.Substring(20, 1) + rowTitulo.strHashRef.Substring(30, 1) + "-Processado por Programa Certificado n.º 2726/AT");
                     cr.SetParameterValue("TipoDocumentoRef", string.IsNullOrEmpty(rowTitulo.strTipoDocumentoRef) ? "" : rowTitulo.strTipoDocumentoRef);
