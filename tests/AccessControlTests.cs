@@ -31,15 +31,21 @@ namespace SmartSuite.Tests
         int Employee(SqlConnection c, string card, bool active = true, int profile = 0) =>
             Id(c, "INSERT INTO Funcionarios(Nome,Numero,Cartao,Activo,PerfilAcesso) VALUES(@p0,@p0,@p0,@p1,@p2)", card, active, profile);
 
+        // A 003 turnstile at that address whose every read is an entry.
+        void EntryTerminal(string endereco)
+        {
+            AWSSmartTicketServer.InsertTerminal(db.Conn, "Torniquete", "URANO Q3 ETHERNET", "", "", "ACT", "Ethernet", endereco, 3);
+            ATerminal t = AWSSmartTicketServer.GetTerminais(db.Conn, "WHERE Endereco='" + endereco + "'").Single();
+            t.TipoMarcacao = 3; t.Marcacoes = 1;
+            Assert.Equal("", AWSSmartTicketServer.UpdateTerminal(db.Conn, t));
+        }
+
         [Fact]
         public void ProcessarAdmitsAValidTicketOnceAndRefusesUnknownAndExpiredOnes()
         {
             using (var c = db.Open())
             {
-                AWSSmartTicketServer.InsertTerminal(db.Conn, "Torniquete", "URANO Q3 ETHERNET", "", "", "ACT", "Ethernet", "127.0.0.9", 3);
-                ATerminal t = AWSSmartTicketServer.GetTerminais(db.Conn, "WHERE Endereco='127.0.0.9'").Single();
-                t.TipoMarcacao = 3; t.Marcacoes = 1;
-                Assert.Equal("", AWSSmartTicketServer.UpdateTerminal(db.Conn, t));
+                EntryTerminal("127.0.0.9");
                 int tipo = Id(c, "INSERT INTO TiposTitulo(Descricao,NumeroEntradas,ValidadeDias) VALUES('ACT',1,3)");
                 int tarifa = Id(c, "INSERT INTO Tarifas(Ativa,Tipo,ValidadeDataInicio,ValidadeDataFim,ValidadeHoraInicio,ValidadeHoraFim) VALUES(1,'S',@p0,@p1,@p2,@p2)", Today.AddDays(-30), Today.AddDays(30), H0);
                 int linha = Id(c, "INSERT INTO TarifasLinhas(IDTarifa,IDTipoTitulo) VALUES(@p0,@p1)", tarifa, tipo);
@@ -60,6 +66,26 @@ namespace SmartSuite.Tests
                     Assert.Equal((false, msg), (r.bAbrirPorta, r.strMensagem));
                     Assert.Equal(1, N(c, "SELECT COUNT(*) FROM MarcacoesIrregulares WHERE Codigo=@p0", code));
                 }
+            }
+        }
+
+        [Fact]
+        public void ProcessarLetsAPersonInOnlyWithinTheirTimetable()
+        {
+            using (var c = db.Open())
+            {
+                EntryTerminal("127.0.0.10");
+                int inicio = DateTime.Now.Hour < 12 ? 13 : 1; // an hour away from now
+                foreach (var (card, from, to) in new[] { ("ACT-H1", H0, H0.AddDays(1).AddSeconds(-1)), ("ACT-H2", H0.AddHours(inicio), H0.AddHours(inicio + 1)) })
+                {
+                    int horario = Id(c, "INSERT INTO Horarios(Descricao) VALUES(@p0)", card);
+                    N(c, "INSERT INTO HorariosLinhas(IDHorario,HoraInicio,HoraFim,Monday,Tuesday,Wednesday,Thursday,Friday,Saturday,Sunday) VALUES(@p0,@p1,@p2,1,1,1,1,1,1,1)", horario, from, to);
+                    N(c, "INSERT INTO Autorizados(Nome,Numero,Cartao,IDEntidade,IDHorario) VALUES(@p0,@p0,@p0,1,@p1)", card, horario);
+                }
+                AResultado r = AWSSmartTicketServer.Processar(db.Conn, "127.0.0.10", "", "ACT-H1", 0, 0);
+                Assert.Equal((true, "Cartão Válido Entrada"), (r.bAbrirPorta, r.strMensagem));
+                r = AWSSmartTicketServer.Processar(db.Conn, "127.0.0.10", "", "ACT-H2", 0, 0);
+                Assert.Equal((false, "Cartão fora do horário"), (r.bAbrirPorta, r.strMensagem));
             }
         }
 

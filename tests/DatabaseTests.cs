@@ -81,6 +81,24 @@ namespace SmartSuite.Tests
         }
 
         [Fact]
+        public void SessionFaresOfAnEventByDateAreListedForTodaysWeekday()
+        {
+            DateTime d = DateTime.Today;
+            using (var c = Open())
+            {
+                int ev = DatabaseFixture.Insert(c, "INSERT INTO Eventos(Descricao,Ativo,TarifasPorData) VALUES('Cinema',1,1)");
+                int[] ts = new[] { d, d.AddDays(1) }.Select(dia => DatabaseFixture.Insert(c, "INSERT INTO TarifasSessoes(IDTarifa,HoraInicio) VALUES(@p0,@p1)",
+                    DatabaseFixture.Insert(c, "INSERT INTO Tarifas(IDEvento,Descricao,Ativa,ValidadeDataInicio,ValidadeDataFim,ValidadeHoraInicio," + dia.DayOfWeek + ") VALUES(@p0,@p1,1,@p2,@p3,@p4,1)",
+                        ev, dia.DayOfWeek.ToString(), d.AddDays(-1), d.AddDays(1), new DateTime(1900, 1, 1)), new DateTime(1900, 1, 1, 23, 59, 59))).ToArray();
+
+                DataTable tarifas = APos.GetTarifas(c, ev, "Administrador", 0, DateTime.Now, out bool bPorData);
+                Assert.True(bPorData);
+                int tf = Convert.ToInt32(Scalar(c, "SELECT IDTarifa FROM TarifasSessoes WHERE IDTarifaSessao=@p0", ts[0]));
+                Assert.Equal(new[] { tf + "|" + ts[0] + " " + d.DayOfWeek + " 23:59" }, tarifas.Rows.Cast<DataRow>().Select(r => r["ID"] + " " + r["Descricao"]));
+            }
+        }
+
+        [Fact]
         public void InserirStoresTheTicketUnderTheNextNumberOfItsSeries()
         {
             var e = new AEmissor { obPontoVenda = new APos.PontoVenda { nIDEntidade = 71, strUtilizador = "Administrador", strPontoVenda = "Bilheteira", listZonasAcesso = new List<int>() } };

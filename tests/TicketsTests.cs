@@ -40,6 +40,25 @@ namespace SmartSuite.Tests
             return Enumerable.Range(0, n).Select(_ => AProcessarTitulos.Inserir(c.CreateCommand(), t, e, doc, doc + "-0", serie, false, false, "")).ToArray();
         }
 
+        [Fact]
+        public void CatalogueListsAProductAndItsSaleIsHeldToTheStock()
+        {
+            using (var c = db.Open())
+            {
+                int tf = Id(c, "INSERT INTO Tarifas(Descricao,Tipo) VALUES('Loja','P')");
+                int tipo = Id(c, "INSERT INTO TiposTitulo(Descricao,ClassificacaoSaft,Quantidade,QuantidadeMinima,Fotografia) VALUES('Caneca','P',2,0,@p0)", new byte[] { 7 });
+                int tl = Id(c, "INSERT INTO TarifasLinhas(IDTarifa,IDTipoTitulo,Valor) VALUES(@p0,@p1,5)", tf, tipo);
+                var row = APos.GetTarifasLinhasProdutos(c, tf, "Administrador", 0, "", new List<int>()).Rows.Cast<System.Data.DataRow>().Single();
+                Assert.Equal(new object[] { tl, "Caneca", 5m, 2, (byte)7 }, new[] { Convert.ToInt32(row["ID"]), row["Descricao"], row["Valor"], Convert.ToInt32(row["Badge"]), ((byte[])row["Foto"])[0] });
+
+                var e = new AEmissor { obPontoVenda = new APos.PontoVenda { nIDEntidade = 1, strUtilizador = "Ana", strPontoVenda = "Loja", listZonasAcesso = new List<int>() } };
+                var t = new ATitulo { nIDTarifa = tf, nIDTarifaLinha = tl, nSaldo = 3, strTipoTitulo = "Caneca", eTipoProdutoSaft = TipoProdutoSaft.Produto, ValorUnitario = 5m, strTipoPagamento = "Numerario" };
+                Assert.Equal("Quantidade disponivel é de 2 / Caneca", Assert.ThrowsAny<Exception>(() => AProcessarTitulos.Inserir(c.CreateCommand(), t, e, "", "", "TKS", true, false, "")).Message);
+                t.nSaldo = 2;
+                Assert.Equal("TKS-1", AProcessarTitulos.Inserir(c.CreateCommand(), t, e, "", "", "TKS", true, false, ""));
+            }
+        }
+
         // <temp>/<guid>/pos, whose Reports/<name> holds text.
         static string Pos(string name, string text)
         {

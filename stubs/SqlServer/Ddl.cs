@@ -12,6 +12,7 @@ namespace SqlServerStub
     {
         void Ddl(List<Tok> s)
         {
+            if (s[0].Is("CREATE") && s[1].Is("DATABASE")) { Done(); return; } // the one database file is the database named
             var t = Rw(s);
             bool index = t.Count > 1 && (t[1].Is("INDEX") || t[2].Is("INDEX") || t[3].Is("INDEX"));
             if (t[0].Is("ALTER") && t[1].Is("INDEX")) { Done(); return; } // REBUILD / REORGANIZE: nothing to do

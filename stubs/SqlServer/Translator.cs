@@ -94,7 +94,7 @@ namespace SqlServerStub
                 if (t.IsOp(")")) depth--;
                 if (depth == 0 && t.IsOp(";")) { flush(); continue; }
                 if (t.Is("CASE")) caseDepth++;
-                if (depth == 0 && t.K == K.Word && Starters.Contains(t.U) && !(t.Is("END") && caseDepth > 0) && StartsHere(cur, toks, i))
+                if (depth == 0 && t.K == K.Word && Starters.Contains(t.U) && !((t.Is("END") || t.Is("ELSE")) && caseDepth > 0) && StartsHere(cur, toks, i))
                 {
                     flush();
                     cur.Add(t);
@@ -388,7 +388,7 @@ namespace SqlServerStub
             return o;
         }
 
-        static readonly string[] DateForms = { "yyyy-M-d", "yyyy-M-d H:mm", "yyyy-M-d H:mm:ss", "yyyy-M-d H:mm:ss.fff", "yyyy-M-dTH:mm:ss", "yyyy-M-dTH:mm:ss.fff" };
+        static readonly string[] DateForms = { "yyyy-M-d", "yyyy-M-d H:mm", "yyyy-M-d H:mm:ss", "yyyy-M-d H:mm:ss.fff", "yyyy-M-dTH:mm:ss", "yyyy-M-dTH:mm:ss.fff", "H:mm", "H:mm:ss", "H:mm:ss.fff", "h:mm tt", "h:mm:ss tt" };
 
         static bool IsCompare(Tok x) { return x.K == K.Op && (x.T == "=" || x.T == "<>" || x.T == "!=" || x.T == "<" || x.T == ">" || x.T == "<=" || x.T == ">=") || x.Is("BETWEEN"); }
 
@@ -401,8 +401,8 @@ namespace SqlServerStub
                 if (t[i].K != K.Str) continue;
                 bool compared = (i > 0 && IsCompare(t[i - 1])) || (i + 1 < t.Count && IsCompare(t[i + 1]) && !t[i + 1].Is("BETWEEN"))
                     || (i > 2 && t[i - 1].Is("AND") && t[i - 3].Is("BETWEEN"));
-                if (compared && DateTime.TryParseExact(t[i].T.Substring(1, t[i].T.Length - 2), DateForms, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d))
-                    t[i] = S(Values.FromDate(d));
+                if (compared && DateTime.TryParseExact(t[i].T.Substring(1, t[i].T.Length - 2), DateForms, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.NoCurrentDateDefault, out var d))
+                    t[i] = S(Values.FromDate(d.Year == 1 ? new DateTime(1900, 1, 1) + d.TimeOfDay : d)); // a time alone is on 1900-01-01
             }
         }
 
