@@ -129,14 +129,21 @@ namespace SmartSuite.Tests
         {
             Q("INSERT INTO PontosVenda(Descricao,Serie) VALUES('Caixa CC','CC')");
             string serie = (string)Q("SELECT TOP 1 Serie FROM PontosVenda");
-            Q("INSERT INTO Clientes(IDCliente,Numero,IDEntidade,Serie,Estado) VALUES('CC-770',770,1,@p0,1)", serie);
             byte[] foto;
             using (var b = new System.Drawing.Bitmap(4, 4)) using (var m = new System.IO.MemoryStream()) { b.Save(m, System.Drawing.Imaging.ImageFormat.Png); foto = m.ToArray(); }
             using (var c = db.Open())
-                foreach (string cartao in new[] { "CC-771", "CC-772" })
-                    AWSSmartTicketServer.SetCliente(c, new SmartTermModel.Citizen { FirstName = "Rui", LastName = cartao, BirthDate = "01 02 1980", Genre = "M", TaxNumber = "", CardNumber = cartao, Picture = foto, Address = new SmartTermModel.CitizenAddress() }, "0", 0);
-            Assert.Equal(2, Convert.ToInt32(Q("SELECT COUNT(DISTINCT IDCliente) FROM Clientes WHERE CartaoCidadao IN ('CC-771','CC-772') AND Serie=@p0", serie)));
-            Assert.Equal(2, Convert.ToInt32(Q("SELECT COUNT(DISTINCT Numero) FROM Clientes WHERE CartaoCidadao IN ('CC-771','CC-772')")));
+            {
+                // a table with no client of that entity and series yet, rolled back at the end
+                DatabaseFixture.Scalar(c, "BEGIN TRAN; DELETE FROM Clientes WHERE IDEntidade=1");
+                try
+                {
+                    foreach (string cartao in new[] { "CC-771", "CC-772" })
+                        AWSSmartTicketServer.SetCliente(c, new SmartTermModel.Citizen { FirstName = "Rui", LastName = cartao, BirthDate = "01 02 1980", Genre = "M", TaxNumber = "", CardNumber = cartao, Picture = foto, Address = new SmartTermModel.CitizenAddress() }, "0", 0);
+                    Assert.Equal(2, Convert.ToInt32(DatabaseFixture.Scalar(c, "SELECT COUNT(DISTINCT IDCliente) FROM Clientes WHERE CartaoCidadao IN ('CC-771','CC-772') AND Serie=@p0", serie)));
+                    Assert.Equal("1 2", DatabaseFixture.Scalar(c, "SELECT CAST(MIN(Numero) AS nvarchar) + ' ' + CAST(MAX(Numero) AS nvarchar) FROM Clientes WHERE CartaoCidadao IN ('CC-771','CC-772')"));
+                }
+                finally { DatabaseFixture.Scalar(c, "ROLLBACK"); }
+            }
         }
     }
 

@@ -45,11 +45,20 @@ namespace SmartSuite.Tests
         {
             using (var c = db.Open())
             {
-                int tf = Id(c, "INSERT INTO Tarifas(Descricao,Tipo) VALUES('Loja','P')");
+                int tf = Id(c, "INSERT INTO Tarifas(Descricao,Tipo,Ativa,ValidadeDataInicio,ValidadeDataFim) VALUES('Loja','P',1,@p0,@p1)", DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1));
+                Q(c, "INSERT INTO PerfisTarifas(IDTarifa,IDPerfil) VALUES(@p0,7701)", tf);
+                var ecra = APos.GetTarifasProdutos(c, "Ana", 7701, DateTime.Now).Rows.Cast<System.Data.DataRow>().ToList();
+                Assert.Equal(new object[] { 0, tf }, ecra.Select(x => (object)Convert.ToInt32(x["ID"])).ToArray());
+                Assert.Equal("Loja", ecra[1]["Descricao"]);
+
                 int tipo = Id(c, "INSERT INTO TiposTitulo(Descricao,ClassificacaoSaft,Quantidade,QuantidadeMinima,Fotografia) VALUES('Caneca','P',2,0,@p0)", new byte[] { 7 });
                 int tl = Id(c, "INSERT INTO TarifasLinhas(IDTarifa,IDTipoTitulo,Valor) VALUES(@p0,@p1,5)", tf, tipo);
                 var row = APos.GetTarifasLinhasProdutos(c, tf, "Administrador", 0, "", new List<int>()).Rows.Cast<System.Data.DataRow>().Single();
                 Assert.Equal(new object[] { tl, "Caneca", 5m, 2, (byte)7 }, new[] { Convert.ToInt32(row["ID"]), row["Descricao"], row["Valor"], Convert.ToInt32(row["Badge"]), ((byte[])row["Foto"])[0] });
+                // a product sold without stock control shows no stock alert to a profile's user
+                Id(c, "INSERT INTO TarifasLinhas(IDTarifa,IDTipoTitulo,Valor) VALUES(@p0,@p1,1)", tf, Id(c, "INSERT INTO TiposTitulo(Descricao,ClassificacaoSaft,Quantidade,SemControloQuantidade) VALUES('Saco','P',0,1)"));
+                var saco = APos.GetTarifasLinhasProdutos(c, tf, "Ana", 7701, "", new List<int>()).Rows.Cast<System.Data.DataRow>().Single(x => (string)x["Descricao"] == "Saco");
+                Assert.Equal(new object[] { "", "none" }, new[] { saco["Tooltip"], saco["Cor"] });
 
                 var e = new AEmissor { obPontoVenda = new APos.PontoVenda { nIDEntidade = 1, strUtilizador = "Ana", strPontoVenda = "Loja", listZonasAcesso = new List<int>() } };
                 var t = new ATitulo { nIDTarifa = tf, nIDTarifaLinha = tl, nSaldo = 3, strTipoTitulo = "Caneca", eTipoProdutoSaft = TipoProdutoSaft.Produto, ValorUnitario = 5m, strTipoPagamento = "Numerario" };

@@ -82,8 +82,8 @@ namespace SmartProcessor
             if (strUtilizador != "Administrador")
             {
                 strSQL = "SELECT        dbo.TarifasLinhas.IDTarifaLinha AS ID, NULL AS PedirPais, dbo.TiposTitulo.Descricao,\r\n" +
-                         "CASE  \r\n     WHEN ISNULL(QuantidadeMinima,0) >= ISNULL(Quantidade,0) THEN 'black'   \r\n     ELSE ISNULL(dbo.TiposTitulo.Cor, ISNULL(dbo.Tarifas.Cor, 'none'))\r\nEND AS Cor,\r\n" +
-                         "CASE  \r\n     WHEN ISNULL(QuantidadeMinima,0) >= ISNULL(Quantidade,0) THEN '" + ASmartProcessorObjects.GetString("Alerta_de_stock_mínimo") + "'   \r\n     ELSE '' \r\nEND AS Tooltip,\r\n" +
+                         "CASE  \r\n     WHEN ISNULL(QuantidadeMinima,0) >= ISNULL(Quantidade,0) AND ISNULL(SemControloQuantidade,0)=0 THEN 'black'   \r\n     ELSE ISNULL(dbo.TiposTitulo.Cor, ISNULL(dbo.Tarifas.Cor, 'none'))\r\nEND AS Cor,\r\n" +
+                         "CASE  \r\n     WHEN ISNULL(QuantidadeMinima,0) >= ISNULL(Quantidade,0) AND ISNULL(SemControloQuantidade,0)=0 THEN '" + ASmartProcessorObjects.GetString("Alerta_de_stock_mínimo") + "'   \r\n     ELSE '' \r\nEND AS Tooltip,\r\n" +
                          "ISNULL(dbo.TarifasLinhas.Valor,0) AS Valor, \r\n" +
                          "ISNULL(ISNULL( (SELECT TOP 1 dbo.Descontos.Valor\r\nFROM            dbo.Descontos INNER JOIN\r\n                         dbo.DescontosTiposTitulo ON dbo.Descontos.IDDesconto = dbo.DescontosTiposTitulo.IDDesconto\r\nWHERE        (dbo.Descontos.Ativo = 1) AND (GETDATE() BETWEEN dbo.Descontos.Inicio AND dbo.Descontos.Fim) AND (dbo.DescontosTiposTitulo.IDTipoTitulo = dbo.TarifasLinhas.IDTipoTitulo) AND  (dbo.Descontos.IDDesconto NOT IN (SELECT IDDesconto FROM DescontosClientesCategorias)) )\r\n" +
                          ",\r\n(SELECT TOP 1 dbo.Descontos.Valor\r\nFROM            dbo.Descontos \r\nWHERE        (dbo.Descontos.Ativo = 1) AND (GETDATE() BETWEEN dbo.Descontos.Inicio AND dbo.Descontos.Fim) \r\n" +

@@ -252,7 +252,7 @@ namespace SmartProcessor
                     DECLARE @Numero INT;
                     SELECT @Sequencia = ISNULL(Max(Sequencia), 0) + 1 FROM Clientes WHERE ISNULL(Serie, @Serie)= @Serie;
                     SET @IDCliente = CAST(@Serie AS NVARCHAR) + '-' + CAST(@Sequencia AS NVARCHAR);                    
-                    SELECT @Numero = MAX(ISNULL(Numero,0))+1 FROM Clientes WHERE IDEntidade=1 AND ISNULL(Serie, @Serie)= @Serie
+                    SELECT @Numero = ISNULL(MAX(Numero), 0) + 1 FROM Clientes WHERE IDEntidade=1 AND ISNULL(Serie, @Serie)= @Serie
 INSERT INTO Clientes(IDCliente,Numero,Estado,Nome,Morada,Morada2,CodigoPostal,Localidade,IDClienteCategoria,Fotografia,DataNascimento,Sexo,NIF,CartaoCidadao,Serie,Sequencia,IDEntidade) 
 VALUES(@IDCliente,@Numero,1,@Nome,@Morada,@Morada2,@CodigoPostal,@Localidade,@IDClienteCategoria,@Fotografia,@DataNascimento,@Sexo,@NIF,@CartaoCidadao,@Serie,@Sequencia,1)"
                     , myConn);

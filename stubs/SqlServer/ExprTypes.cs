@@ -55,6 +55,13 @@ namespace SqlServerStub
         string Guess(List<Tok> e, List<Tok> query)
         {
             while (e.Count > 2 && e[0].IsOp("(") && Translator.Match(e, 0) == e.Count - 1) e = e.Skip(1).Take(e.Count - 2).ToList();
+            // CAST and CONVERT: the type they name, also inside the CAST(... AS INTEGER/REAL) that compares numbers
+            if (e.Count > 5 && e[0].Is("CAST") && e[1].IsOp("(") && Translator.Match(e, 1) == e.Count - 1 && e[e.Count - 3].Is("AS")) e = e.Skip(2).Take(e.Count - 5).ToList();
+            if (e.Count > 3 && e[1].IsOp("(") && Translator.Match(e, 1) == e.Count - 1)
+            {
+                if (e[0].Is("tcast") && e[e.Count - 2].K == K.Str) return e[e.Count - 2].T.Trim('\'', ' ');
+                if (e[0].Is("tconvert") && e[2].K == K.Str) return e[2].T.Trim('\'', ' ');
+            }
             if (e.Count == 1 && e[0].K == K.Num) return e[0].T.Contains(".") ? "decimal_float_38_" + (e[0].T.Length - e[0].T.IndexOf('.') - 1) : "int";
             if (e.Count == 1 && e[0].K == K.Str) return "nvarchar(4000)";
             if (e.Count > 3 && (e[0].Is("tadd") || e[0].Is("tsub")) && e[1].IsOp("(") && Translator.Match(e, 1) == e.Count - 1)
