@@ -228,7 +228,7 @@ namespace SmartProcessor
             row2["Qtd"] = arPara[1];
             row2["Descricao"] = arPara[2].Replace("\t", "").Replace("\n", "");
             row2["DescricaoOriginal"] = row2["Descricao"];
-            row2["Valor"] = arPara[4] == "" ? Convert.ToDouble(arPara[3].Replace("€", "")) : Convert.ToDouble(arPara[3].Replace("€", "")) / ((100 - Convert.ToDouble(arPara[4].Replace("%", ""))) * 0.01);
+            row2["Valor"] = arPara[4] == "" || Convert.ToDouble(arPara[4].Replace("%", "")) == 100 ? Convert.ToDouble(arPara[3].Replace("€", "")) : Convert.ToDouble(arPara[3].Replace("€", "")) / ((100 - Convert.ToDouble(arPara[4].Replace("%", ""))) * 0.01);
             row2["Desconto"] = arPara[4] == "" ? "0" : arPara[4].Replace("%", "");
             dtBasket.Rows.Add(row2);
             SetMostradorCliente(dicLogin, row2["Qtd"].ToString() + " x " + row2["Descricao"].ToString(), Convert.ToDouble(row2["Valor"]).ToString("0.00"), bCustomerDisplay);
@@ -241,7 +241,7 @@ namespace SmartProcessor
         {
             strError = "";
             bool bComLotacao = false;
-            double dValor = arPara[4] == "" ? Convert.ToDouble(arPara[3].Replace("€", "")) : Convert.ToDouble(arPara[3].Replace("€", "")) / ((100 - Convert.ToDouble(arPara[4].Replace("%", ""))) * 0.01);
+            double dValor = arPara[4] == "" || Convert.ToDouble(arPara[4].Replace("%", "")) == 100 ? Convert.ToDouble(arPara[3].Replace("€", "")) : Convert.ToDouble(arPara[3].Replace("€", "")) / ((100 - Convert.ToDouble(arPara[4].Replace("%", ""))) * 0.01);
             string strVisitaGuiada = "";
             SqlConnection myConn = new SqlConnection(strConnectionString);
             try
@@ -268,9 +268,9 @@ namespace SmartProcessor
                     cmdTarifaLinhasProdutosVendida.Parameters.AddWithValue("@IDTarifaLinha", arPara[0]);
 
                     object objTarifaLinhaQuantidadeVendida=cmdTarifaLinhasProdutosVendida.ExecuteScalar();
-                    if (objTarifaLinhaQuantidadeVendida != null && objTarifaLinhaQuantidadeVendida != DBNull.Value)
+                    if (objTarifaLinhaQuantidadeVendida != null)
                     {
-                        int nLotacao = Convert.ToInt32(objTarifaLinhaQuantidade) - Convert.ToInt32(objTarifaLinhaQuantidadeVendida);
+                        int nLotacao = Convert.ToInt32(objTarifaLinhaQuantidade) - (objTarifaLinhaQuantidadeVendida == DBNull.Value ? 0 : Convert.ToInt32(objTarifaLinhaQuantidadeVendida));
                         //Already in basket
                         int nQtdBasket = 0;
                         foreach (DataRow row in dtBasket.Select("ID=" + arPara[0]))
