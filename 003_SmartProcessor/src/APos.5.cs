@@ -55,9 +55,9 @@ namespace SmartProcessor
                 }
                 decimal dSaldo = dValor - dValorUsado;
                 decimal dSaldoUtilizado = dSaldo;
-                if (dSaldoUtilizado > dValor)
+                if (dSaldoUtilizado > dTotalVenda)
                 {
-                    dSaldoUtilizado = dValor;
+                    dSaldoUtilizado = dTotalVenda;
                 }
                 if (DateTime.Today > dtExpiracao)
                 {
