@@ -280,9 +280,9 @@ namespace SmartProcessor
                         {
                             e = new AEmissor();
                             e.strIDCliente = IDCliente;
-                            e.strNIF = dicFatura["NIF"];
-                            e.strNome = dicFatura["Nome"];
-                            if (dicFatura["Morada"] != "")
+                            e.strNIF = dicFatura.Count > 0 ? dicFatura["NIF"] : "";
+                            e.strNome = dicFatura.Count > 0 ? dicFatura["Nome"] : "";
+                            if (dicFatura.Count > 0 && dicFatura["Morada"] != "")
                             {
                                 e.obMorada = new AMorada()
                                 {
@@ -308,15 +308,16 @@ namespace SmartProcessor
                         {
                             e = new AEmissor();
                             e.strIDCliente = IDCliente;
-                            e.strNIF = dicFatura["NIF"];
-                            e.strNome = dicFatura["Nome"];
-                            e.obMorada = new AMorada()
-                            {
-                                strMorada = dicFatura["Morada"] + " " + dicFatura["Morada2"],
-                                strLocalidade = dicFatura["Localidade"],
-                                strCodigoPostal = dicFatura["CodigoPostal"],
-                                strPais = dicFatura["Pais"]
-                            };
+                            e.strNIF = dicFatura.Count > 0 ? dicFatura["NIF"] : "";
+                            e.strNome = dicFatura.Count > 0 ? dicFatura["Nome"] : "";
+                            if (dicFatura.Count > 0)
+                                e.obMorada = new AMorada()
+                                {
+                                    strMorada = dicFatura["Morada"] + " " + dicFatura["Morada2"],
+                                    strLocalidade = dicFatura["Localidade"],
+                                    strCodigoPostal = dicFatura["CodigoPostal"],
+                                    strPais = dicFatura["Pais"]
+                                };
                             e.obPontoVenda = obPontoVenda;
                             e.bFaturaPorTitulo = true;
                             e.strObservacoes = strObservacoes;
@@ -368,7 +369,7 @@ namespace SmartProcessor
                                 // A valid electronic-invoice email turns off sending to the
                                 // printer; the document is rendered to files instead for
                                 // attaching. The flag stays off for later copies.
-                                if (Convert.ToBoolean(dicFatura["FaturaEletronica"]) && !string.IsNullOrEmpty(dicFatura["Email"]) && AAlertas.IsValidEmailAddress(dicFatura["Email"]))
+                                if (dicFatura.Count > 0 && Convert.ToBoolean(dicFatura["FaturaEletronica"]) && !string.IsNullOrEmpty(dicFatura["Email"]) && AAlertas.IsValidEmailAddress(dicFatura["Email"]))
                                 {
                                     bGerarImpressao = false;
                                 }
