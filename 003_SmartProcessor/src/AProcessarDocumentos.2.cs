@@ -43,8 +43,9 @@ namespace SmartProcessor
             foreach (var docFatura in listDocumentos)
             {
                 // GetTempFileName creates an empty file; appending ".png" gives a second path, and
-                // only that .png path is cleaned up below.
-                string strCodePathTemp = Path.GetTempFileName() + ".png";
+                // both paths are cleaned up below.
+                string strTempBase = Path.GetTempFileName();
+                string strCodePathTemp = strTempBase + ".png";
 
                 try
                 {
@@ -126,6 +127,9 @@ namespace SmartProcessor
 
                 if (File.Exists(strCodePathTemp))
                     File.Delete(strCodePathTemp);
+
+                if (File.Exists(strTempBase))
+                    File.Delete(strTempBase);
             }
 
             if (report != null)
@@ -227,9 +231,13 @@ namespace SmartProcessor
                 {
                     // The hash is computed with the sequence number recomputed as the previous
                     // row's number plus one, and a fixed verification date of 1900-01-01; when no
-                    // previous row exists the reader returns nothing, strHash stays empty and the
-                    // first receipt of a series keeps no hash.
+                    // previous row exists the receipt is the first of its series, numbered 1, and
+                    // is hashed with an empty previous hash.
                     strHash = ASAFT.GenerateHash(dtDataHora, new DateTime(1900, 1, 1), Enum.GetName(typeof(TipoDocumentoSaft), tipoDocumento), strSerie, Convert.ToInt32(dr["NumeroDocumento"]) + 1, dValorTotal, dr["Hash"].ToString());
+                }
+                else
+                {
+                    strHash = ASAFT.GenerateHash(dtDataHora, new DateTime(1900, 1, 1), Enum.GetName(typeof(TipoDocumentoSaft), tipoDocumento), strSerie, 1, dValorTotal, "");
                 }
             }
 

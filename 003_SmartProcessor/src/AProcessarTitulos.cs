@@ -385,8 +385,9 @@ FROM            dbo.DocumentosLinhas INNER JOIN
                 bool bPrint = false;
                 // Each ticket gets its own temporary PNG path. The report reads the barcode from
                 // that path through the CodePath parameter, and the file is deleted after the
-                // ticket whatever the outcome.
-                string strCodePath = Path.GetTempFileName() + ".png";
+                // ticket whatever the outcome, as is the empty file GetTempFileName creates.
+                string strTempBase = Path.GetTempFileName();
+                string strCodePath = strTempBase + ".png";
                 ASmartProcessorObjects.WriteErrorInLog(strCodePath);
                 try
                 {
@@ -558,6 +559,9 @@ FROM            dbo.DocumentosLinhas INNER JOIN
 
                 if (File.Exists(strCodePath))
                     File.Delete(strCodePath);
+
+                if (File.Exists(strTempBase))
+                    File.Delete(strTempBase);
             }
 
             if (cr != null)
