@@ -59,12 +59,15 @@ namespace SmartProcessor
 
             string strIDDocumento="";
             string strIDEmissor="-1";
+            int nLinhaInicial=0;
 
             // Consecutive issuers with the same client id share one invoice, unless an issuer asks
             // for one invoice per ticket, which resets the current document first.
             foreach(AEmissor obEmissor in listEmissores)
             {
                 decimal ValorTotalTitulos = 0;
+                for(int i=0,nCount= obEmissor.Titulos.Count;i<nCount;i++)
+                    ValorTotalTitulos += System.Convert.ToDecimal(obEmissor.Titulos[i].ValorUnitario);
                 if (obEmissor.bFaturaPorTitulo)
                 {
                     strIDDocumento = "";
@@ -73,10 +76,10 @@ namespace SmartProcessor
 
                 if (strIDEmissor.Equals(obEmissor.strIDCliente) == false)
                 {   
+                    nLinhaInicial = 0;
+                    strIDDocumento = "";
                     // Tickets whose unit values add up to zero produce no invoice, and their
                     // tickets are then inserted without a document.
-                    for(int i=0,nCount= obEmissor.Titulos.Count;i<nCount;i++)
-                        ValorTotalTitulos += System.Convert.ToDecimal(obEmissor.Titulos[i].ValorUnitario);
 
                     // Caso o emissor tenha titulos e o valor dos mesmos seja superior a 0!
                     if( obEmissor.Titulos.Count> 0  && ValorTotalTitulos > 0m)
@@ -86,22 +89,24 @@ namespace SmartProcessor
                         if (obEmissor.bFaturaPorTitulo && obEmissor.Titulos[0].ValorUnitario > 0m)
                         {
                             List<TipoPagamento> listaTipoPagamentos = new List<TipoPagamento>();
+                            float ValorTituloRestante = System.Convert.ToSingle(obEmissor.Titulos[0].ValorLiquido);
 
-                            // Splits the payments for a single ticket: each method gives at most
-                            // the ticket's net value and keeps what is left over, so the shared
+                            // Splits the payments for a single ticket: the methods together give at
+                            // most the ticket's net value and keep what is left over, so the shared
                             // list is changed in place for the following issuers.
                             foreach (TipoPagamento TipoPagamentoTitulo in lTiposPagamentos)
                             {
-                                if (TipoPagamentoTitulo.dValor > 0f)
+                                if (TipoPagamentoTitulo.dValor > 0f && ValorTituloRestante > 0f)
                                 {
                                     float ValorParaAdicionar = TipoPagamentoTitulo.dValor;
 
                                     // Only the first ticket's net value caps the split, so
                                     // per-ticket invoicing expects one ticket type per issuer.
-                                    if (TipoPagamentoTitulo.dValor >= System.Convert.ToSingle(obEmissor.Titulos[0].ValorLiquido))
-                                        ValorParaAdicionar = System.Convert.ToSingle(obEmissor.Titulos[0].ValorLiquido);
+                                    if (TipoPagamentoTitulo.dValor >= ValorTituloRestante)
+                                        ValorParaAdicionar = ValorTituloRestante;
 
                                     TipoPagamentoTitulo.dValor -= ValorParaAdicionar;
+                                    ValorTituloRestante -= ValorParaAdicionar;
 
                                     listaTipoPagamentos.Add(new TipoPagamento
                                     {
@@ -132,6 +137,8 @@ namespace SmartProcessor
                     if (strIDDocumento != "")
                         lDocumentos.Add(strIDDocumento);
                 }
+                else
+                    obEmissor.strIDDocumento = strIDDocumento;
 
                 // Maps each invoice line id to the tickets grouped into it, so that tickets of the
                 // same type are not written twice.
@@ -168,7 +175,7 @@ namespace SmartProcessor
                                     listTitulos.Add(dadotitulo);
                                 }
                                 obEmissor.Titulos[j].nSaldo = fold;
-                                strIDDocumentoLinha = AddDocumentoLinha(cmd, strIDDocumento, j, fold, obEmissor.Titulos[j].strTipoTitulo, obEmissor.Titulos[j].ValorUnitario, obEmissor.Titulos[j].ValorIva, obEmissor.Titulos[j].nIDTaxaIva, obEmissor.Titulos[j].DescontoComercial, null);
+                                strIDDocumentoLinha = AddDocumentoLinha(cmd, strIDDocumento, nLinhaInicial + j, fold, obEmissor.Titulos[j].strTipoTitulo, obEmissor.Titulos[j].ValorUnitario, obEmissor.Titulos[j].ValorIva, obEmissor.Titulos[j].nIDTaxaIva, obEmissor.Titulos[j].DescontoComercial, null);
                                 dictDocumentosLinhas.Add(strIDDocumentoLinha, listTitulos);
                             }
 
@@ -232,6 +239,8 @@ namespace SmartProcessor
                 // issuers ends up with its final sums.
                 if (strIDDocumento != null && strIDDocumento.Length > 0)
                     SetTotais(cmd, strIDDocumento);
+
+                nLinhaInicial += obEmissor.Titulos.Count;
 
             }
         }
@@ -354,10 +363,9 @@ namespace SmartProcessor
                     // 27.00 - 1.35 = 25.65.
                     decimal dTotalComDF = dTotal - (dTotal*(dDescFinaceiroPerc/100));
 
-                    // The financial discount shown is grossed up by a fixed factor of 1.23 for
-                    // every line, whatever that line's own rate is; the per-rate totals below use
-                    // dTaxaIva instead.
-                    dDescFinanceiro +=(dTotal*(dDescFinaceiroPerc/100))*(decimal)1.23;
+                    // The financial discount shown is grossed up by each line's own rate, as the
+                    // per-rate totals below also use dTaxaIva.
+                    dDescFinanceiro +=(dTotal*(dDescFinaceiroPerc/100))*(1+dTaxaIva/100);
                     string strMotivo=dr["Motivo"]==DBNull.Value ? "" : dr["Motivo"].ToString();
 
                     // Each line is rounded to cents before being added, so the base total is a sum
