@@ -239,9 +239,8 @@ namespace SmartProcessor
 				}
 				cmd.Parameters.Clear();
 				// Only tickets whose type loads a customer balance take their value back off that
-				// customer; the inner SELECT must return one value, so a document with several
-				// such tickets makes this statement fail and rolls back the run.
-				cmd.CommandText = "UPDATE Clientes SET Saldo=Saldo-(SELECT Valor FROM Titulos WHERE IDDocumento=@IDDocumento) WHERE IDCliente IN (SELECT dbo.Titulos.IDCliente\r\n" +
+				// customer; the inner SELECT sums those tickets of the document held by each customer.
+				cmd.CommandText = "UPDATE Clientes SET Saldo=Saldo-(SELECT SUM(T.Valor) FROM dbo.Titulos AS T INNER JOIN dbo.TarifasLinhas AS TL ON T.IDTarifaLinha = TL.IDTarifaLinha INNER JOIN dbo.TiposTitulo AS TT ON TL.IDTipoTitulo = TT.IDTipoTitulo WHERE TT.EmissaoCarregamentoSaldo = 1 AND T.IDDocumento=@IDDocumento AND T.IDCliente=Clientes.IDCliente) WHERE IDCliente IN (SELECT dbo.Titulos.IDCliente\r\n" +
 								   "FROM            dbo.Titulos INNER JOIN\r\n                         dbo.TarifasLinhas ON dbo.Titulos.IDTarifaLinha = dbo.TarifasLinhas.IDTarifaLinha INNER JOIN\r\n                         dbo.TiposTitulo ON dbo.TarifasLinhas.IDTipoTitulo = dbo.TiposTitulo.IDTipoTitulo\r\nWHERE        (dbo.TiposTitulo.EmissaoCarregamentoSaldo = 1) AND (dbo.Titulos.IDDocumento = @IDDocumento))";
 
 				cmd.Parameters.AddWithValue("@IDDocumento", IDDocumentoAnular);
@@ -416,6 +415,7 @@ namespace SmartProcessor
 			DateTime dtDataHora = DateTime.Now;
 			String IDDocumentoConferencia = "";
 			String IDClienteAnterior = "-1";
+			int nLinhaInicial = 0;
 			foreach (var obEmissor in listEmissores)
 			{
 
@@ -427,17 +427,18 @@ namespace SmartProcessor
 					IDDocumentoConferencia = "";
 					IDClienteAnterior = "-1";
 				}
+				for (int j = 0, Len = obEmissor.Titulos.Count; j < Len; j++)
+				{
+					dTotal += Convert.ToDecimal(obEmissor.Titulos[j].ValorUnitario);
+				}
 				// Issuers next to each other with the same customer share one document; only a
 				// change of customer opens a new header.
 				if (IDClienteAnterior.Equals(obEmissor.strIDCliente) == false)
 				{
-					for (int j = 0, Len = obEmissor.Titulos.Count; j < Len; j++)
-					{
-						dTotal += Convert.ToDecimal(obEmissor.Titulos[j].ValorUnitario);
-					}
-
-					// An issuer with no tickets or a total of zero or less creates no header but
-					// still takes the last document ID.
+					nLinhaInicial = 0;
+					IDDocumentoConferencia = "";
+					// An issuer with no tickets or a total of zero or less creates no header and
+					// takes no document ID.
 					if (obEmissor.Titulos.Count > 0 && dTotal > 0)
 					{
 
@@ -445,19 +446,21 @@ namespace SmartProcessor
 						if (obEmissor.bFaturaPorTitulo && obEmissor.Titulos[0].ValorUnitario > 0)
 						{
 							List<TipoPagamento> lTipoPagamentoUsados = new List<TipoPagamento>();
+							float dValorEmFalta = Convert.ToSingle(obEmissor.Titulos[0].ValorLiquido);
 							foreach (TipoPagamento obTipoPagamento in lTiposPagamentos)
 							{
 								// Payment amounts are used up in order: each type gives at most
-								// the first ticket's net value and is reduced by what it gave, so
-								// later tickets draw on what is left.
-								if (obTipoPagamento.dValor > 0)
+								// what remains of the first ticket's net value and is reduced by
+								// what it gave, so later tickets draw on what is left.
+								if (obTipoPagamento.dValor > 0 && dValorEmFalta > 0)
 								{
 									float dValorPagamento = obTipoPagamento.dValor;
-									if (obTipoPagamento.dValor >= Convert.ToSingle(obEmissor.Titulos[0].ValorLiquido))
+									if (obTipoPagamento.dValor >= dValorEmFalta)
 									{
-										dValorPagamento = Convert.ToSingle(obEmissor.Titulos[0].ValorLiquido);
+										dValorPagamento = dValorEmFalta;
 									}
 									obTipoPagamento.dValor -= dValorPagamento;
+									dValorEmFalta -= dValorPagamento;
 
 									lTipoPagamentoUsados.Add(new TipoPagamento() { dValor = dValorPagamento, IDTipoPagamento = obTipoPagamento.IDTipoPagamento, strDescricao = obTipoPagamento.strDescricao });
 								}
@@ -473,21 +476,20 @@ namespace SmartProcessor
 						/* FIM CAB*/
 
 					}
-					obEmissor.strIDDocumento = IDDocumentoConferencia;
 					IDClienteAnterior = obEmissor.strIDCliente;
 					if (IDDocumentoConferencia != "")
 					{
 						lDocumentos.Add(IDDocumentoConferencia);
 					}
 				}
+				obEmissor.strIDDocumento = IDDocumentoConferencia;
 				//Totais da Conferencia
 				Dictionary<string, List<ATitulo>> dicLinhasConferencia = new Dictionary<string, List<ATitulo>>();
 				for (int i = 0, Len = obEmissor.Titulos.Count; i < Len; i++)
 				{
 					string idLinha = "";
 					bool bFound = false;
-					// dTotal is only summed when the customer changed, so for an issuer sharing
-					// the previous document it stays 0 and no lines are added for its tickets.
+					// An issuer whose tickets total zero or less adds no lines.
 					if (dTotal > 0)
 					{
 
@@ -516,7 +518,7 @@ namespace SmartProcessor
 							// The first ticket of a type takes the summed balance of all tickets
 							// of that type, which then becomes the line quantity.
 							obEmissor.Titulos[i].nSaldo = nSaldoByType;
-							idLinha = AProcessarDocumentos.AddDocumentoConferenciaLinha(cmd, IDDocumentoConferencia, i, nSaldoByType,
+							idLinha = AProcessarDocumentos.AddDocumentoConferenciaLinha(cmd, IDDocumentoConferencia, nLinhaInicial + i, nSaldoByType,
 							obEmissor.Titulos[i].strTipoTitulo,
 							obEmissor.Titulos[i].ValorUnitario,
 							obEmissor.Titulos[i].ValorIva,
@@ -543,6 +545,7 @@ namespace SmartProcessor
 					// the sum of all its lines.
 					AProcessarDocumentos.SetTotaisConferencia(cmd, IDDocumentoConferencia);
 				}
+				nLinhaInicial += obEmissor.Titulos.Count;
 			}
 		}
 		/// <summary>
