@@ -179,10 +179,10 @@ namespace SmartProcessor
 
 					decimal dValorTotalComDescontoFinanceiro = dValorTotal - dValorTotal * (dDescontoFinanceiro / 100);
 
-					// The financial-discount total shown on the document is grossed up by a fixed
-					// 1.23 multiplier, whatever each line's own VAT rate. Example: a 100.00 line
-					// with 10% discount adds 10 × 1.23 = 12.30.
-					nDescontoFinanceiro += dValorTotal * (dDescontoFinanceiro / 100) * 1.23M;
+					// The financial-discount total shown on the document is grossed up by each
+					// line's own VAT rate. Example: a 100.00 line at 23% with 10% discount adds
+					// 10 × 1.23 = 12.30.
+					nDescontoFinanceiro += dValorTotal * (dDescontoFinanceiro / 100) * (1 + dTaxaIva / 100);
 
 					string strMotivo = drLinhas["Motivo"] == DBNull.Value ? "" : drLinhas["Motivo"].ToString();
 
@@ -453,6 +453,7 @@ namespace SmartProcessor
 
 			string strIDDocumento = "";
 			string strIDCliente = "-1";
+			int nLinhaInicial = 0;
 
 			foreach (AEmissor obEmissor in listEmissores)
 			{
@@ -464,14 +465,17 @@ namespace SmartProcessor
 					strIDCliente = "-1";
 				}
 
+				for (int y = 0; y < obEmissor.Titulos.Count; y++)
+				{
+					dValorTotalTitulos += Convert.ToDecimal(obEmissor.Titulos[y].ValorUnitario);
+				}
+
 				// strIDDocumento is carried over from the previous issuer when the client is
 				// unchanged, so the lines are appended to that document.
 				if (!strIDCliente.Equals(obEmissor.strIDCliente))
 				{
-					for (int y = 0; y < obEmissor.Titulos.Count; y++)
-					{
-						dValorTotalTitulos += Convert.ToDecimal(obEmissor.Titulos[y].ValorUnitario);
-					}
+					nLinhaInicial = 0;
+					strIDDocumento = "";
 
 					if (obEmissor.Titulos.Count > 0 && dValorTotalTitulos > 0)
 					{
@@ -541,7 +545,7 @@ namespace SmartProcessor
 							// Both the stock check and the two movements use that sum.
 							obEmissor.Titulos[i].nSaldo = nCount;
 
-							strIDLinhaDocumento = AddDocumentoTransporteLinha(cmd, strIDDocumento, i, nCount, obEmissor.Titulos[i].strTipoTitulo, obEmissor.Titulos[i].ValorUnitario, obEmissor.Titulos[i].ValorIva,
+							strIDLinhaDocumento = AddDocumentoTransporteLinha(cmd, strIDDocumento, nLinhaInicial + i, nCount, obEmissor.Titulos[i].strTipoTitulo, obEmissor.Titulos[i].ValorUnitario, obEmissor.Titulos[i].ValorIva,
 								obEmissor.Titulos[i].nIDTaxaIva, obEmissor.Titulos[i].DescontoComercial, null, obEmissor.Titulos[i].nIDTarifaLinha);
 
 							if (obEmissor.Titulos[i].eTipoProdutoSaft == TipoProdutoSaft.Produto && !obEmissor.Titulos[i].bEmissaoCarregamentoSaldo &&
@@ -647,6 +651,7 @@ WHERE dbo.TarifasLinhas.IDTarifaLinha = " + obEmissor.Titulos[i].nIDTarifaLinha 
 						throw new Exception("No ATDocCodeID");
 					}
 				}
+				nLinhaInicial += obEmissor.Titulos.Count;
 			}
 		}
 
