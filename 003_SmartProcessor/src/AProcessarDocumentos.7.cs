@@ -50,10 +50,10 @@ CodigoPostalDescarga,PaisDescarga,MatriculaCarga,DataHoraCarga,DataHoraDescarga,
             cmd.Parameters.AddWithValue("@ValorTotal", dValorTotal);
             cmd.Parameters.AddWithValue("@Anulada", bAnulada);
             cmd.Parameters.AddWithValue("@NumImpressoes", nNumImpressoes);
-            cmd.Parameters.AddWithValue("@EmitidoPor", strEmitidoPor);
+            cmd.Parameters.AddWithValue("@EmitidoPor", strEmitidoPor == null ? (object)DBNull.Value : strEmitidoPor);
             cmd.Parameters.AddWithValue("@IDEntidade", nIDEntidade);
             cmd.Parameters.AddWithValue("@Desconto", dDescontoFinanceiro);
-            cmd.Parameters.AddWithValue("@Observacoes", strObservacoes);
+            cmd.Parameters.AddWithValue("@Observacoes", strObservacoes == null ? (object)DBNull.Value : strObservacoes);
 
             // The enum name is stored, not its number. Renaming a TipoDocumentoSaft member changes
             // both the IDs and the series numbering.
@@ -84,7 +84,7 @@ CodigoPostalDescarga,PaisDescarga,MatriculaCarga,DataHoraCarga,DataHoraDescarga,
 
             cmd.Parameters.AddWithValue("@DataHoraCarga", dtDataHoraCarga);
 
-            cmd.Parameters.AddWithValue("@MatriculaCarga", strMatriculaCarga);
+            cmd.Parameters.AddWithValue("@MatriculaCarga", strMatriculaCarga == null ? (object)DBNull.Value : strMatriculaCarga);
             cmd.Parameters.AddWithValue("@IDZonaAcessoCarga", obMoradaCarga == null ? (object)DBNull.Value : (object)obMoradaCarga.nIDZonaAcesso);
 
             //Morada entrega
@@ -96,7 +96,7 @@ CodigoPostalDescarga,PaisDescarga,MatriculaCarga,DataHoraCarga,DataHoraDescarga,
             cmd.Parameters.AddWithValue("@DataHoraDescarga", dtDataHoraDescarga == null ? (object)DBNull.Value : (object)dtDataHoraDescarga.Value);
             cmd.Parameters.AddWithValue("@IDZonaAcessoDescarga", obMoradaDescarga == null ? (object)DBNull.Value : (object)obMoradaDescarga.nIDZonaAcesso);
 
-            cmd.Parameters.AddWithValue("@ATCUD", strATCUD);
+            cmd.Parameters.AddWithValue("@ATCUD", strATCUD == null ? (object)DBNull.Value : strATCUD);
 
             // Returns "" when the batch yields no value. Callers receive that in place of an ID.
             object dObj = cmd.ExecuteScalar();
