@@ -557,7 +557,7 @@ FROM  dbo.TiposTituloZonasAcesso INNER JOIN dbo.TarifasLinhas ON dbo.TiposTitulo
 WHERE dbo.TarifasLinhas.IDTarifaLinha = " + nIDTarifaLinha + " AND dbo.TiposTituloZonasAcesso.IDZonaAcesso IN (" + nIDZonaDescarga + ")";
                                     oResult1 = myCommandAux.ExecuteScalar();
 
-                                    if (Convert.ToInt32(oResult1) - nQuantidade < 0)
+                                    if (oResult1 != null && oResult1 != DBNull.Value && Convert.ToInt32(oResult1) - nQuantidade < 0)
                                     {
                                         throw new Exception(string.Format(ASmartProcessorObjects.GetString("Quantidade_disponivel_é_de_0_1"), Convert.ToInt32(oResult1), strDescricao));
                                     }
