@@ -26,6 +26,12 @@ namespace SmartProcessor
             cmdDocumentos.etype = SmartTermModel.CommandType.Documento;
             cmdDocumentos.listDocumentos = new List<AImprimirDocumento>();
             cmdDocumentos.strUtilizador = strUtilizador;
+            // Any PF or NE document in the batch makes the whole batch A4, decided before the
+            // parallel loop so every document and the template below use the same format.
+            if (listIDDocumentos.Any(s => s.StartsWith("PF", StringComparison.Ordinal) || s.StartsWith("NE", StringComparison.Ordinal)))
+            {
+                eFormato = PrinterFormat.FormatoA4;
+            }
             cmdDocumentos.ePrinterFormat = eFormato;
 
             // The path must point at the pos installation. "backoffice" is rewritten to "pos", and
@@ -59,10 +65,9 @@ namespace SmartProcessor
                         break;
                     case TipoDocumentoSaft.PF:
                     case TipoDocumentoSaft.NE:
-                        // This writes the captured eFormato from inside the parallel loop. Once
-                        // any PF or NE document is in the list, the template chosen below is the
-                        // A4 one, even for the other documents in the batch.
-                        eFormato = PrinterFormat.FormatoA4;
+                        // eFormato is already A4 here, set before the loop. Once any PF or NE
+                        // document is in the list, the template chosen below is the A4 one, even
+                        // for the other documents in the batch.
                         lock (cmdDocumentos.listDocumentos)
                         {
                             cmdDocumentos.listDocumentos.Add(ImprimirConferencia(myConn, strIDDocumento, op, i, eFormato));
