@@ -282,16 +282,19 @@ namespace SmartProcessor
             lDics.Add(ASAFT_QRCODE.Tipo.H, strATCUD);
             lDics.Add(ASAFT_QRCODE.Tipo.I1, (ts2.Name != "") ? strTaxCountryRegion : "PT");
 
-            // Each rate type may appear only once in lTaxasIva: a second entry of the same type,
-            // or both ISE and OUT, makes Add throw a duplicate-key exception.
+            // Each rate type may appear only once in lTaxasIva: a second entry of the same type
+            // makes Add throw a duplicate-key exception.
             foreach (var TIva in lTaxasIva)
             {
                 switch (TIva.eTipoTaxa)
                 {
-                    case TipoTaxa.ISE: case TipoTaxa.OUT: //Isento ou sem taxa
+                    case TipoTaxa.ISE: //Isento ou sem taxa
                         // Amounts use two decimals and any comma becomes a dot, so 12,5 in a
                         // comma-decimal culture is written as 12.50.
                         lDics.Add(Tipo.I2, TIva.dIncidencia.ToString("0.00").Replace(",", "."));
+                        break;
+                    case TipoTaxa.OUT: //Não sujeito / não tributável
+                        lDics.Add(Tipo.L, TIva.dIncidencia.ToString("0.00").Replace(",", "."));
                         break;
                     case TipoTaxa.RED: //Taxa reduzida
                         lDics.Add(Tipo.I3, TIva.dIncidencia.ToString("0.00").Replace(",", "."));
@@ -362,8 +365,11 @@ namespace SmartProcessor
             {
                 switch (TIva.eTipoTaxa)
                 {
-                    case TipoTaxa.ISE:case TipoTaxa.OUT: //Isento ou sem taxa
+                    case TipoTaxa.ISE: //Isento ou sem taxa
                         lDics.Add(Tipo.I2, TIva.dIncidencia.ToString("0.00").Replace(",", "."));
+                        break;
+                    case TipoTaxa.OUT: //Não sujeito / não tributável
+                        lDics.Add(Tipo.L, TIva.dIncidencia.ToString("0.00").Replace(",", "."));
                         break;
                     case TipoTaxa.RED: //Taxa reduzida
                         lDics.Add(Tipo.I3, TIva.dIncidencia.ToString("0.00").Replace(",", "."));
@@ -455,7 +461,7 @@ namespace SmartProcessor
                 QRCodeSettings =
                 {
                     DotSize = 2,
-                    Mode = Telerik.Web.UI.Barcode.Modes.CodeMode.Alphanumeric,
+                    Mode = Telerik.Web.UI.Barcode.Modes.CodeMode.Byte,
                     Version =9,
                     ErrorCorrectionLevel = Telerik.Web.UI.Barcode.Modes.ErrorCorrectionLevel.Q
                 }

@@ -3,7 +3,7 @@ namespace Telerik.Web.UI.Barcode.Modes
 {
     public enum CodeMode
     {
-        Alphanumeric
+        Byte
     }
 
     public enum ErrorCorrectionLevel
