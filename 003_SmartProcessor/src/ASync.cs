@@ -106,7 +106,7 @@ namespace SmartProcessor
                         }
                     }
 
-                    Parallel.ForEach(syncTables.FindAll(x => !string.IsNullOrEmpty(x.strIDChave)), tab =>
+                    Parallel.ForEach(syncTables.FindAll(x => !string.IsNullOrEmpty(x.strIDChave)), new ParallelOptions { MaxDegreeOfParallelism = 1 }, tab =>
                     {
                         //SINCRONIZAR EMISSOES E NOTAS DE CREDITO
                         try
@@ -144,7 +144,7 @@ namespace SmartProcessor
                     }
 
                     //SINCRONIZAR TABELAS
-                    Parallel.ForEach(loadTables.FindAll(x => string.IsNullOrEmpty(x.strIDChave)), tab =>
+                    Parallel.ForEach(loadTables.FindAll(x => string.IsNullOrEmpty(x.strIDChave)), new ParallelOptions { MaxDegreeOfParallelism = 1 }, tab =>
                     {
                         //SINCRONIZAR TABELAS SEM ID
                         DataTable dtTabela = obSync.GetTabelaTotal(t.strToken, tab.strTabela, "", "");
@@ -178,7 +178,7 @@ namespace SmartProcessor
                                         lCampos.Add(column.ColumnName);
                                 }
                                 string strQuery = "INSERT INTO " + QuoteName(tab.strTabela) + "(" + string.Join(",", lCampos) + ") VALUES(@" + string.Join(",@", lCampos) + ")";
-                                Parallel.ForEach(dtTabela.AsEnumerable(), row =>
+                                Parallel.ForEach(dtTabela.AsEnumerable(), new ParallelOptions { MaxDegreeOfParallelism = 1 }, row =>
                                 {
                                     SqlCommand cmd = new SqlCommand(strQuery, myConn);
                                     foreach (var x in lCampos)
@@ -196,7 +196,7 @@ namespace SmartProcessor
                     });
 
                     //SINCRONIZAR TABELAS COM ID
-                    Parallel.ForEach(loadTables.FindAll(x => !string.IsNullOrEmpty(x.strIDChave)), tab =>
+                    Parallel.ForEach(loadTables.FindAll(x => !string.IsNullOrEmpty(x.strIDChave)), new ParallelOptions { MaxDegreeOfParallelism = 1 }, tab =>
                     {
                         try
                         {
@@ -220,7 +220,7 @@ namespace SmartProcessor
                                 string strQuery = @"UPDATE " + QuoteName(tab.strTabela) + " SET " + string.Join(",", lCampos) + " WHERE " + QuoteName(tab.strIDChave) + @"=@IDValue
                                         IF @@ROWCOUNT = 0 
                                             INSERT INTO " + QuoteName(tab.strTabela) + "(" + string.Join(",", lCamposInsert) + ") VALUES(@" + string.Join(",@", lCamposInsert) + ")";
-                                Parallel.ForEach(dtTabelaCompleta.AsEnumerable(), row =>
+                                Parallel.ForEach(dtTabelaCompleta.AsEnumerable(), new ParallelOptions { MaxDegreeOfParallelism = 1 }, row =>
                                 {
                                     SqlCommand cmd = new SqlCommand(strQuery, myConn);
                                     foreach (var x in lCamposInsert)
@@ -328,13 +328,13 @@ namespace SmartProcessor
                         }
                     }
 
-                    Parallel.ForEach(syncTables.FindAll(x => !string.IsNullOrEmpty(x.strIDChave)), tab =>
+                    Parallel.ForEach(syncTables.FindAll(x => !string.IsNullOrEmpty(x.strIDChave)), new ParallelOptions { MaxDegreeOfParallelism = 1 }, tab =>
                     {
                         //SINCRONIZAR EMISSOES E NOTAS DE CREDITO
                         try
                         {
                             DataTable dtTabela = new DataTable(tab.strTabela);
-                            SqlDataAdapter adpTabela = new SqlDataAdapter("SELECT * FROM " + tab.strTabela + " WHERE ISNULL(Sync,0)=0", myConn);
+                            SqlDataAdapter adpTabela = new SqlDataAdapter("SELECT * FROM " + QuoteName(tab.strTabela) + " WHERE ISNULL(Sync,0)=0", myConn);
                             adpTabela.Fill(dtTabela);
                             if (dtTabela.Rows.Count > 0)
                             {
@@ -342,8 +342,7 @@ namespace SmartProcessor
                                 syncedIDs.AddRange(obSync.POST_REGISTOS(dtTabela, tab.strIDChave));
                                 if (syncedIDs.Count > 0)
                                 {
-                                    SqlCommand cmd = new SqlCommand("UPDATE " + tab.strTabela + " SET Sync=1 WHERE " + tab.strIDChave + " IN ('" + string.Join("','", syncedIDs) + "')", myConn);
-                                    cmd.ExecuteNonQuery();
+                                    ExecuteForIds(myConn, "UPDATE " + QuoteName(tab.strTabela) + " SET Sync=1 WHERE " + QuoteName(tab.strIDChave), syncedIDs);
                                 }
                             }
                         }
@@ -362,8 +361,7 @@ namespace SmartProcessor
                         syncedIDs.AddRange(obSync.POST_REGISTOS_SYNC(dtSyncInfo));
                         if (syncedIDs.Count > 0)
                         {
-                            SqlCommand cmd = new SqlCommand("DELETE FROM Sync WHERE IDSync IN ('" + string.Join("','", syncedIDs) + "')", myConn);
-                            cmd.ExecuteNonQuery();
+                            ExecuteForIds(myConn, "DELETE FROM Sync WHERE IDSync", syncedIDs);
                         }
                     }
 
@@ -412,7 +410,7 @@ WHERE  dbo.Titulos.Data='" + DateTime.Today.ToString("yyyy-MM-dd") + @"' AND (db
                     + @"
                                         IF @@ROWCOUNT = 0 
                                             INSERT INTO " + "Titulos" + "(" + string.Join(",", lCamposInsert) + ") VALUES(@" + string.Join(",@", lCamposInsert) + ")";
-                    Parallel.ForEach(dtTabelaCompleta.AsEnumerable(), row =>
+                    Parallel.ForEach(dtTabelaCompleta.AsEnumerable(), new ParallelOptions { MaxDegreeOfParallelism = 1 }, row =>
                     {
                         SqlCommand cmd = new SqlCommand(strQuery, myConn);
                         foreach (var x in lCamposInsert)
