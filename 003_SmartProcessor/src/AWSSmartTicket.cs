@@ -125,7 +125,7 @@ namespace SmartProcessor
                                     cCor = drTarifasLinhas["Cor"].ToString(),
                                     dValor = Convert.ToDecimal(drTarifasLinhas["Valor"]),
                                     dDesconto = drTarifasLinhas["Desconto"] == DBNull.Value ? 0 : Convert.ToDecimal(drTarifasLinhas["Desconto"]),
-                                    bFoto = (byte[])drTarifasLinhas["Foto"],
+                                    bFoto = drTarifasLinhas["Foto"] == DBNull.Value ? null : (byte[])drTarifasLinhas["Foto"],
                                     eTipo = Tipo.TipoTitulo
                                 };
                                 pTarifaParaView.lSubItens.Add(pTarifaLinhaParaView);
@@ -348,6 +348,7 @@ namespace SmartProcessor
             catch (Exception ex)
             {
                 WriteErrorLog("SetVenda:" + ex.ToString());
+                pRes.strErro = ex.Message;
             }
             finally
             {
