@@ -731,7 +731,7 @@ FROM            dbo.Clientes INNER JOIN
                         }
                     }
 
-                    if (iRespostaValidacao == 2 || iRespostaValidacao == 1)
+                    if (iRespostaValidacao == 1)
                         break;
 
                     int nValidacao = 0;
@@ -821,6 +821,7 @@ FROM            dbo.Clientes INNER JOIN
                             }
                         }
 
+                        ea.nIDTarifaLinha = Convert.ToInt32(rowPlano["IDTarifaLinha"]);
                         IN_OUT_Plano(myConn, rowTerminal, rowPlano, dtt, dtRegrasPermanencia, dtRegrasSaldo, ref ea);
                         return;
                     }
@@ -873,7 +874,7 @@ FROM            dbo.Clientes INNER JOIN
                         //Pagamento não existe este mês: Verificar se existem pagamentos pendentes ou utilizar último pagamento efetuado
                         if (iniMes == 0 && dtValidade.Rows.Count == 0)
                         {
-                            SqlDataAdapter adpPagamentosAnteriores = new SqlDataAdapter("SELECT TOP 1 ISNULL(Pendente,1) AS Pendente, DataInicio, DataFim FROM dbo.ClientesTarifasPagamentos WHERE Pendente=0 AND IDTarifaLinha=@IDTarifaLinha AND\r\nIDCliente=@IDCliente AND (ISNULL(DataInicio,'1900-1-1') <= @Data) AND (ISNULL(DataFim, '1900-1-1') >= @Data) ORDER BY DataFim DESC", myConn);
+                            SqlDataAdapter adpPagamentosAnteriores = new SqlDataAdapter("SELECT TOP 1 ISNULL(Pendente,1) AS Pendente, DataInicio, DataFim FROM dbo.ClientesTarifasPagamentos WHERE Pendente=0 AND IDTarifaLinha=@IDTarifaLinha AND\r\nIDCliente=@IDCliente AND (ISNULL(DataInicio,'1900-1-1') <= @Data) ORDER BY DataFim DESC", myConn);
 
                             adpPagamentosAnteriores.SelectCommand.Parameters.AddWithValue("@IDTarifaLinha", rowPlano["IDTarifaLinha"]);
                             adpPagamentosAnteriores.SelectCommand.Parameters.AddWithValue("@IDCliente", rowPlano["IDCliente"]);
@@ -1059,6 +1060,8 @@ ORDER BY dbo.Titulos.IDTitulo DESC", myConn);
                                 if (objHorario != null && objHorario != System.DBNull.Value)
                                     bPassou = true;
                             }
+                            else
+                                bPassou = true;
 
                             if (!bPassou)
                                 nResposta = 0;
