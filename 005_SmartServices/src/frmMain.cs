@@ -347,9 +347,10 @@ namespace SmartServices
 
         private void btnEnviarSMSTeste_Click(object sender, EventArgs e)
         {
+            GsmCommMain oGsmCommMain = null;
             try
             {
-                var oGsmCommMain = new GsmCommMain(cmbPortasGSM.Text, 9600, 3000);
+                oGsmCommMain = new GsmCommMain(cmbPortasGSM.Text, 9600, 3000);
                 if (oGsmCommMain != null && !oGsmCommMain.IsOpen())
                 {
                     oGsmCommMain.Open();
@@ -378,6 +379,13 @@ namespace SmartServices
             {
                 MessageBox.Show(ex.Message, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
+            finally
+            {
+                if (oGsmCommMain != null && oGsmCommMain.IsOpen())
+                {
+                    oGsmCommMain.Close();
+                }
+            }
         }
         #endregion
 
@@ -390,7 +398,15 @@ namespace SmartServices
             using (WSSmartTicketSync objWSSmartTicketSync = new WSSmartTicketSync())
             {
                 objWSSmartTicketSync.Url = edtSyncEnderecoTicket.Text;
-                Token objToken = objWSSmartTicketSync.GetToken("SmartTicketWS", strCertificate);
+                Token objToken = null;
+                try
+                {
+                    objToken = objWSSmartTicketSync.GetToken("SmartTicketWS", strCertificate);
+                }
+                catch (Exception)
+                {
+                    objToken = null;
+                }
                 if (objToken == null || objToken.strToken == "")
                 {
                     MessageBox.Show("Serviço offline");

@@ -106,6 +106,7 @@ namespace AutoSmartSms
         /// </summary>
         void OnEnviarSMS()
         {
+            GsmCommMain oGsmCommMain = null;
             try
             {
                 Dictionary<string, string> dicSMS;
@@ -119,7 +120,7 @@ namespace AutoSmartSms
                     return;
                 }
 
-                var oGsmCommMain = new GsmCommMain(strPortaGSM, 9600, 3000);
+                oGsmCommMain = new GsmCommMain(strPortaGSM, 9600, 3000);
                 if (!oGsmCommMain.IsOpen())
                 {
                     oGsmCommMain.Open();
@@ -136,11 +137,17 @@ namespace AutoSmartSms
                     oGsmCommMain.SendMessages(pdus);
                     AObjects.WriteErrorLog("Sms enviada para " + sms.Key);
                 }
-                oGsmCommMain.Close();
             }
             catch (Exception ex)
             {
                 AObjects.WriteErrorLog(ex.Message);
+            }
+            finally
+            {
+                if (oGsmCommMain != null && oGsmCommMain.IsOpen())
+                {
+                    oGsmCommMain.Close();
+                }
             }
         }
 
