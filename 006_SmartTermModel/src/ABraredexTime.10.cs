@@ -130,6 +130,7 @@ namespace SmartTermModel
                         // checkpoint and zone, but keeps the guard. Later checkpoint readings are
                         // therefore written with the last guard and round seen in the list.
                         obRonda = System.DBNull.Value;
+                        obInicioRonda = System.DBNull.Value;
                         obPontoControlo = System.DBNull.Value;
                         obZona = System.DBNull.Value;
                     }
