@@ -676,6 +676,8 @@ namespace SmartTermModel
                         { 
                             cmd1.CommandText = "INSERT INTO TerminaisMarcacoes(IDTerminal,Data,Hora,Cartao,Tecla,IDFuncionario,Tipo,DataInsercao,Codigo,CentroCusto,Local) " +
                                         "VALUES(@IDTerminal,@Data,@Hora,@Cartao,@Tecla,@IDFuncionario,@Tipo,GETDATE(),@Codigo,@CentroCusto,@Local)";
+                            cmd1.Parameters["@Data"].Value = dtDataHora.Date;
+                            cmd1.Parameters["@Hora"].Value = new DateTime(1900, 1, 1, dtDataHora.Hour, dtDataHora.Minute, bValidarSegundos ? dtDataHora.Second : 0);
                             cmd1.ExecuteNonQuery();
                             obResultado.listMensagens.Add("Marcação de ponto ao " + lCartao.ToString() + " " + GetShortName(strNome, 18, false) + " no terminal " + t.Nome + "!");
                             switch (t.Integracao)
