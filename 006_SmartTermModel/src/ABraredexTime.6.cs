@@ -174,10 +174,10 @@ namespace SmartTermModel
                     var cmd = new SqlCommand("UPDATE FuncionariosMinucias SET MinuciaZKPalm=@MinuciaZKPalm,MinuciaZKPalm1=@MinuciaZKPalm1,MinuciaZKPalm2=@MinuciaZKPalm2,MinuciaZKPalm3=@MinuciaZKPalm3,MinuciaZKPalm4=@MinuciaZKPalm4 WHERE IDFuncionario=@IDFuncionario", myConn);
                     cmd.Parameters.AddWithValue("@IDFuncionario", ob.nID);
                     cmd.Parameters.AddWithValue("@MinuciaZKPalm", ob.byteMinuciaZKPalm);
-                    cmd.Parameters.AddWithValue("@MinuciaZKPalm1", ob.byteMinuciaZKPalm1);
-                    cmd.Parameters.AddWithValue("@MinuciaZKPalm2", ob.byteMinuciaZKPalm2);
-                    cmd.Parameters.AddWithValue("@MinuciaZKPalm3", ob.byteMinuciaZKPalm3);
-                    cmd.Parameters.AddWithValue("@MinuciaZKPalm4", ob.byteMinuciaZKPalm4);
+                    cmd.Parameters.AddWithValue("@MinuciaZKPalm1", (object)ob.byteMinuciaZKPalm1 ?? DBNull.Value);
+                    cmd.Parameters.AddWithValue("@MinuciaZKPalm2", (object)ob.byteMinuciaZKPalm2 ?? DBNull.Value);
+                    cmd.Parameters.AddWithValue("@MinuciaZKPalm3", (object)ob.byteMinuciaZKPalm3 ?? DBNull.Value);
+                    cmd.Parameters.AddWithValue("@MinuciaZKPalm4", (object)ob.byteMinuciaZKPalm4 ?? DBNull.Value);
                     cmd.ExecuteNonQuery();
 
                 }
