@@ -136,6 +136,15 @@ namespace SmartSuite.Tests
                 Assert.Equal("", APos.EmitirDocumentoConferencia(c, false, Cesto(l, 3), l.Pv, cliente, new Dictionary<int, float> { { l.Tp, 40f } }, "", "", 36.90, TipoDocumentoSaft.PF));
                 Assert.Equal(36.90m, Q(c, "SELECT ValorTotal FROM DocumentosConferencias WHERE IDDocumentoConferencia='PF VPF/1' AND Nome='Rui'"));
                 Assert.Equal(3, Convert.ToInt32(Q(c, "SELECT Qtd FROM DocumentosConferenciasLinhas WHERE IDDocumentoConferencia='PF VPF/1'")));
+
+                // Without client data the dictionary is empty.
+                Assert.Equal("", APos.EmitirDocumentoConferencia(c, false, Cesto(l, 1), l.Pv, new Dictionary<string, string>(), new Dictionary<int, float> { { l.Tp, 12.30f } }, "", "", 12.30, TipoDocumentoSaft.PF));
+                Assert.Equal(12.30m, Q(c, "SELECT ValorTotal FROM DocumentosConferencias WHERE IDDocumentoConferencia='PF VPF/2'"));
+
+                // A tariff for 2 people with no ticket sold yet takes no more than 2 in the basket.
+                Q(c, "UPDATE Tarifas SET Lotacao=2 WHERE IDTarifa=@p0", l.Tarifa);
+                APos.AddBasketBilhete(db.Conn, APos.CreateDataTableBasket(), null, new[] { l.Linha.ToString(), "3", "Adulto", "12.30€", "" }, "Geral", null, null, out string erro, false, false);
+                Assert.Equal("Lotação disponivel é de 2 / Adulto", erro);
             }
         }
 

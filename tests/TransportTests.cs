@@ -46,17 +46,18 @@ namespace SmartSuite.Tests
             return new[] { I(c, "INSERT INTO Entidades(Nome,NIF,Morada,Localidade,CodigoPostal) VALUES('Armazém','509999999','Rua A','Porto','4000-001')"), tipo, I(c, "INSERT INTO TarifasLinhas(IDTipoTitulo,Valor) VALUES(@p0,10)", tipo) };
         }
 
-        /// <summary>Issues a guide of 2 pallets from zone carga (at address morada) to zone descarga, in a transaction as its caller would.</summary>
-        string Guia(SqlConnection c, string serie, int[] s, string morada, int carga, int descarga)
+        /// <summary>Issues a guide of 2 pallets from each of the client's issuers, from zone carga (at address morada) to zone descarga, in a transaction as its caller would.</summary>
+        string Guia(SqlConnection c, string serie, int[] s, string morada, int carga, int descarga, int emissores = 1)
         {
-            var t = new ATitulo { nIDTarifaLinha = s[2], nSaldo = 2, strTipoTitulo = "Palete", ValorUnitario = 10m, eTipoProdutoSaft = TipoProdutoSaft.Produto, bSemControloQuantidade = true };
-            var e = new AEmissor { strIDCliente = "C-" + serie, strNome = "Rui", Titulos = new List<ATitulo> { t },
-                obPontoVenda = new APos.PontoVenda { nIDEntidade = s[0], strUtilizador = "trp", listZonasAcesso = new List<int>() } };
+            var lista = new List<AEmissor>();
+            for (int n = 0; n < emissores; n++)
+                lista.Add(new AEmissor { strIDCliente = "C-" + serie, strNome = "Rui", Titulos = new List<ATitulo> { new ATitulo { nIDTarifaLinha = s[2], nSaldo = 2, strTipoTitulo = "Palete", ValorUnitario = 10m, eTipoProdutoSaft = TipoProdutoSaft.Produto, bSemControloQuantidade = true } },
+                    obPontoVenda = new APos.PontoVenda { nIDEntidade = s[0], strUtilizador = "trp", listZonasAcesso = new List<int>() } });
             SqlCommand cmd = c.CreateCommand();
             cmd.Transaction = c.BeginTransaction();
             try
             {
-                InserirTransporte(cmd, new List<AEmissor> { e }, serie, "", TipoDocumentoSaft.GT, out List<string> docs, null, 0, 0, "", false, "00-AA-00",
+                InserirTransporte(cmd, lista, serie, "", TipoDocumentoSaft.GT, out List<string> docs, null, 0, 0, "", false, "00-AA-00",
                     new AMorada { nIDZonaAcesso = carga, strMorada = morada, strLocalidade = "Porto", strCodigoPostal = "4000-001" },
                     new AMorada { nIDZonaAcesso = descarga, strMorada = "Rua B", strLocalidade = "Braga", strCodigoPostal = "4700-001" }, DateTime.Now.AddHours(1), null, dir);
                 cmd.Transaction.Commit();
@@ -86,6 +87,10 @@ namespace SmartSuite.Tests
                 Assert.Empty(erros);
                 Assert.Equal(2, Convert.ToInt32(Q(c, "SELECT COUNT(*) FROM DocumentosTransporte WHERE Serie='TRP' AND Anulada=1 AND Observacoes='Devolvida'")));
                 Assert.Equal(new object[] { 0, 0 }, new[] { Q(c, zona, s[1], 1), Q(c, zona, s[1], 2) });
+
+                // Two issuers of one client share a guide, which holds the pallets of both.
+                string g3 = Guia(c, "TRS", s, "Rua A", 0, 0, 2);
+                Assert.Equal(4, Convert.ToInt32(Q(c, "SELECT SUM(Qtd) FROM DocumentosTransporteLinhas WHERE IDDocumentoTransporte=@p0", g3)));
             }
         }
 
