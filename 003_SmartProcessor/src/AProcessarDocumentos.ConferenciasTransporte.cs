@@ -493,8 +493,6 @@ namespace SmartProcessor
 						}
 					}
 
-					//sets the idDOcument of the Emissor
-					obEmissor.strIDDocumento = strIDDocumento;
 					strIDCliente = obEmissor.strIDCliente;
 
 					if (strIDDocumento != "")
@@ -502,6 +500,8 @@ namespace SmartProcessor
 						lDocumentos.Add(strIDDocumento);
 					}
 				}
+				//sets the idDOcument of the Emissor
+				obEmissor.strIDDocumento = strIDDocumento;
 
 				Dictionary<string, List<ATitulo>> dicStrIdLinhaDocumento_lTitulos = new Dictionary<string, List<ATitulo>>();
 

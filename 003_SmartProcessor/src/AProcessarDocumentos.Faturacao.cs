@@ -128,17 +128,14 @@ namespace SmartProcessor
                         }
                     }
 
-                    // The issuer keeps the id of the current document, or an empty string when
-                    // none was created.
-                    obEmissor.strIDDocumento = strIDDocumento;
-
                     strIDEmissor = obEmissor.strIDCliente;
 
                     if (strIDDocumento != "")
                         lDocumentos.Add(strIDDocumento);
                 }
-                else
-                    obEmissor.strIDDocumento = strIDDocumento;
+                // The issuer keeps the id of the current document, or an empty string when
+                // none was created.
+                obEmissor.strIDDocumento = strIDDocumento;
 
                 // Maps each invoice line id to the tickets grouped into it, so that tickets of the
                 // same type are not written twice.
