@@ -118,6 +118,10 @@ namespace SmartSuite.Tests
                 N(c, "INSERT INTO FuncionariosMinuciasTerminais(IDFuncionario,IDTerminal,FotoFaceII) VALUES(@p0,@p1,@p2)", on, t, new byte[] { 1 });
                 Assert.Equal((true, false), ABraredexTime.GetFuncionariosMinuciasAcessos(c, " WHERE Funcionarios.IDFuncionario=" + on).Select(m => (m.FotoFace, m.Minucia8k)).Single());
                 Assert.True(ABraredexTime.GetFuncionariosMinuciasTerminaisAcessos(c, t).Single().FotoFaceII);
+                int admin = Id(c, "INSERT INTO Funcionarios(Nome,Numero,Cartao,Activo,AdministradorTerminais) VALUES('710003','710003','710003',1,1)");
+                ABraredexTime.UpdateFuncionariosTerminais(db.Conn, t, admin, true);
+                Assert.True(ABraredexTime.GetFuncionariosMinuciasEnviarAlteracoes(c, t).Single(u => u.nIDFuncionario == admin).bAdministradorTerminais);
+                ABraredexTime.UpdateFuncionariosTerminais(db.Conn, t, admin, false);
                 ABraredexTime.UpdateFuncionariosTerminais(db.Conn, t, on, false);
                 Assert.Equal(new[] { off }, ABraredexTime.GetFuncionariosTerminais(c, t));
             }
@@ -137,6 +141,15 @@ namespace SmartSuite.Tests
                 Assert.Equal(("", f), (err, novos.Single()));
                 Assert.Equal(4, N(c, "SELECT COUNT(*) FROM TerminaisMarcacoes WHERE IDTerminal=@p0 AND IDFuncionario=@p1 AND Cartao='000000720001'", t.IDTerminal, f));
                 Assert.Equal(1, N(c, "SELECT COUNT(*) FROM TerminaisEventos WHERE IDTerminal=@p0 AND Cartao='000000729999' AND IDTipoEvento=1", t.IDTerminal));
+
+                // An entity that keeps seconds stores the punch at its own second; its cost-centre record is kept once however often it comes.
+                ATerminal s = Terminal(c, "ACT-SEG");
+                int g = Id(c, "INSERT INTO Funcionarios(Nome,Numero,Cartao,Activo,IDEntidade,CentroCusto) VALUES('721001','721001','721001',1,7210,'CC1')");
+                N(c, "INSERT INTO DefinicoesGerais(IDEntidade,MinimoMarcacoes) VALUES(7210,0)");
+                var pick = new List<ACollectPick> { new ACollectPick { nEnrollNumber = 721001, dtDataHora = Today.AddHours(8).AddSeconds(30), bMarcacaoValida = true } };
+                for (int i = 0; i < 2; i++) ABraredexTime.OnProcessarMarcacoes(c, s, pick, true, ref err, out _);
+                Assert.Equal(H0.AddHours(8).AddSeconds(30), DatabaseFixture.Scalar(c, "SELECT Hora FROM TerminaisMarcacoes WHERE IDFuncionario=@p0", g));
+                Assert.Equal(1, N(c, "SELECT COUNT(*) FROM TerminaisMarcacoesLocais WHERE IDFuncionario=@p0", g));
             }
         }
 

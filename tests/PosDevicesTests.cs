@@ -92,6 +92,12 @@ namespace SmartSuite.Tests
             store.ReadXml(Path.Combine(dir, "store.xml"), XmlReadMode.ReadSchema);
             Assert.Equal(new[] { "TitulosImpresso PMS-1 Ana", "TitulosNaoImpresso PMS-2 Ana", "TitulosImpresso PMS-2 Ana" },
                 store.Tables["Marcas"].Rows.Cast<DataRow>().Select(r => r["Operacao"] + " " + r["ID"] + " " + r["Utilizador"]));
+
+            // By e-mail, a ticket of another tariff and type (as the reprint above) gets its own template, here the default one.
+            var anexos = new Dictionary<string, Stream>();
+            ImprimirTitulo(new List<AImprimirTitulo> { new AImprimirTitulo { strIDTitulo = "PMS-3", nIDTarifa = 901, nIDTipoTitulo = 71 }, new AImprimirTitulo { strIDTitulo = "PMS-4" } },
+                new List<ATemplateTitulos> { cmd.listTemplates[0], new ATemplateTitulos { bTemplate = Encoding.UTF8.GetBytes("Email {?NrTitulo}\n" + campos) } }, "", "Ana", "", true, ref anexos);
+            Assert.Contains("(Email PMS-4) '", new StreamReader(anexos["PMS-4"], Encoding.GetEncoding(1252)).ReadToEnd());
         }
     }
 }

@@ -83,6 +83,9 @@ namespace SmartSuite.Tests
             using (var c = db.Open())
             {
                 string[] ids = Vender(c, "TKA", 2, out int ent);
+                int tipo = Id(c, "INSERT INTO TiposTitulo(Descricao,ClassificacaoSaft,Quantidade) VALUES('Cachecol','P',5)");
+                var t = new ATitulo { nIDTarifaLinha = Id(c, "INSERT INTO TarifasLinhas(IDTipoTitulo,Valor) VALUES(@p0,5)", tipo), nSaldo = 2, strTipoTitulo = "Cachecol", eTipoProdutoSaft = TipoProdutoSaft.Produto, ValorUnitario = 5m, strTipoPagamento = "Numerario" };
+                string grupo = AProcessarTitulos.Inserir(c.CreateCommand(), t, new AEmissor { obPontoVenda = new APos.PontoVenda { nIDEntidade = ent, strUtilizador = "Ana", strPontoVenda = "Loja", listZonasAcesso = new List<int>() } }, "", "", "TKA", true, false, "");
                 DateTime entrada = DateTime.Today.AddHours(9.25);
                 Q(c, "INSERT INTO MarcacoesAcesso(IDTitulo,Data,Hora) VALUES(@p0,@p1,@p2)", ids[1], entrada.Date, new DateTime(1900, 1, 1).Add(entrada.TimeOfDay));
                 var login = "Entidade remote_addr Nome ATCUD PontoVenda CashDroIP CashDroUser CashDroPassword CashDroPosId CashDroPosUser GUID URLPrinterServer".Split(' ').ToDictionary(k => k, k => (object)"");
@@ -90,12 +93,14 @@ namespace SmartSuite.Tests
                 login["Serie"] = "TKA"; login["IDEntidade"] = ent; login["ZonasAcesso"] = new List<int>(); login["CashDro"] = false;
                 var erros = new List<string>();
 
-                AProcessarTitulos.Anular(c, ids.ToList(), "", login, AProcessarTitulos.Operacao.Anulação, "Desistência", ref erros, PrinterFormat.Formato80mm, false, false);
+                AProcessarTitulos.Anular(c, ids.Append(grupo).ToList(), "", login, AProcessarTitulos.Operacao.Anulação, "Desistência", ref erros, PrinterFormat.Formato80mm, false, false);
 
                 Assert.Equal(new[] { string.Format("O bilhete n. {0} não pode ser anulado! Última entrada registada: {1}", ids[1], entrada) }, erros);
                 Assert.Equal("NC TKA/1-0", Q(c, "SELECT IDDocumentoAnulacaoLinha FROM Titulos WHERE IDTitulo=@p0 AND Eliminado=1", ids[0]));
                 Assert.Equal(false, Q(c, "SELECT Eliminado FROM Titulos WHERE IDTitulo=@p0", ids[1]));
                 Assert.Equal(12.30m, Q(c, "SELECT ValorTotal FROM Documentos WHERE IDDocumento='NC TKA/1'"));
+                // the two units of the grouped ticket are back in stock
+                Assert.Equal(5, Q(c, "SELECT Quantidade FROM TiposTitulo WHERE IDTipoTitulo=@p0", tipo));
             }
         }
 
@@ -113,6 +118,11 @@ namespace SmartSuite.Tests
                 using (var bmp = new Bitmap(new MemoryStream(d.byteBarCode)))
                     Assert.Equal("A:500000000*B:999999990*C:PT*D:FT*E:N*F:" + DateTime.Today.ToString("yyyyMMdd") + "*G:FT TKD/1*H:0*I1:PT*I7:10.00*I8:2.30*N:2.30*O:12.30*Q:akuE*R:2726",
                         new ZXing.BarcodeReader().Decode(bmp).Text);
+                // a line stored without a VAT rate is printed as exempt
+                Q(c, "INSERT INTO DocumentosLinhas(IDDocumentoLinha,IDDocumento,Valor,Qtd,ValorImposto,Desconto) VALUES('FT TKD/1-1','FT TKD/1',5,1,0,0)");
+                d = Assert.Single(AProcessarDocumentos.GerarImpressaoDocumento(c, new List<string> { "FT TKD/1" }, pos, 0, "Ana", AProcessarDocumentos.Operacao.Emissao, "Original", PrinterFormat.Formato80mm, 0).listDocumentos);
+                using (var bmp = new Bitmap(new MemoryStream(d.byteBarCode)))
+                    Assert.EndsWith("*I7:10.00*I8:2.30*I2:5.00*N:2.30*O:17.30*Q:akuE*R:2726", new ZXing.BarcodeReader().Decode(bmp).Text);
             }
             Directory.Delete(Path.GetDirectoryName(pos), true);
         }
@@ -159,6 +169,10 @@ namespace SmartSuite.Tests
                 AEspacos.ExcluirCadeiras(c, 7301, 0, 1);
                 var m = AEspacos.LoadMatriz(c, 7301).Select("", "Linha,Coluna");
                 Assert.Equal(new object[] { 1, DBNull.Value, 2, 3, 1, 2, 3, 4 }, m.Select(r => r["Cadeira"]));
+                // the gap is restored as seat 0, which is then numbered
+                AEspacos.AdicionarCadeiras(c, 7301, 0, 1);
+                AEspacos.AlterarCadeira(c, 7301, 0, 1, 2);
+                Assert.Equal(2, Q(c, "SELECT Cadeira FROM EspacosCadeiras WHERE IDEspacoSetor=7301 AND Linha=0 AND Coluna=1"));
             }
         }
 

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using SmartProcessor;
 using Xunit;
 using static SmartProcessor.AProcessarDocumentos;
@@ -91,6 +93,9 @@ namespace SmartSuite.Tests
                 // Two issuers of one client share a guide, which holds the pallets of both.
                 string g3 = Guia(c, "TRS", s, "Rua A", 0, 0, 2);
                 Assert.Equal(4, Convert.ToInt32(Q(c, "SELECT SUM(Qtd) FROM DocumentosTransporteLinhas WHERE IDDocumentoTransporte=@p0", g3)));
+                // and it reaches AT once, with the lines of both
+                XElement comunicado = XDocument.Load(Path.Combine(dir, "documentos.xml")).Descendants().Single(x => x.Name.LocalName == "DocumentNumber" && x.Value == g3).Parent;
+                Assert.Equal(4, comunicado.Elements().Where(x => x.Name.LocalName == "Line").Sum(l => (decimal)l.Elements().Single(q => q.Name.LocalName == "Quantity")));
             }
         }
 

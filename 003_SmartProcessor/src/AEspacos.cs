@@ -165,9 +165,9 @@ namespace SmartProcessor
 
         public static void AlterarCadeira(SqlConnection myConn, int nIDEspacoSetor, int nLinha, int nColuna, int nCadeira)
         {
-            // Because of Cadeira>0, a freshly restored seat (Cadeira 0) cannot receive its number
-            // through this method.
-            SqlCommand myCommand = new SqlCommand("UPDATE EspacosCadeiras SET Cadeira=@Cadeira WHERE IDEspacoSetor=@IDEspacoSetor AND Linha=@Linha AND Coluna=@Coluna AND Cadeira>0", myConn);
+            // Cadeira>=0 takes numbered seats and freshly restored ones (Cadeira 0); gaps stay
+            // as they are.
+            SqlCommand myCommand = new SqlCommand("UPDATE EspacosCadeiras SET Cadeira=@Cadeira WHERE IDEspacoSetor=@IDEspacoSetor AND Linha=@Linha AND Coluna=@Coluna AND Cadeira>=0", myConn);
 
             myCommand.Parameters.AddWithValue("@IDEspacoSetor", nIDEspacoSetor);
             myCommand.Parameters.AddWithValue("@Linha", nLinha);

@@ -239,8 +239,8 @@ namespace SmartProcessor
 					lTotalLinha.Add((Math.Round(dValorTotalComDescontoFinanceiro, 2) + Math.Round(dValorTotalComDescontoFinanceiro * (dTaxaIva / 100), 2)).ToString("0.00"));
 
 					// Groups the lines by VAT rate for the tax summary and the barcode. The Saft
-					// column must parse as a TipoTaxa name, and it is read only from the first
-					// line of each rate; Enum.Parse throws when it does not.
+					// column is read only from the first line of each rate; a line without a
+					// rate counts as exempt (ISE), and any other value must be a TipoTaxa name.
 					TaxaIncidencia obTaxaIncidencia = lTaxas.Find(a => a.dTaxa.Equals(dTaxaIva));
 
 					if (obTaxaIncidencia != null)
@@ -251,7 +251,7 @@ namespace SmartProcessor
 					}
 					else
 					{
-						lTaxas.Add(new TaxaIncidencia() { dTaxa = dTaxaIva, dIva = Math.Round(dValorTotalComDescontoFinanceiro * (dTaxaIva / 100), 2), dIncidencia = Math.Round(dValorTotalComDescontoFinanceiro, 2), eTipoTaxa = (ASAFT_QRCODE.TipoTaxa)Enum.Parse(typeof(ASAFT_QRCODE.TipoTaxa), drLinhas["Saft"].ToString()) });
+						lTaxas.Add(new TaxaIncidencia() { dTaxa = dTaxaIva, dIva = Math.Round(dValorTotalComDescontoFinanceiro * (dTaxaIva / 100), 2), dIncidencia = Math.Round(dValorTotalComDescontoFinanceiro, 2), eTipoTaxa = drLinhas["Saft"] == DBNull.Value ? ASAFT_QRCODE.TipoTaxa.ISE : (ASAFT_QRCODE.TipoTaxa)Enum.Parse(typeof(ASAFT_QRCODE.TipoTaxa), drLinhas["Saft"].ToString()) });
 					}
 
 					// Keeps every column list the same length as lDescricao, padding with blanks,
@@ -605,7 +605,10 @@ WHERE dbo.TarifasLinhas.IDTarifaLinha = " + obEmissor.Titulos[i].nIDTarifaLinha 
 				//Send stock in movement 
 				//Send informacao Documento de transporte 
 
-				if (strIDDocumento != null && strIDDocumento.Length > 0)
+				// A document shared by consecutive issuers of one client is totalled and sent once,
+				// after the last of them.
+				AEmissor obSeguinte = listEmissores.ElementAtOrDefault(listEmissores.IndexOf(obEmissor) + 1);
+				if (strIDDocumento != null && strIDDocumento.Length > 0 && (obSeguinte == null || obSeguinte.bFaturaPorTitulo || !strIDCliente.Equals(obSeguinte.strIDCliente)))
 				{
 					// Totals must be stored before sending, since the document submitted to AT
 					// reads them from the database.

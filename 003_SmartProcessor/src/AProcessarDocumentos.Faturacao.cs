@@ -424,7 +424,7 @@ namespace SmartProcessor
                             dTaxa=dTaxaIva,
                             dIva=Math.Round(dTotalComDF*(dTaxaIva/100),2),
                             dIncidencia=Math.Round(dTotalComDF,2),
-                            eTipoTaxa=(ASAFT_QRCODE.TipoTaxa)Enum.Parse(typeof(ASAFT_QRCODE.TipoTaxa),dr["Saft"].ToString())});
+                            eTipoTaxa=dr["Saft"]==DBNull.Value ? ASAFT_QRCODE.TipoTaxa.ISE : (ASAFT_QRCODE.TipoTaxa)Enum.Parse(typeof(ASAFT_QRCODE.TipoTaxa),dr["Saft"].ToString())});
                     }
 
                     // When a description was wrapped into several rows, the other columns are

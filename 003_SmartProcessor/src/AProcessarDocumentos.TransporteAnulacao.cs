@@ -255,11 +255,11 @@ WHERE dbo.DocumentosTransporte.IDDocumentoTransporte=@IDDocumentoTransporte ORDE
                     }
                     else
                     {
-                        // A VAT rate gets its TaxaIncidencia entry the first time it appears.
-                        // Enum.Parse then requires the line's Saft column to hold a TipoTaxa name,
-                        // and throws on an empty or unknown value. Later lines with the same rate
-                        // never re-read Saft.
-                        lTaxasIva.Add(new TaxaIncidencia { dTaxa = dTaxaIva, dIva = Math.Round(dTotalLinhaSemIvaComDesconto * (dTaxaIva / 100), 2), dIncidencia = Math.Round(dTotalLinhaSemIvaComDesconto, 2), eTipoTaxa = (ASAFT_QRCODE.TipoTaxa)Enum.Parse(typeof(ASAFT_QRCODE.TipoTaxa), dr["Saft"].ToString()) });
+                        // A VAT rate gets its TaxaIncidencia entry the first time it appears. A
+                        // line without a rate counts as exempt (ISE); otherwise Enum.Parse requires
+                        // the line's Saft column to hold a TipoTaxa name, and throws on an unknown
+                        // value. Later lines with the same rate never re-read Saft.
+                        lTaxasIva.Add(new TaxaIncidencia { dTaxa = dTaxaIva, dIva = Math.Round(dTotalLinhaSemIvaComDesconto * (dTaxaIva / 100), 2), dIncidencia = Math.Round(dTotalLinhaSemIvaComDesconto, 2), eTipoTaxa = dr["Saft"] == DBNull.Value ? ASAFT_QRCODE.TipoTaxa.ISE : (ASAFT_QRCODE.TipoTaxa)Enum.Parse(typeof(ASAFT_QRCODE.TipoTaxa), dr["Saft"].ToString()) });
                     }
 
                     // When a thermal description wraps onto several printed lines, the per-line

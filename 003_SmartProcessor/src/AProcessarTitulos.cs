@@ -519,7 +519,7 @@ FROM            dbo.DocumentosLinhas INNER JOIN
                     cr.SetParameterValue("EmitidoPor", string.IsNullOrEmpty(rowTitulo.strEmitidoPor) ? "" : rowTitulo.strEmitidoPor);
 
                     // Only tickets sent to the printer set bPrint. An e-mail export is never
-                    // reported as printed and never becomes lastPrint.
+                    // reported as printed, but it becomes lastPrint too.
                     if (!bPorEmail)
                     {
                         cr.PrintOptions.NoPrinter = false;
@@ -536,6 +536,7 @@ FROM            dbo.DocumentosLinhas INNER JOIN
                         // id is already in dicAnexos.
                         if (stream != null)
                             dicAnexos.Add(rowTitulo.strIDTitulo, stream);
+                        lastPrint = rowTitulo;
                     }
 
                     if (bPrint)
@@ -1041,9 +1042,10 @@ WHERE        dbo.FacturasLinhas.IDFactura IN (" + string.Join(",", listNotasCred
                 if (oIDTarifaLinha != null && oIDTarifaLinha != DBNull.Value)
                 {
                     int? IDZonaAcesso = listZonasAcesso.Count == 0 ? (int?)null : listZonasAcesso[0];
-                    // One unit is put back into stock per cancelled ticket, whatever the ticket's
-                    // Saldo.
-                    AProcessarDocumentos.ProcessarMovimentoStock(cmd, 1, Convert.ToInt32(oIDTarifaLinha), strUtilizador, IDZonaAcesso, strIDTitulo, ASmartProcessorObjects.bDatabaseLocal, "Anulação");
+                    // The units the ticket took from stock (its Saldo, more than one when grouped)
+                    // are put back.
+                    cmd.CommandText = "SELECT TOP 1 Saldo FROM Titulos WHERE IDTitulo=@IDTitulo";
+                    AProcessarDocumentos.ProcessarMovimentoStock(cmd, Convert.ToInt32(cmd.ExecuteScalar()), Convert.ToInt32(oIDTarifaLinha), strUtilizador, IDZonaAcesso, strIDTitulo, ASmartProcessorObjects.bDatabaseLocal, "Anulação");
                 }
 
                 cmd.Parameters.Clear();

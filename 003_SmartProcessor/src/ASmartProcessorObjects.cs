@@ -357,19 +357,18 @@ namespace SmartProcessor
             }
             catch (Exception Err)
             {
-                // The finally block still runs after this return. The wait, the schema update and
-                // the default rows happen even when CREATE DATABASE failed.
+                // A catalog that was not created gets no schema and no default rows.
                 return GetString("Erro_ao_criar_base_de_dados") + Err.Message;
             }
             finally
             {
                 myConn.Close();
-                // Waits 40 seconds before the schema update opens a connection to the new catalog.
-                Thread.Sleep(40000);
-                // The schema must exist before DefaultDatabase inserts into its tables.
-                UpdateDatabase(strPath, strConnectionString, bLocalDatabase);
-                DefaultDatabase(strConnectionString, bLocalDatabase);
             }
+            // Waits 40 seconds before the schema update opens a connection to the new catalog.
+            Thread.Sleep(40000);
+            // The schema must exist before DefaultDatabase inserts into its tables.
+            UpdateDatabase(strPath, strConnectionString, bLocalDatabase);
+            DefaultDatabase(strConnectionString, bLocalDatabase);
             return GetString("Base_de_dados_criada_com_sucesso");
         }
 

@@ -147,52 +147,58 @@ namespace SmartProcessor
                     Parallel.ForEach(loadTables.FindAll(x => string.IsNullOrEmpty(x.strIDChave)), new ParallelOptions { MaxDegreeOfParallelism = 1 }, tab =>
                     {
                         //SINCRONIZAR TABELAS SEM ID
-                        DataTable dtTabela = obSync.GetTabelaTotal(t.strToken, tab.strTabela, "", "");
-                        new SqlCommand("TRUNCATE TABLE " + QuoteName(tab.strTabela), myConn).ExecuteNonQuery();
-
-                        if (dtTabela.Rows.Count > 0)
+                        try
                         {
-                            //BULK
-                            bool bError = false;
-                            using (SqlBulkCopy bulkCopy = new SqlBulkCopy(myConn))
+                            DataTable dtTabela = obSync.GetTabelaTotal(t.strToken, tab.strTabela, "", "");
+                            new SqlCommand("TRUNCATE TABLE " + QuoteName(tab.strTabela), myConn).ExecuteNonQuery();
+
+                            if (dtTabela.Rows.Count > 0)
                             {
-                                bulkCopy.DestinationTableName = "dbo." + QuoteName(tab.strTabela);
-                                try
+                                //BULK
+                                bool bError = false;
+                                using (SqlBulkCopy bulkCopy = new SqlBulkCopy(myConn))
                                 {
-                                    bulkCopy.WriteToServer(dtTabela);
-                                }
-                                catch (Exception exc)
-                                {
-                                    ASmartProcessorObjects.WriteErrorInLog("bulkCopy:" + tab.strTabela + " : " + exc.ToString());
-                                    bError = true;
-                                }
-                            }
-                            //INSERT ... VALUES
-                            if (bError)
-                            {
-                                new SqlCommand("TRUNCATE TABLE " + QuoteName(tab.strTabela), myConn).ExecuteNonQuery();
-                                System.Collections.Generic.List<string> lCampos = new System.Collections.Generic.List<string>();
-                                foreach (DataColumn column in dtTabela.Columns)
-                                {
-                                    if (dtCampos.Select("TABLE_NAME='" + tab.strTabela.Replace("'", "''") + "' AND COLUMN_NAME='" + column.ColumnName.Replace("'", "''") + "'").Length > 0)
-                                        lCampos.Add(column.ColumnName);
-                                }
-                                string strQuery = "INSERT INTO " + QuoteName(tab.strTabela) + "(" + string.Join(",", lCampos) + ") VALUES(@" + string.Join(",@", lCampos) + ")";
-                                Parallel.ForEach(dtTabela.AsEnumerable(), new ParallelOptions { MaxDegreeOfParallelism = 1 }, row =>
-                                {
-                                    SqlCommand cmd = new SqlCommand(strQuery, myConn);
-                                    foreach (var x in lCampos)
+                                    bulkCopy.DestinationTableName = "dbo." + QuoteName(tab.strTabela);
+                                    try
                                     {
-                                        if (dtTabela.Columns[x].DataType == typeof(byte[]))
-                                            cmd.Parameters.Add("@" + dtTabela.Columns[x].ColumnName, SqlDbType.Image).Value = row[x];
-                                        else
-                                            cmd.Parameters.AddWithValue("@" + x, row[x]);
+                                        bulkCopy.WriteToServer(dtTabela);
                                     }
-                                    cmd.ExecuteNonQuery();
-                                });
+                                    catch (Exception exc)
+                                    {
+                                        ASmartProcessorObjects.WriteErrorInLog("bulkCopy:" + tab.strTabela + " : " + exc.ToString());
+                                        bError = true;
+                                    }
+                                }
+                                //INSERT ... VALUES
+                                if (bError)
+                                {
+                                    new SqlCommand("TRUNCATE TABLE " + QuoteName(tab.strTabela), myConn).ExecuteNonQuery();
+                                    System.Collections.Generic.List<string> lCampos = new System.Collections.Generic.List<string>();
+                                    foreach (DataColumn column in dtTabela.Columns)
+                                    {
+                                        if (dtCampos.Select("TABLE_NAME='" + tab.strTabela.Replace("'", "''") + "' AND COLUMN_NAME='" + column.ColumnName.Replace("'", "''") + "'").Length > 0)
+                                            lCampos.Add(column.ColumnName);
+                                    }
+                                    string strQuery = "INSERT INTO " + QuoteName(tab.strTabela) + "(" + string.Join(",", lCampos) + ") VALUES(@" + string.Join(",@", lCampos) + ")";
+                                    Parallel.ForEach(dtTabela.AsEnumerable(), new ParallelOptions { MaxDegreeOfParallelism = 1 }, row =>
+                                    {
+                                        SqlCommand cmd = new SqlCommand(strQuery, myConn);
+                                        foreach (var x in lCampos)
+                                        {
+                                            if (dtTabela.Columns[x].DataType == typeof(byte[]))
+                                                cmd.Parameters.Add("@" + dtTabela.Columns[x].ColumnName, SqlDbType.Image).Value = row[x];
+                                            else
+                                                cmd.Parameters.AddWithValue("@" + x, row[x]);
+                                        }
+                                        cmd.ExecuteNonQuery();
+                                    });
+                                }
                             }
                         }
-
+                        catch (Exception exc)
+                        {
+                            ASmartProcessorObjects.WriteErrorInLog(tab.strTabela + " : " + exc.ToString());
+                        }
                     });
 
                     //SINCRONIZAR TABELAS COM ID

@@ -27,12 +27,11 @@ namespace SmartProcessor
 
         public static string GetCommandPrinter(String strGUID)
         {
-            if (!dicComandosPrinter.ContainsKey(strGUID) || dicComandosPrinter[strGUID].Count <= 0)
-                return null;
-
             String strCommand = null;
             lock (AWSSmartTicketServerPrinter.dicComandosPrinter)
             {
+                if (!dicComandosPrinter.ContainsKey(strGUID) || dicComandosPrinter[strGUID].Count <= 0)
+                    return null;
                 strCommand = dicComandosPrinter[strGUID].Dequeue();
             }
             return strCommand;
@@ -55,12 +54,11 @@ namespace SmartProcessor
 
         public static string GetCommandTerm(String strGUID)
         {
-            if (!dicComandosTerm.ContainsKey(strGUID) || dicComandosTerm[strGUID].Count <= 0)
-                return null;
-
             String strCommand = null;
             lock (AWSSmartTicketServerPrinter.dicComandosTerm)
             {
+                if (!dicComandosTerm.ContainsKey(strGUID) || dicComandosTerm[strGUID].Count <= 0)
+                    return null;
                 strCommand = dicComandosTerm[strGUID].Dequeue();
             }
             return strCommand;
@@ -84,13 +82,12 @@ namespace SmartProcessor
 
         public static ACustomerDisplay GetCommandCustomerDisplay(String strGUID)
         {
-            if (!dicComandosCustomerDisplay.ContainsKey(strGUID) || dicComandosCustomerDisplay[strGUID].Count <= 0)
-                return null;
-
             ACustomerDisplay strCommand = null;
-            ASmartProcessorObjects.WriteErrorInLog("GetCommandCustomerDisplay: " + strGUID);
             lock (AWSSmartTicketServerPrinter.dicComandosCustomerDisplay)
             {
+                if (!dicComandosCustomerDisplay.ContainsKey(strGUID) || dicComandosCustomerDisplay[strGUID].Count <= 0)
+                    return null;
+                ASmartProcessorObjects.WriteErrorInLog("GetCommandCustomerDisplay: " + strGUID);
                 strCommand = dicComandosCustomerDisplay[strGUID].Dequeue();
             }
             return strCommand;

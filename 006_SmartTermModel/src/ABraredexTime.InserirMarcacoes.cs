@@ -158,7 +158,10 @@ namespace SmartTermModel
             {
                 // The INSERT reuses the parameters already added to the lookup command, which is
                 // why the SELECT declares @IDTerminal, @Tecla, @CentroCusto, @Local and @Tipo
-                // without using them.
+                // without using them. After the neighbouring-second lookups, the date and time are
+                // set back to the clock-in's own.
+                myCommand.Parameters["@Data"].Value = dtDataHora.Date;
+                myCommand.Parameters["@Hora"].Value = new DateTime(1900, 1, 1, dtDataHora.Hour, dtDataHora.Minute, bObrigaSegundosPonto ? dtDataHora.Second : 0);
                 myCommand.CommandText = @"INSERT INTO " + TABLENAME + @"(IDTerminal,Data,Hora,Cartao,Tecla,IDFuncionario,Tipo,DataInsercao,Codigo,CentroCusto,Local) 
                                         VALUES(@IDTerminal,@Data,@Hora,@Cartao,@Tecla,@IDFuncionario,@Tipo,GETDATE(),@Codigo,@CentroCusto,@Local);SELECT SCOPE_IDENTITY()";
                 obIDMarcacaoInseridaPonto = myCommand.ExecuteScalar();
@@ -175,7 +178,7 @@ namespace SmartTermModel
                 (obLocal != DBNull.Value && obLocal.ToString() != ""))
             {
                 myCommand = new SqlCommand(@"SELECT TOP 1 IDMarcacaoObra FROM TerminaisMarcacoesLocais WHERE Data=@Data AND Hora=@Hora 
-                                        AND Cartao=@Cartao AND IDFuncionario=@IDFuncionario AND CentroCusto=@CentroCusto AND Local=@Local", myConn);
+                                        AND Cartao=@Cartao AND IDFuncionario=@IDFuncionario AND ISNULL(CentroCusto,'')=ISNULL(@CentroCusto,'') AND ISNULL(Local,'')=ISNULL(@Local,'')", myConn);
                 myCommand.Parameters.AddWithValue("@IDTerminal", nIDTerminal);
                 myCommand.Parameters.AddWithValue("@Data", dtDataHora.Date);
                 // Location records always match and store the time without seconds, whatever the
